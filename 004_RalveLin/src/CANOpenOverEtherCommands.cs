@@ -1,0 +1,7 @@
+namespace RalveLin
+{
+    /// <summary>
+    /// Selects whether a CANOpenOverEther command reads or writes an entry.
+    /// </summary>
+    public enum CANOpenOverEtherCommands { Read, Write };
+}
