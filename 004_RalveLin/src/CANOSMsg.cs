@@ -224,12 +224,10 @@ namespace RalveLin
 
         public CANOSMsg Copy()
         {
-            // The new message gets the same bIdent and bData arrays, not copies, so a change
-            // through one shows in the other.
             return new CANOSMsg
             {
-                bIdent = this.bIdent,
-                bData = this.bData,
+                bIdent = (byte[])this.bIdent.Clone(),
+                bData = (byte[])this.bData.Clone(),
                 Length = this.dataLength
             };
         }
