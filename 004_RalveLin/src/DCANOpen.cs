@@ -180,16 +180,16 @@ namespace RalveLin
 
                         if (IsRtrDataType)
                         {
-                            if (ODRequestType == ODRequestType.ReadInputOnly ||
-                                ODRequestType == ODRequestType.ReadInputOutput)
+                            if (ODRequestType == ODRequestType.ReadFromBus ||
+                                ODRequestType == ODRequestType.ReadFromBusToTable)
                             {
                                 lock (DCommPar)
                                 {
                                     Uploading124(DCommPar, i);
                                 }
                             }
-                            else if (ODRequestType == ODRequestType.WriteOutputOnly ||
-                                ODRequestType == ODRequestType.WriteInputOutput)
+                            else if (ODRequestType == ODRequestType.WriteToBus ||
+                                ODRequestType == ODRequestType.WriteTableToBus)
                             {
                                 lock (DCommPar)
                                 {
@@ -199,16 +199,16 @@ namespace RalveLin
                         }
                         else if (ODDataType == ODDataType.UNICODE_STRING)
                         {
-                            if (ODRequestType == ODRequestType.ReadInputOnly ||
-                                ODRequestType == ODRequestType.ReadInputOutput)
+                            if (ODRequestType == ODRequestType.ReadFromBus ||
+                                ODRequestType == ODRequestType.ReadFromBusToTable)
                             {
                                 lock (DCommPar)
                                 {
                                     UploadingUnicodeString(DCommPar, i);
                                 }
                             }
-                            else if (ODRequestType == ODRequestType.WriteOutputOnly ||
-                                ODRequestType == ODRequestType.WriteInputOutput)
+                            else if (ODRequestType == ODRequestType.WriteToBus ||
+                                ODRequestType == ODRequestType.WriteTableToBus)
                             {
                                 lock (DCommPar)
                                 {
@@ -218,16 +218,16 @@ namespace RalveLin
                         }
                         else if (IsVisibleStringDataType)
                         {
-                            if (ODRequestType == ODRequestType.ReadInputOnly ||
-                                ODRequestType == ODRequestType.ReadInputOutput)
+                            if (ODRequestType == ODRequestType.ReadFromBus ||
+                                ODRequestType == ODRequestType.ReadFromBusToTable)
                             {
                                 lock (DCommPar)
                                 {
                                     UploadingVisibleString(DCommPar, i);
                                 }
                             }
-                            else if (ODRequestType == ODRequestType.WriteOutputOnly ||
-                                ODRequestType == ODRequestType.WriteInputOutput)
+                            else if (ODRequestType == ODRequestType.WriteToBus ||
+                                ODRequestType == ODRequestType.WriteTableToBus)
                             {
                                 lock (DCommPar)
                                 {

@@ -191,17 +191,16 @@ namespace RalveLin
                 case ODDataType.UNSIGNED16:
                 case ODDataType.UNSIGNED32:
                 case ODDataType.UNSIGNED64:
-                case ODDataType.INTEGER8:
-                case ODDataType.INTEGER16:
-                case ODDataType.INTEGER32:
+                case ODDataType.INT8:
+                case ODDataType.INT16:
+                case ODDataType.INT32:
                 case ODDataType.REAL32:
-                case ODDataType.BOOLEAN:
                     return true;
                 case ODDataType.UNICODE_STRING:
-                case ODDataType.OCTET_STRING:                   
+                case ODDataType.VISIBLE_STRING:                   
                     return false;
                 default:
-                    if (ODDataType >= 0 && ODDataType < ODDataType.UNICODE_STRING && ODDataType < ODDataType.OCTET_STRING)
+                    if (ODDataType >= 0 && ODDataType < ODDataType.UNICODE_STRING && ODDataType < ODDataType.VISIBLE_STRING)
                     {
                         return true;
                     }

@@ -4,7 +4,8 @@ namespace RalveLin
 {
     /// <summary>
     /// Base class for controls that belong to one DSystem. Subclasses override AddCommPar, Start
-    /// and Stop. The base AddCommPar accepts everything by returning true.
+    /// and Stop. The base AddCommPar hands a response to the trace state machine that sent the
+    /// request (its Tag) and accepts everything by returning true.
     /// </summary>
     public class DControl : DComponent
     {
@@ -47,6 +48,7 @@ namespace RalveLin
         
         public virtual bool AddCommPar(DCommPar dCommPar)
         {
+            (dCommPar.Tag as RalveLin.D.TraceStM)?.AddResponse(dCommPar);
             return true;
         }
         public virtual void Start()

@@ -518,11 +518,13 @@ namespace RalveLin
                 enumerator.MoveNext();
                 SelectedTabPage = Convert.ToInt32(enumerator.Value);
 
+                // These two are read by name: Mono's SoapFormatter lists a member that refers to
+                // another object after the plain values, so its position differs there.
                 enumerator.MoveNext();
-                DriveUnitGroupModel = (DriveUnitGroupModel)enumerator.Value;
+                DriveUnitGroupModel = (DriveUnitGroupModel)info.GetValue("driveUnitGroupModel", typeof(DriveUnitGroupModel));
 
                 enumerator.MoveNext();
-                TimerOD = Convert.ToInt16(enumerator.Value);
+                TimerOD = info.GetInt16("timerOD");
 
                 enumerator.MoveNext();
             }

@@ -5,7 +5,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using Peak.Can.Basic;
-using RalveLin.Config;
 using vxlapi_NET;
 
 namespace RalveLin
@@ -763,9 +762,9 @@ namespace RalveLin
                     throw new AmbiguousException(STR_BoardAmbiguous);
                 }
             }
-            else
+            else if (!FindVectorPort(driver_config, ref value, ref hwIndex, ref hwChannel))
             {
-                FindVectorPort(driver_config, ref value, ref hwIndex, ref hwChannel); 
+                throw new Exception(VECTORNOADAPTERERRORMESSAGE);
             }
             // The access mask selects the single channel used by every later open, activate,
             // filter, transmit and flush call.
@@ -967,11 +966,11 @@ namespace RalveLin
                         }
                     }
                     {
-                        // The wait handle of pcanReceiveEvent is handed to the driver as a 32-bit
+                        // The wait handle of pcanReceiveEvent is handed to the driver as a 64-bit
                         // value, so the driver signals that event when frames arrive. RXPCANThread
                         // waits on it.
-                        uint waitObjectHandle = Convert.ToUInt32(pcanReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt32());
-                        PCANBasic.SetValue(activePCANHardware, TPCANParameter.PCAN_RECEIVE_EVENT, ref waitObjectHandle, 4);
+                        ulong waitObjectHandle = (ulong)pcanReceiveEvent.SafeWaitHandle.DangerousGetHandle().ToInt64();
+                        PCANBasic.SetValue(activePCANHardware, TPCANParameter.PCAN_RECEIVE_EVENT, ref waitObjectHandle, 8);
                     }
                     rxPCANThread = new Thread(RXPCANThread);
                     rxPCANThread.Start();

@@ -10,17 +10,11 @@ using System.Threading;
 using System.Text;
 using System.Windows.Forms;
 using RalveLin.D;
-using RalveLin.DS;
-using RalveLin.Tools;
 using static RalveLin.D.TraceConfigurationDownloadStM;
 using static RalveLin.D.TraceDataUploadStM;
 using Microsoft.Scripting.Hosting;
 using IronPython.Hosting;
 using System.Diagnostics;
-using RalveLin.U;
-using static RalveLin.P.Trace4;
-using static RalveLin.U.VerboseDetails.TraceStrs;
-using static RalveLin.U.StatusDetails.TraceStrs;
 
 namespace RalveLin
 {
@@ -481,8 +475,8 @@ namespace RalveLin
                     try
                     {
                         source.Execute(scope);
-                        object[] results = scope.GetVariable<IronPython.Runtime.List>("result").ToArray();
-                        object[] errors = scope.GetVariable<IronPython.Runtime.List>("errors").ToArray();
+                        object[] results = scope.GetVariable<IronPython.Runtime.PythonList>("result").ToArray();
+                        object[] errors = scope.GetVariable<IronPython.Runtime.PythonList>("errors").ToArray();
                         string dataTypeName = _tblChannels[FindChannelItemPositionByChannelID(channelId)].DataType;
                         ODDataType eDataType = CTool.ToODDataType(dataTypeName);
                         Representation eRepresentation = CTool.ToRepresentation(_tblChannels[n].Representation);
@@ -847,7 +841,7 @@ namespace RalveLin
                 {
                     // ReSharper disable once UnusedVariable
                     decimal restTime;
-                    string time = _traceInterval.Next(TraceOfflineCfg.SamplingTime, out restTime);
+                    string time = _traceInterval.Next(TraceOfflineCfg.SamplingTime / 1000, out restTime);
                     _tblSamples.SampleAdd(time, string.Empty, string.Empty);
                     newSample = _tblSamples[_tblSamples.SamplesCount - 1];
                 }
@@ -2248,7 +2242,7 @@ namespace RalveLin
 
         public void SetTriggerPosition()
         {
-            if (TraceOfflineCfg.TraceTriggerFiredType == TraceTriggerFiredTypes.TriggerFired)
+            if (TraceOfflineCfg.TraceTriggerFiredType == TraceTriggerFiredType.Pre)
             {
                 float fTotalSampleCount = TraceOfflineCfg.PreTrigger * TraceOfflineCfg.MeasurementTime * (float)10 /
                                            TraceOfflineCfg.SamplingTime;

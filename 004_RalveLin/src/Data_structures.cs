@@ -413,14 +413,15 @@ namespace RalveLin
     }
 
     /// <summary>
-    /// These are the same names as PDOResponseType in another order. Abort is 0 here and OK is 0
-    /// there, so converting one to the other by integer turns OK into Abort.
+    /// These are the names of PDOResponseType in another order, plus Canceled. Abort is 0 here
+    /// and OK is 0 there, so converting one to the other by integer turns OK into Abort.
     /// </summary>
     public enum SendingPDOState
     {
         Abort,
         Error,
-        OK
+        OK,
+        Canceled
     }
 
     public delegate void SendingRTRSend(object sender, CANMsg CANMsg);
@@ -432,7 +433,8 @@ namespace RalveLin
     {
         Abort,
         Error,
-        OK
+        OK,
+        Canceled
     }
 
     public delegate void SendingPDOSend(object sender, CANMsg CANMsg);

@@ -6,49 +6,6 @@ using System.Threading;
 namespace RalveLin
 {
     /// <summary>
-    /// Definition of states, which are used by the statemachine of the downloading
-    /// </summary>
-    public enum DownLoadingUnicodeStringState
-    {
-        /// <summary>
-        /// Downloading state: Ready to begin with the downloading
-        /// </summary>
-        Ready,
-        /// <summary>
-        /// Downloading state: Downloading has begun
-        /// </summary>
-        BeginDownloading,
-        /// <summary>
-        /// Downloading state: Downloading in progress
-        /// </summary>
-        Downloading,
-        /// <summary>
-        /// Downloading state: Segment finished
-        /// </summary>
-        DownloadingSegmentFinished,
-        /// <summary>
-        /// Downloading state: Stop downloading
-        /// </summary>
-        StopDownloading,
-        /// <summary>
-        /// Downloading state: Finish downloading
-        /// </summary>
-        FinishDownloading,
-        /// <summary>
-        /// Downloading state: Finished
-        /// </summary>
-        Finished,
-        /// <summary>
-        /// Downloading state: Aborted
-        /// </summary>
-        Abort,
-        /// <summary>
-        /// Downloading state: Error
-        /// </summary>
-        Error
-    }
-
-    /// <summary>
     /// State machine for a CANopen SDO block download of the OD entry at ODPos. Go blocks until
     /// Finished or an exception is thrown; on a device abort or timeout, State is set to Abort or
     /// Error before the throw.

@@ -6,33 +6,6 @@ using System.Threading;
 namespace RalveLin
 {
     /// <summary>
-    /// Definition of states, which are used by the statemachine of the downloading
-    /// </summary>
-    public enum DownloadingVisibleStringState
-    {
-        /// <summary>
-        /// Downloading state: Begin
-        /// </summary>
-        Begin,
-        /// <summary>
-        /// Downloading state: Cycle
-        /// </summary>
-        Cycle,
-        /// <summary>
-        /// Downloading state: End
-        /// </summary>
-        End,
-        /// <summary>
-        /// Downloading state: Aborted
-        /// </summary>
-        Abort,
-        /// <summary>
-        /// Downloading state: Error
-        /// </summary>
-        Error
-    }
-
-    /// <summary>
     /// SDO segmented download state machine. Strings are sent as one byte per character; 64-bit
     /// values are sent as the BitConverter bytes in host byte order.
     /// </summary>

@@ -2,14 +2,6 @@ using System.Collections.Generic;
 
 namespace RalveLin
 {
-  public enum EntryType
-  {
-    BitField,
-    BitFieldRange,
-    Enum,
-    EnumRange
-  }
-
   /// <summary>
   /// Entries are immutable apart from the Enums list on bit entries, which Parse fills after
   /// construction.
@@ -36,6 +28,13 @@ namespace RalveLin
     public List<EnumEntryBase> Enums { get; } = new List<EnumEntryBase>();
 
     protected BitFieldEntryBase(string description, EntryType type) : base(description, type)
+    {
+    }
+  }
+
+  public abstract class EnumEntryBase : EntryBase
+  {
+    protected EnumEntryBase(string description, EntryType type) : base(description, type)
     {
     }
   }

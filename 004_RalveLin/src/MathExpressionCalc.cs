@@ -159,8 +159,8 @@ namespace RalveLin
                     {
                         source.Execute(scope);
 
-                        var result = scope.GetVariable<IronPython.Runtime.List>("result").ToArray();
-                        var errors = scope.GetVariable<IronPython.Runtime.List>("errors").ToArray();
+                        var result = scope.GetVariable<IronPython.Runtime.PythonList>("result").ToArray();
+                        var errors = scope.GetVariable<IronPython.Runtime.PythonList>("errors").ToArray();
 
                         var strDataType = aTblChannels[aTrace.FindChannelItemPositionByChannelID(chid)].DataType;
                         var dataType = CTool.ToODDataType(strDataType);

@@ -6,8 +6,6 @@ using System.IO;
 using System.Text;
 using System.ComponentModel;
 using System.Data;
-using O2;
-using RalveLin.Model;
 
 namespace RalveLin
 {

@@ -288,12 +288,13 @@ namespace RalveLin
                                     newRow["nameIndex"] = tblObject.Rows[0][tblObject.Columns[k].ColumnName];
                             }
 
-                            // Transfer SubObject element data
+                            // Transfer SubObject element data; attributes the SubObject leaves out keep
+                            // the Object's values
                             for (int k = 0; k < tblSubobject.Columns.Count; k++)
                             {
                                 if (tblSubobject.Columns[k].ColumnName.ToUpper() != "NAME")
                                 {
-                                    if (tblTable.Columns.Contains(tblSubobject.Columns[k].ColumnName))
+                                    if (tblTable.Columns.Contains(tblSubobject.Columns[k].ColumnName) && tblSubobject.Rows[subi][k] != DBNull.Value)
                                         newRow[tblSubobject.Columns[k].ColumnName] = tblSubobject.Rows[subi][tblSubobject.Columns[k].ColumnName];
                                 }
                                 else

@@ -5,22 +5,6 @@ using System.Linq;
 namespace RalveLin
 {
     /// <summary>
-    /// Definition of states, which are used by the statemachine of the PDO sending
-    /// </summary>
-    public enum SendingPDOState
-    {
-        /// <summary>
-        /// PDO Sending state: OK
-        /// </summary>
-        OK,
-        /// <summary>
-        /// PDO Sending state: Abort
-        /// </summary>
-        Abort
-    }
-
-
-    /// <summary>
     /// Sends a single PDO when PDO.Data is set. Otherwise it starts a background thread that sends
     /// ListOfPDOData in turn.
     /// </summary>

@@ -3,21 +3,6 @@ using System.Linq;
 namespace RalveLin
 {
     /// <summary>
-    /// Definition of states, which are used by the statemachine of the RTR sending
-    /// </summary>
-    public enum SendingRTRState
-    {
-        /// <summary>
-        /// RTR Sending state: OK
-        /// </summary>
-        OK,
-        /// <summary>
-        /// RTR Sending state: Abort
-        /// </summary>
-        Abort
-    }
-
-    /// <summary>
     /// Statemachine to send a CANopen RTR
     /// </summary>
     class SendingRTR

@@ -4,14 +4,15 @@ using System.CodeDom;
 namespace RalveLin
 {
     /// <summary>
-    /// Data for one trace channel read from the device. Strings start empty rather than null, and
-    /// TimeStamp keeps its default.
+    /// Data for one trace channel read from the device. Strings start empty rather than null,
+    /// TimeStamp keeps its default and Received starts false.
     /// </summary>
     public class TraceChannelDataUpload
     {
         public string Value;
         public DateTime TimeStamp;
         public string ErrorMessage;
+        public string MathError;
         public string Back;
         public string ChID;
         public string Sel;
@@ -19,18 +20,37 @@ namespace RalveLin
         public string SubIndex;
         public string DataType;
         public string Address;
+        public DTrace.ChannelType ChannelType;
+        public string Expression;
+        public double Scaling;
+        public Representation Representation;
+        public bool Received;
 
-        public TraceChannelDataUpload()
+        /// <summary>
+        /// True only for Sel "1", as TraceChannelItem.Selected.
+        /// </summary>
+        public bool Selected
+        {
+            get { return Sel == "1"; }
+        }
+
+        public TraceChannelDataUpload(string chID, string sel, string index, string subIndex, string dataType, string address,
+            string channelType, string expression, double scaling, Representation representation)
         {
             Value = string.Empty;
             ErrorMessage = string.Empty;
+            MathError = string.Empty;
             Back = string.Empty;
-            ChID = string.Empty;
-            Sel = string.Empty;
-            Index = string.Empty;
-            SubIndex = string.Empty;
-            DataType = string.Empty;
-            Address = string.Empty;
+            ChID = chID;
+            Sel = sel;
+            Index = index;
+            SubIndex = subIndex;
+            DataType = dataType;
+            Address = address;
+            ChannelType = CTool.ToChannelType(channelType);
+            Expression = expression;
+            Scaling = scaling;
+            Representation = representation;
         }
     }
 }

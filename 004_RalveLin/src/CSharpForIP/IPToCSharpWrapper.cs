@@ -122,7 +122,7 @@ namespace CSharpForIP
         /// listOfPDOData is a Python list of messages, each itself a list of byte values; each
         /// inner list becomes one byte[] message, in order.
         /// </summary>
-        public void SendCyclicPDO(UInt32 cobID, IronPython.Runtime.List listOfPDOData,
+        public void SendCyclicPDO(UInt32 cobID, IronPython.Runtime.PythonList listOfPDOData,
             float cycleTimeInS, int count, bool idTypeExtended = false)
         {
             List<byte[]> l = new List<byte[]>();
@@ -133,7 +133,7 @@ namespace CSharpForIP
             {
                 for (int i = 0; i < listOfPDOData.__len__(); i++) //iterate through SingleMessage
                 {
-                    byte[] msg = Tool.ByteIPListToCSharpArray((IronPython.Runtime.List)listOfPDOData[i]); //listOfPDOData[i] is single message
+                    byte[] msg = Tool.ByteIPListToCSharpArray((IronPython.Runtime.PythonList)listOfPDOData[i]); //listOfPDOData[i] is single message
                     l.Add(msg);
                 }
             }
@@ -301,13 +301,13 @@ namespace CSharpForIP
             }
         }
 
-        public List Data
+        public PythonList Data
         {
             get
             {
                 // Each read builds a new Python list, so changes the script makes to it never
                 // reach the stored Data.
-                var l = new List();
+                var l = new PythonList();
                 for (int i = 0; i < _PDOReceiveConfigurationItem.Data.Length; i++)
                 {
                     l.append(_PDOReceiveConfigurationItem.Data[i]);
@@ -473,7 +473,7 @@ namespace CSharpForIP
             return RalveLin.CTool.StringFloatTOIPStringFloat(RalveLin.CTool.ToString(RalveLin.CTool.ToDouble(f)));
         }
 
-        public static byte[] ByteIPListToCSharpArray(List l)
+        public static byte[] ByteIPListToCSharpArray(PythonList l)
         {
             // An empty list gives an empty array. Each element is converted through its text, so
             // 12 and "12" both give 12, while 256 throws OverflowException and "a" throws
@@ -773,7 +773,7 @@ namespace CSharpForIP
             {
                 string temp;
                 temp = str.Replace("\r", "").Replace("\n", "\r\n");
-                if (temp == "Traceback (most recent call last):\n")
+                if (temp == "Traceback (most recent call last):\r\n")
                 {
                     traceBackRowNumber = 1;
                 }

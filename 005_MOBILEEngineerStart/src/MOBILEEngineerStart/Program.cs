@@ -1,7 +1,7 @@
 using RalveLin;
 using MOBILEEngineerStart.Logging;
 using MOBILEEngineerStart.Properties;
-using SharedUtilities.Registry;
+using static SharedUtilities.Registry;
 using static SharedUtilities.Registry.InstalledAppUtils;
 using System;
 using System.Diagnostics;

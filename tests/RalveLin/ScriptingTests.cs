@@ -1,0 +1,206 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CSharpForIP;
+using IronPython.Hosting;
+using Microsoft.Scripting.Hosting;
+using Peak.Can.Basic;
+using RalveLin;
+using Xunit;
+
+namespace Tests.RalveLin
+{
+    /// <summary>
+    /// Runs a Python script the way a host does: the RalveLin assembly loaded, the wrappers in the
+    /// scope, standard output and error going to a ClassLogger. Returns the logger's text.
+    /// </summary>
+    internal static class ScriptingHost
+    {
+        public static string DeviceXml => Path.Combine(TestPaths.Root, "examples", "RalveLinExample", "device.xml");
+
+        public static string Run(string script, params (string Name, object Value)[] variables)
+        {
+            var output = new StringBuilder();
+            var logger = new ClassLogger(null, s => output.Append(s), () => { });
+            ScriptEngine engine = Python.CreateEngine();
+            engine.Runtime.LoadAssembly(typeof(DeviceWrap).Assembly);
+            engine.GetSysModule().SetVariable("stdout", new LoggingFromSTDOutput(logger));
+            engine.GetSysModule().SetVariable("stderr", new LoggingFromSTDError(logger));
+            ScriptScope scope = engine.CreateScope();
+            scope.SetVariable("Logger", logger);
+            foreach (var variable in variables)
+                scope.SetVariable(variable.Name, variable.Value);
+            engine.CreateScriptSourceFromString(script.Replace("\r\n", "\n")).Execute(scope);
+            return output.ToString();
+        }
+    }
+
+    public class ScriptingTests
+    {
+        [Fact]
+        public void ScriptOutputAndErrorReachTheLogger()
+        {
+            string log = ScriptingHost.Run(@"
+import sys
+print('hello')
+sys.stderr.write('went wrong\n')
+Logger.warn('careful')
+");
+            Assert.Contains("[ OK ] hello\r\n", log);
+            Assert.Contains("[FAIL] went wrong\r\n", log);
+            Assert.Contains("[WARN] careful\r\n", log);
+        }
+
+        [Fact]
+        public void ScriptAddsAnSMAEntry()
+        {
+            var system = new DSystem("1", "0", "0", "0");
+            try
+            {
+                DDevice device = system.Devices.Add("D1", "Device 1");
+                ScriptingHost.Run(@"
+from CSharpForIP import ScriptODSMADataType, ScriptAccessRight, ScriptRepresentation
+Device.AddToSMA('Speed', 0x1A0, ScriptODSMADataType.UNSIGNED16, ScriptAccessRight.RW, 1234, ScriptRepresentation.Dec, 'rpm')
+", ("Device", new DeviceWrap(device)));
+
+                var row = device.SpecialMemoryAccessObjects.Table.Select("name = 'Speed'").Single();
+                Assert.Equal("UNSIGNED16", row["DataType"]);
+                Assert.Equal("RW", row["AccessType"]);
+                Assert.Equal("0x000001A0", row["Address"]);
+                Assert.Equal("1234", row["Value"]);
+                Assert.Equal("rpm", row["Unit"]);
+            }
+            finally
+            {
+                system.Clear(SystemSaveMode.Full);
+            }
+        }
+
+        [Fact]
+        public void ScriptAddsATraceChannelForAnODEntry()
+        {
+            var system = new DSystem("1", "0", "0", "0");
+            try
+            {
+                DDevice device = system.Devices.Add("D1", "Device 1");
+                device.LoadFromXMLFile(File.ReadAllText(ScriptingHost.DeviceXml), true);
+                var trace = new DTrace(system, "T1", "Trace", "");
+                system.Controls.Add(trace);
+                system.ControlsAndDevices.Add("T1", "D1");
+
+                string log = ScriptingHost.Run(@"
+class Channel:
+    Name = 'Speed'
+    Index = '0x2000'
+    SubIndex = '0x00'
+    Color = 'Red'
+print(Device.GetTrace('trace').AddChannel(Channel()))
+", ("Device", new DeviceWrap(device)));
+
+                TraceChannelItem channel = trace.Channels[0];
+                Assert.Contains("[ OK ] " + channel.ChID + "\r\n", log);
+                Assert.Equal(DTrace.ChannelType.ODEntry.ToString(), channel.ChannelType);
+                Assert.Equal("UNSIGNED32", channel.DataType);
+                Assert.Equal("Speed", channel.Name);
+            }
+            finally
+            {
+                system.Clear(SystemSaveMode.Full);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Scripts talking to a simulated device (node 21) over the virtual CAN bus.
+    /// </summary>
+    [Collection("CAN")]
+    public class ScriptingCanTests
+    {
+        private const int NodeId = 21;
+
+        private static DDevice Build(DSystem system)
+        {
+            DBoard board = system.Boards.Add("B1", "PCAN-USB", BoardType.PCAN, "0x00000001", "1", "", false);
+            board.PortNumbers = new[] { "81" };
+            board.HardwarePorts.Add("81", "500", SemiAutomaticConnection.None, out string errors);
+            Assert.True(string.IsNullOrEmpty(errors), errors);
+            system.Buses.Add("BUS1", "CAN1", ProtocolType.CANOpen);
+            system.BusesAndBoards.Add("BUS1", "B1", "81");
+            DDevice device = system.Devices.Add("D1", "Device 1");
+            device.NodeID = NodeId;
+            device.LoadFromXMLFile(File.ReadAllText(ScriptingHost.DeviceXml), true);
+            system.DevicesAndBuses.Add("D1", "BUS1");
+            return device;
+        }
+
+        [Fact]
+        public void ScriptWritesAndReadsODEntriesThroughDeviceWrap()
+        {
+            var system = new DSystem("1", "0", "0", "0");
+            using (var simulated = new SimulatedCANopenDevice(NodeId))
+            {
+                try
+                {
+                    simulated.SetObject(0x2000, 0x00, "UNSIGNED32", "1500");
+                    DDevice device = Build(system);
+                    string log = ScriptingHost.Run(@"
+import time
+from RalveLin import DCommPar, DCommParType, DCommParMode, ODDataType
+
+def transfer(add):
+    request = DCommPar(DCommParType.OD)
+    request.CommParMode = DCommParMode.Request
+    add(request.OD)
+    Device._Device.AddCommPar(request)
+    for _ in range(1000):
+        if request.CommParMode == DCommParMode.Response and len(Device._ODEntries.Select(""consistency = 'Pending'"")) == 0:
+            break
+        time.sleep(0.01)
+
+transfer(lambda od: od.AddWriteToBus('0x2000', '0x00', '4711', ODDataType.UNSIGNED32, '1000', ''))
+transfer(lambda od: od.AddReadFromBusToTable('0x2000', '0x00', ODDataType.UNSIGNED32, '1000', '0', '0', ''))
+row = Device._ODEntries.Select(""index = '0x2000'"")[0]
+print('%s %s' % (row['value'], row['consistency']))
+", ("Device", new DeviceWrap(device)));
+
+                    Assert.Equal(BitConverter.GetBytes(4711u), simulated.GetData(0x2000, 0x00));
+                    Assert.Contains("[ OK ] 4711 Uploaded\r\n", log);
+                }
+                finally
+                {
+                    system.Clear(SystemSaveMode.Full);
+                }
+            }
+        }
+
+        [Fact]
+        public void CyclicPDOSendsUntilAborted()
+        {
+            var system = new DSystem("1", "0", "0", "0");
+            try
+            {
+                DDevice device = Build(system);
+                string log = ScriptingHost.Run(@"
+import time
+monitor = Device.CanMonitor
+monitor.SendCyclicPDO(0x205, [[1, 2], [3, 4, 5]], 0.01, -1)
+time.sleep(0.3)
+aborted = monitor.AbortSendingPDO()
+for _ in range(500):
+    if monitor.AbortSendingPDO() == 0:
+        break
+    time.sleep(0.01)
+print('%d %d' % (aborted, monitor.AbortSendingPDO()))
+", ("Device", new DeviceWrap(device)));
+
+                // The sending thread took the aborted PDO off the wrapper's list when it ended.
+                Assert.Contains("[ OK ] 1 0\r\n", log);
+            }
+            finally
+            {
+                system.Clear(SystemSaveMode.Full);
+            }
+        }
+    }
+}
