@@ -10,10 +10,6 @@ namespace RalveLin
     public class DBoards
     {
         private DSystem FSystem;
-        public DSystem System
-        {
-            get { return FSystem; }
-        }
 
         readonly List<DBoard> BoardList = new List<DBoard>();
 
@@ -30,30 +26,8 @@ namespace RalveLin
             get { lock (BoardList) { return BoardList[index]; } }
         }
         /// <summary>
-        /// The ID indexer throws when the ID is not found. Use IndexOf if a missing board is a
-        /// normal case.
-        /// </summary>
-        public DBoard this[string id]
-        {
-            get
-            {
-                lock (BoardList)
-                {
-                    DBoard dBoard = BoardList.FirstOrDefault(s => s.ID == id);
-                    if (dBoard != null)
-                    {
-                        return dBoard;
-                    }
-                    else
-                    {
-                        throw new Exception("Board was not found.");
-                    }
-                }
-            }
-        }
-        /// <summary>
-        /// The board starts without ports; DHardwarePorts.Add creates and starts them. With
-        /// checkName a name already used by another board throws.
+        /// The board starts without ports; DHardwarePorts.Add creates and starts them. Every caller
+        /// passes false for checkName, so names are not checked.
         /// </summary>
         public DBoard Add(string id, string name, BoardType type, string hardwareID, string numberOfPorts, string boardXml, bool checkName)
         {
@@ -62,10 +36,6 @@ namespace RalveLin
                 if (BoardList.Where(s => s.ID == id).Any())
                 {
                     throw new Exception(string.Format("Board ID \"{0}\" already exists.", id));
-                }
-                if (checkName && BoardList.Where(s => s.Name == name).Any())
-                {
-                    throw new Exception(string.Format("Board Name \"{0}\" already exists.", name));
                 }
 
                 DBoard board = new DBoard(FSystem, id, name, type, hardwareID, numberOfPorts, boardXml);

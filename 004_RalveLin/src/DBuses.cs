@@ -10,10 +10,6 @@ namespace RalveLin
     public class DBuses
     {
         private DSystem FSystem;
-        public DSystem System
-        {
-            get { return FSystem; }
-        }
 
         readonly List<DBus> BusList = new List<DBus>();
 
@@ -31,7 +27,7 @@ namespace RalveLin
         }
         /// <summary>
         /// The ID indexer throws when the ID is not found; loading relies on this to skip links to
-        /// unknown buses. Use IndexOf if a missing bus is a normal case.
+        /// unknown buses.
         /// </summary>
         public DBus this[string id]
         {
@@ -88,21 +84,6 @@ namespace RalveLin
                 }
                 BusList.Clear();
             }
-        }
-
-        public int IndexOf(string id)
-        {
-            lock (BusList)
-            {
-                for (int rr = 0; rr < BusList.Count; rr++)
-                {
-                    if (BusList[rr].ID == id)
-                    {
-                        return rr;
-                    }
-                }
-            }
-            return -1;
         }
 
         /// <summary>

@@ -7,18 +7,12 @@ namespace RalveLin
     /// Thread-safe list of bus–board-port links. A bus hands its devices' requests to the port it
     /// is linked to, and a port hands what it receives to the bus linked to it.
     /// </summary>
-    public class DBusesAndBoards : CollectionNotifier
+    public class DBusesAndBoards
     {
-        private DSystem FSystem;
-        public DSystem System
-        {
-            get { return FSystem; }
-        }
         List<DBusesAndBoardsData> BusesAndBoardsList;
 
         public DBusesAndBoards(DSystem System)
         {
-            FSystem = System;
             BusesAndBoardsList = new List<DBusesAndBoardsData>();
         }
         public DBusesAndBoardsData this[int index]
@@ -29,19 +23,11 @@ namespace RalveLin
         {
             get { lock (BusesAndBoardsList) { return BusesAndBoardsList.Count; } }
         }
-        /// <summary>
-        /// Links are removed one by one so that ItemRemoved fires for each link.
-        /// </summary>
         public void Clear()
         {
             lock (BusesAndBoardsList)
             {
-                while (BusesAndBoardsList.Count > 0)
-                {
-                    DBusesAndBoardsData bb = BusesAndBoardsList[0];
-                    BusesAndBoardsList.RemoveAt(0);
-                    OnItemRemoved(bb);
-                }
+                BusesAndBoardsList.Clear();
             }
         }
         public void Add(string BusID, string BoardID, string PortNo)
@@ -60,7 +46,6 @@ namespace RalveLin
 
                 DBusesAndBoardsData dd = new DBusesAndBoardsData(BusID, BoardID, PortNo);
                 BusesAndBoardsList.Add(dd);
-                OnItemAdded(dd);
             }
         }
 

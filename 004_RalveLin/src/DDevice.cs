@@ -86,11 +86,10 @@ namespace RalveLin
         /// Loads the object dictionary from a device description. The description is kept only
         /// when the load succeeds; on failure the dictionary keeps its old entries.
         /// </summary>
-        public string LoadFromXMLFile(string xml, bool isLoadDefaultValues)
+        public void LoadFromXMLFile(string xml, bool isLoadDefaultValues)
         {
-            string result = ObjectDictionary.LoadFromXMLFile(xml, isLoadDefaultValues);
+            ObjectDictionary.LoadFromXMLFile(xml, isLoadDefaultValues);
             deviceXml = xml;
-            return result;
         }
 
         /// <summary>

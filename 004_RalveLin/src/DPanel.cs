@@ -12,19 +12,12 @@ namespace RalveLin
     /// </summary>
     public class DPanel : DComponent
     {
-        private DSystem FSystem;
         private readonly List<DPanelItem> PanelItemList = new List<DPanelItem>();
 
         private static readonly XmlSerializer PanelItemSerializer = new XmlSerializer(typeof(DPanelItem.PanelItemExportData));
 
-        public DSystem System
-        {
-            get { return FSystem; }
-        }
-
         public DPanel(DSystem System, string ID, string Name)
         {
-            FSystem = System;
             FID = ID;
             FName = Name;
         }

@@ -21,9 +21,6 @@ namespace RalveLin
         public string DataType;
         public string Address;
         public DTrace.ChannelType ChannelType;
-        public string Expression;
-        public double Scaling;
-        public Representation Representation;
         public bool Received;
 
         /// <summary>
@@ -34,6 +31,10 @@ namespace RalveLin
             get { return Sel == "1"; }
         }
 
+        /// <summary>
+        /// Takes the fields of a TraceChannelItem; expression, scaling and representation are not
+        /// kept, as nothing reads them here.
+        /// </summary>
         public TraceChannelDataUpload(string chID, string sel, string index, string subIndex, string dataType, string address,
             string channelType, string expression, double scaling, Representation representation)
         {
@@ -48,9 +49,6 @@ namespace RalveLin
             DataType = dataType;
             Address = address;
             ChannelType = CTool.ToChannelType(channelType);
-            Expression = expression;
-            Scaling = scaling;
-            Representation = representation;
         }
     }
 }

@@ -49,7 +49,6 @@ namespace RalveLin.D
         private long _deviceTraceVersion;
         private int _unitBits;
         private long _sampleRateHz;
-        private long _samples;
         private long _prescalerValue;
         private long _preTrigger;
         private long _postTrigger;
@@ -138,7 +137,7 @@ namespace RalveLin.D
                             Read(TraceConfigurationDownloadStMState.WaitTraceBufferBegin, _bufferBegin);
                         break;
                     case TraceConfigurationDownloadStMState.WaitTraceBufferBegin:
-                        WaitTraceBufferBegin();
+                        ReceiveValue(ref _begin, TraceConfigurationDownloadStMState.WriteTraceCommand);
                         break;
                     case TraceConfigurationDownloadStMState.WriteTraceCommand:
                         ODNew();
@@ -147,14 +146,14 @@ namespace RalveLin.D
                         _state = TraceConfigurationDownloadStMState.WaitTraceCommand;
                         break;
                     case TraceConfigurationDownloadStMState.WaitTraceCommand:
-                        if (ReceiveValues() != null)
+                        if (ReceiveAnswer() != null)
                             _state = TraceConfigurationDownloadStMState.WriteTraceBufferEnd;
                         break;
                     case TraceConfigurationDownloadStMState.WriteTraceBufferEnd:
                         WriteTraceBufferEnd();
                         break;
                     case TraceConfigurationDownloadStMState.WaitTraceBufferEnd:
-                        if (ReceiveValues() != null)
+                        if (ReceiveAnswer() != null)
                             _state = TraceConfigurationDownloadStMState.ReadConfData;
                         break;
                     case TraceConfigurationDownloadStMState.ReadConfData:
@@ -172,7 +171,7 @@ namespace RalveLin.D
                         Read(TraceConfigurationDownloadStMState.WaitForSampleRate, _sampleRate);
                         break;
                     case TraceConfigurationDownloadStMState.WaitForSampleRate:
-                        WaitForSampleRate();
+                        ReceiveValue(ref _sampleRateHz, TraceConfigurationDownloadStMState.ReadBufferBegin);
                         break;
                     case TraceConfigurationDownloadStMState.ReadBufferBegin:
                         if (_version == 4)
@@ -181,13 +180,13 @@ namespace RalveLin.D
                             Read(TraceConfigurationDownloadStMState.WaitForBufferBegin, _bufferBegin);
                         break;
                     case TraceConfigurationDownloadStMState.WaitForBufferBegin:
-                        WaitForBufferBegin();
+                        ReceiveValue(ref _begin, TraceConfigurationDownloadStMState.ReadBufferEnd);
                         break;
                     case TraceConfigurationDownloadStMState.ReadBufferEnd:
                         Read(TraceConfigurationDownloadStMState.WaitForBufferEnd, _bufferEnd);
                         break;
                     case TraceConfigurationDownloadStMState.WaitForBufferEnd:
-                        WaitForBufferEnd();
+                        ReceiveValue(ref _end, TraceConfigurationDownloadStMState.Check);
                         break;
                     case TraceConfigurationDownloadStMState.Check:
                         Check();
@@ -199,7 +198,7 @@ namespace RalveLin.D
                         WriteObjectIndexSubindexForChannels();
                         break;
                     case TraceConfigurationDownloadStMState.WaitForObjectIndexSubindexForChannels:
-                        if (ReceiveValues() != null)
+                        if (ReceiveAnswer() != null)
                             _state = TraceConfigurationDownloadStMState.ReadObjectAddressForChannels;
                         break;
                     case TraceConfigurationDownloadStMState.ReadObjectAddressForChannels:
@@ -212,7 +211,7 @@ namespace RalveLin.D
                         WriteObjectIndexSubindexForTrigger();
                         break;
                     case TraceConfigurationDownloadStMState.WaitForObjectIndexSubindexForTrigger:
-                        if (ReceiveValues() != null)
+                        if (ReceiveAnswer() != null)
                             _state = TraceConfigurationDownloadStMState.ReadObjectAddressForTrigger;
                         break;
                     case TraceConfigurationDownloadStMState.ReadObjectAddressForTrigger:
@@ -225,7 +224,7 @@ namespace RalveLin.D
                         WriteConfData();
                         break;
                     case TraceConfigurationDownloadStMState.WaitWriteConfData:
-                        if (ReceiveValues() != null)
+                        if (ReceiveAnswer() != null)
                             _state = TraceConfigurationDownloadStMState.BeforeStop;
                         break;
                     case TraceConfigurationDownloadStMState.Error:
@@ -247,53 +246,28 @@ namespace RalveLin.D
             }
             catch (Exception ex)
             {
-                SetError(ex.Message);
+                _errorMessage = ex.Message;
+                _state = TraceConfigurationDownloadStMState.Error;
             }
-        }
-
-        private void SetError(string aMessage)
-        {
-            _errorMessage = aMessage;
-            _state = TraceConfigurationDownloadStMState.Error;
         }
 
         private void Read(TraceConfigurationDownloadStMState aWaitState, params TraceObject[] aObjects)
         {
-            ODNew();
-            foreach (TraceObject traceObject in aObjects)
-                ODAddReadToTable(traceObject);
-            Send();
+            SendReads(aObjects);
             _state = aWaitState;
         }
 
         /// <summary>
-        /// The values of the answer to the last request, or null while it has not arrived or when
-        /// it failed; a failure moves to Error.
+        /// Keeps the value of the answer to the last read in aValue and moves on to aNextState;
+        /// does nothing while the answer has not arrived.
         /// </summary>
-        private long[] ReceiveValues()
-        {
-            DCommPar response = ReceiveAnswer();
-            if (response == null)
-                return null;
-            string error = GetResponseError(response);
-            if (error != null)
-            {
-                SetError(error);
-                return null;
-            }
-            long[] values = new long[response.OD.tbl.Rows.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = GetRawValue(response, i);
-            return values;
-        }
-
-        private void WaitTraceBufferBegin()
+        private void ReceiveValue(ref long aValue, TraceConfigurationDownloadStMState aNextState)
         {
             long[] values = ReceiveValues();
             if (values == null)
                 return;
-            _begin = values[0];
-            _state = TraceConfigurationDownloadStMState.WriteTraceCommand;
+            aValue = values[0];
+            _state = aNextState;
         }
 
         private void WriteTraceBufferEnd()
@@ -316,33 +290,6 @@ namespace RalveLin.D
                 _unitBits = (int)values[1];
             }
             _state = TraceConfigurationDownloadStMState.ReadSampleRate;
-        }
-
-        private void WaitForSampleRate()
-        {
-            long[] values = ReceiveValues();
-            if (values == null)
-                return;
-            _sampleRateHz = values[0];
-            _state = TraceConfigurationDownloadStMState.ReadBufferBegin;
-        }
-
-        private void WaitForBufferBegin()
-        {
-            long[] values = ReceiveValues();
-            if (values == null)
-                return;
-            _begin = values[0];
-            _state = TraceConfigurationDownloadStMState.ReadBufferEnd;
-        }
-
-        private void WaitForBufferEnd()
-        {
-            long[] values = ReceiveValues();
-            if (values == null)
-                return;
-            _end = values[0];
-            _state = TraceConfigurationDownloadStMState.Check;
         }
 
         private int GetUnitsPerSample()
@@ -387,28 +334,29 @@ namespace RalveLin.D
             int unitsPerSample = GetUnitsPerSample();
             long maxSamples = (_end - _begin) / unitsPerSample;
             TraceOfflineCfg cfg = DTrace.TraceOfflineCfg;
+            long samples;
             lock (cfg)
             {
                 _prescalerValue = Math.Max(1, (long)Math.Round(cfg.SamplingTime * _sampleRateHz / 1000000.0));
                 // decimal keeps 0.6 ms / 200 us at 3 samples, where float arithmetic gives 3.0000001.
-                _samples = cfg.UseFullTraceBuffer ? maxSamples : (long)Math.Ceiling((decimal)cfg.MeasurementTime * 1000 / (decimal)cfg.SamplingTime);
-                if (_samples > maxSamples)
-                    throw new Exception(string.Format("The measurement time needs {0} samples, the trace buffer holds {1}!", _samples, maxSamples));
+                samples = cfg.UseFullTraceBuffer ? maxSamples : (long)Math.Ceiling((decimal)cfg.MeasurementTime * 1000 / (decimal)cfg.SamplingTime);
+                if (samples > maxSamples)
+                    throw new Exception(string.Format("The measurement time needs {0} samples, the trace buffer holds {1}!", samples, maxSamples));
                 if (cfg.TraceTriggerFiredType == TraceTriggerFiredType.Pre)
                 {
-                    _preTrigger = (long)Math.Round(_samples * cfg.PreTrigger / 100.0);
-                    _postTrigger = _samples - _preTrigger;
+                    _preTrigger = (long)Math.Round(samples * cfg.PreTrigger / 100.0);
+                    _postTrigger = samples - _preTrigger;
                     _triggerDelay = 0;
                 }
                 else
                 {
                     _preTrigger = 0;
-                    _postTrigger = _samples;
-                    _triggerDelay = (long)Math.Round(_samples * cfg.PostTrigger / 100.0);
+                    _postTrigger = samples;
+                    _triggerDelay = (long)Math.Round(samples * cfg.PostTrigger / 100.0);
                 }
                 _triggerFromObjectDictionary = cfg.TriggerSource() == TraceTriggerSource.ObjectDictionary;
             }
-            _end = _begin + _samples * unitsPerSample;
+            _end = _begin + samples * unitsPerSample;
             _state = TraceConfigurationDownloadStMState.WriteObjectIndexSubindexForChannels;
         }
 

@@ -6,9 +6,9 @@ namespace RalveLin.D
 {
     /// <summary>
     /// Reads the offline trace configuration back from the device's trace objects, one read per
-    /// state pair, and at the end puts it into the trace: trigger type, source, operator,
-    /// threshold or bit string, pre/post trigger, sampling and measurement time into
-    /// TraceOfflineCfg, and, when the device holds channels (Info), the trace's channels. It is
+    /// state pair, and at the end puts it into the trace's TraceOfflineCfg: trigger type, source,
+    /// operator, threshold or bit string, pre/post trigger, sampling and measurement time. The
+    /// trace's channels stay as they are, so the channel and Info states are passed over. It is
     /// the reverse of TraceConfigurationDownloadStM.
     /// </summary>
     public class TraceConfigurationUploadStM : TraceStM
@@ -19,20 +19,11 @@ namespace RalveLin.D
         private TraceConfigurationUploadStMState _state;
         private string _errorMessage;
 
-        private TraceObject _triggerSignal;
-        private TraceObject _triggerMask;
-        private TraceObject _triggerCondition;
-        private TraceObject _triggerLevel;
-        private TraceObject _pointerToTriggerSignal;
-        private TraceObject _triggerCounter;
-        private TraceObject _preTriggerCounter;
-        private TraceObject _postTriggerCounter;
-        private TraceObject _prescaler;
-        private TraceObject _info;
-        private TraceObject _sampleRate;
-        private readonly List<TraceObject> _channelPointers = new List<TraceObject>();
-        private readonly List<TraceObject> _channelObjects = new List<TraceObject>();
-        private readonly Dictionary<TraceConfigurationUploadStMState, long[]> _values = new Dictionary<TraceConfigurationUploadStMState, long[]>();
+        /// <summary>
+        /// The object each read state reads, and the value it has read.
+        /// </summary>
+        private readonly Dictionary<TraceConfigurationUploadStMState, TraceObject> _objects = new Dictionary<TraceConfigurationUploadStMState, TraceObject>();
+        private readonly Dictionary<TraceConfigurationUploadStMState, long> _values = new Dictionary<TraceConfigurationUploadStMState, long>();
 
         public TraceConfigurationUploadStM(DTrace aDTrace)
             : base(aDTrace)
@@ -42,93 +33,31 @@ namespace RalveLin.D
         public void Init()
         {
             _state = TraceConfigurationUploadStMState.Process;
-            _errorMessage = null;
-            _values.Clear();
         }
 
         /// <summary>
-        /// Looks up the trace objects and every channel slot the device has; false when an object
-        /// is missing.
+        /// Looks up the trace objects; false when one is missing.
         /// </summary>
         public bool ReadTraceConfigObjects()
         {
             try
             {
-                _triggerSignal = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerSignal, DTrace.Trace4TriggerSignal));
-                _triggerMask = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerMask, DTrace.Trace4TriggerMask));
-                _triggerCondition = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerCondition, DTrace.Trace4TriggerCondition));
-                _triggerLevel = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerLevel, DTrace.Trace4TriggerLevel));
-                _pointerToTriggerSignal = GetTraceObject(GetTraceObjectName(DTrace.Trace3PointerToTriggerSignal, DTrace.Trace4PointerToTriggerSignal));
-                _triggerCounter = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerCounter, DTrace.Trace4TriggerCounter));
-                _preTriggerCounter = GetTraceObject(GetTraceObjectName(DTrace.Trace3PreTriggerCounter, DTrace.Trace4PreTriggerCounter));
-                _postTriggerCounter = GetTraceObject(GetTraceObjectName(DTrace.Trace3PostTriggerCounter, DTrace.Trace4PostTriggerCounter));
-                _prescaler = GetTraceObject(GetTraceObjectName(DTrace.Trace3Prescaler, DTrace.Trace4Prescaler));
-                _info = GetTraceObject(GetTraceObjectName(DTrace.Trace3Info, DTrace.Trace4Info));
-                _sampleRate = GetTraceObject(GetTraceObjectName(DTrace.Trace3SampleRate, DTrace.Trace4SampleRate));
-
-                _channelPointers.Clear();
-                _channelObjects.Clear();
-                for (int slot = 0; slot < DTrace.GetTraceChannelsMaxValue(); slot++)
-                {
-                    TraceObject pointer;
-                    TraceObject channelObject;
-                    try
-                    {
-                        pointer = GetChannelObject(true, slot);
-                        channelObject = GetChannelObject(false, slot);
-                    }
-                    catch
-                    {
-                        // The first slot the device lacks ends its slots.
-                        break;
-                    }
-                    _channelPointers.Add(pointer);
-                    _channelObjects.Add(channelObject);
-                }
+                _objects.Clear();
+                _objects[TraceConfigurationUploadStMState.ReadTriggerSignal] = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerSignal, DTrace.Trace4TriggerSignal));
+                _objects[TraceConfigurationUploadStMState.ReadTriggerMask] = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerMask, DTrace.Trace4TriggerMask));
+                _objects[TraceConfigurationUploadStMState.ReadTriggerCondition] = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerCondition, DTrace.Trace4TriggerCondition));
+                _objects[TraceConfigurationUploadStMState.ReadTriggerLevel] = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerLevel, DTrace.Trace4TriggerLevel));
+                _objects[TraceConfigurationUploadStMState.ReadPointerToTriggerSignal] = GetTraceObject(GetTraceObjectName(DTrace.Trace3PointerToTriggerSignal, DTrace.Trace4PointerToTriggerSignal));
+                _objects[TraceConfigurationUploadStMState.ReadTriggerCounter] = GetTraceObject(GetTraceObjectName(DTrace.Trace3TriggerCounter, DTrace.Trace4TriggerCounter));
+                _objects[TraceConfigurationUploadStMState.ReadPreTriggerCounter] = GetTraceObject(GetTraceObjectName(DTrace.Trace3PreTriggerCounter, DTrace.Trace4PreTriggerCounter));
+                _objects[TraceConfigurationUploadStMState.ReadPostTriggerCounter] = GetTraceObject(GetTraceObjectName(DTrace.Trace3PostTriggerCounter, DTrace.Trace4PostTriggerCounter));
+                _objects[TraceConfigurationUploadStMState.ReadPrescaler] = GetTraceObject(GetTraceObjectName(DTrace.Trace3Prescaler, DTrace.Trace4Prescaler));
+                _objects[TraceConfigurationUploadStMState.ReadTraceSampleRate] = GetTraceObject(GetTraceObjectName(DTrace.Trace3SampleRate, DTrace.Trace4SampleRate));
                 return true;
             }
-            catch (Exception ex)
+            catch
             {
-                _errorMessage = ex.Message;
                 return false;
-            }
-        }
-
-        /// <summary>
-        /// The objects a read state reads, or null for the other states.
-        /// </summary>
-        private TraceObject[] GetObjectsToRead(TraceConfigurationUploadStMState aState)
-        {
-            switch (aState)
-            {
-                case TraceConfigurationUploadStMState.ReadTriggerSignal:
-                    return new[] { _triggerSignal };
-                case TraceConfigurationUploadStMState.ReadTriggerMask:
-                    return new[] { _triggerMask };
-                case TraceConfigurationUploadStMState.ReadTriggerCondition:
-                    return new[] { _triggerCondition };
-                case TraceConfigurationUploadStMState.ReadTriggerLevel:
-                    return new[] { _triggerLevel };
-                case TraceConfigurationUploadStMState.ReadPointerToTriggerSignal:
-                    return new[] { _pointerToTriggerSignal };
-                case TraceConfigurationUploadStMState.ReadTriggerCounter:
-                    return new[] { _triggerCounter };
-                case TraceConfigurationUploadStMState.ReadPreTriggerCounter:
-                    return new[] { _preTriggerCounter };
-                case TraceConfigurationUploadStMState.ReadPostTriggerCounter:
-                    return new[] { _postTriggerCounter };
-                case TraceConfigurationUploadStMState.ReadPrescaler:
-                    return new[] { _prescaler };
-                case TraceConfigurationUploadStMState.ReadChannelPointer:
-                    return _channelPointers.ToArray();
-                case TraceConfigurationUploadStMState.ReadChannel:
-                    return _channelObjects.ToArray();
-                case TraceConfigurationUploadStMState.ReadInfo:
-                    return new[] { _info };
-                case TraceConfigurationUploadStMState.ReadTraceSampleRate:
-                    return new[] { _sampleRate };
-                default:
-                    return null;
             }
         }
 
@@ -155,13 +84,16 @@ namespace RalveLin.D
                     default:
                         // The remaining states come in pairs, each read right before its wait, in
                         // the order the enum declares them.
-                        TraceObject[] objects = GetObjectsToRead(_state);
-                        if (objects == null)
-                            Wait();
-                        else if (objects.Length == 0)
-                            Next(_state + 1, new long[0]);
+                        TraceObject traceObject;
+                        if (_objects.TryGetValue(_state, out traceObject))
+                        {
+                            SendReads(traceObject);
+                            _state++;
+                        }
                         else
-                            Read(objects);
+                        {
+                            Wait();
+                        }
                         break;
                 }
             }
@@ -172,55 +104,33 @@ namespace RalveLin.D
             }
         }
 
-        private void Read(TraceObject[] aObjects)
-        {
-            ODNew();
-            foreach (TraceObject traceObject in aObjects)
-                ODAddReadToTable(traceObject);
-            Send();
-            _state++;
-        }
-
+        /// <summary>
+        /// Keeps the value under the read state and moves on to the next read, past the channel
+        /// and Info reads, or to BeforeStop after the last one.
+        /// </summary>
         private void Wait()
         {
-            DCommPar response = ReceiveAnswer();
-            if (response == null)
+            long[] values = ReceiveValues();
+            if (values == null)
                 return;
-            string error = GetResponseError(response);
-            if (error != null)
-                throw new Exception(error);
-            long[] values = new long[response.OD.tbl.Rows.Count];
-            for (int i = 0; i < values.Length; i++)
-                values[i] = GetRawValue(response, i);
-            Next(_state, values);
-        }
-
-        /// <summary>
-        /// Keeps the values under the read state of aWaitState and moves on to the next read, or
-        /// to BeforeStop after the last one.
-        /// </summary>
-        private void Next(TraceConfigurationUploadStMState aWaitState, long[] aValues)
-        {
-            _values[aWaitState - 1] = aValues;
-            _state = aWaitState == TraceConfigurationUploadStMState.WaitForTraceSampleRate
-                ? TraceConfigurationUploadStMState.BeforeStop
-                : aWaitState + 1;
-        }
-
-        private long GetValue(TraceConfigurationUploadStMState aReadState)
-        {
-            return _values[aReadState][0];
+            _values[_state - 1] = values[0];
+            if (_state == TraceConfigurationUploadStMState.WaitForTraceSampleRate)
+                _state = TraceConfigurationUploadStMState.BeforeStop;
+            else if (_state == TraceConfigurationUploadStMState.WaitForPrescalerSampleRate)
+                _state = TraceConfigurationUploadStMState.ReadTraceSampleRate;
+            else
+                _state++;
         }
 
         private void Apply()
         {
             DDevice device = DTrace.GetDevice();
-            long sampleRate = GetValue(TraceConfigurationUploadStMState.ReadTraceSampleRate);
+            long sampleRate = _values[TraceConfigurationUploadStMState.ReadTraceSampleRate];
             if (sampleRate <= 0)
                 throw new Exception("The trace sample rate of the device is not valid!");
 
             // The trigger signal: an object code 0xIIIISS00, or 0 and the memory address.
-            long triggerCode = GetValue(TraceConfigurationUploadStMState.ReadTriggerSignal);
+            long triggerCode = _values[TraceConfigurationUploadStMState.ReadTriggerSignal];
             TraceTriggerSource source;
             string index = string.Empty;
             string subIndex = string.Empty;
@@ -229,30 +139,28 @@ namespace RalveLin.D
             if (triggerCode != 0)
             {
                 source = TraceTriggerSource.ObjectDictionary;
-                index = "0x" + ((triggerCode >> 16) & 0xFFFF).ToString("X4");
-                subIndex = "0x" + ((triggerCode >> 8) & 0xFF).ToString("X2");
+                index = CTool.IntToHex4((int)(triggerCode >> 16));
+                subIndex = CTool.IntToHex2((int)(triggerCode >> 8));
                 sourceRow = device.ObjectDictionary.Select(index, subIndex).Rows[0];
             }
             else
             {
                 source = TraceTriggerSource.SpecialMemoryAccessObjects;
-                address = CTool.FormatSMAAddress((uint)GetValue(TraceConfigurationUploadStMState.ReadPointerToTriggerSignal));
+                address = CTool.FormatSMAAddress((uint)_values[TraceConfigurationUploadStMState.ReadPointerToTriggerSignal]);
                 sourceRow = device.SpecialMemoryAccessObjects.Select(address).Rows[0];
             }
             string sourceName = CTool.ToString(sourceRow["name"]);
             ODDataType dataType = CTool.ToODDataType(CTool.ToString(sourceRow["dataType"]));
 
-            long mask = GetValue(TraceConfigurationUploadStMState.ReadTriggerMask) & 0xFFFFFFFF;
-            long level = GetValue(TraceConfigurationUploadStMState.ReadTriggerLevel);
+            long mask = _values[TraceConfigurationUploadStMState.ReadTriggerMask] & 0xFFFFFFFF;
+            long level = _values[TraceConfigurationUploadStMState.ReadTriggerLevel];
             long threshold = dataType == ODDataType.REAL32 ? level & 0xFFFFFFFF : long.Parse(ToEntryValue(level, dataType));
-            TraceTriggerOperator op = TraceOfflineCfg.CalcOperator((TraceOfflineCfg.TraceTriggerCondition)GetValue(TraceConfigurationUploadStMState.ReadTriggerCondition));
+            TraceTriggerOperator op = TraceOfflineCfg.CalcOperator((TraceOfflineCfg.TraceTriggerCondition)_values[TraceConfigurationUploadStMState.ReadTriggerCondition]);
 
-            long delay = GetValue(TraceConfigurationUploadStMState.ReadTriggerCounter);
-            long preTrigger = GetValue(TraceConfigurationUploadStMState.ReadPreTriggerCounter);
-            long samples = preTrigger + GetValue(TraceConfigurationUploadStMState.ReadPostTriggerCounter);
-            long prescaler = GetValue(TraceConfigurationUploadStMState.ReadPrescaler);
-
-            List<string[]> channels = GetChannels(device);
+            long delay = _values[TraceConfigurationUploadStMState.ReadTriggerCounter];
+            long preTrigger = _values[TraceConfigurationUploadStMState.ReadPreTriggerCounter];
+            long samples = preTrigger + _values[TraceConfigurationUploadStMState.ReadPostTriggerCounter];
+            long prescaler = _values[TraceConfigurationUploadStMState.ReadPrescaler];
 
             TraceOfflineCfg cfg = DTrace.TraceOfflineCfg;
             lock (cfg)
@@ -315,45 +223,6 @@ namespace RalveLin.D
                 cfg.MeasurementTime = samples * cfg.SamplingTime / 1000.0f;
                 cfg.UseFullTraceBuffer = false;
             }
-
-            if (channels.Count > 0)
-            {
-                DTrace.DeleteChannels();
-                foreach (string[] c in channels)
-                    DTrace.AddNewChannelRowEx(c[0], c[1], c[2], c[3], string.Empty, c[4], c[5], c[6], c[7], "1", "0", string.Empty);
-            }
-        }
-
-        /// <summary>
-        /// The channels of the first Info slots: type, index, subindex, address, name, data type,
-        /// unit and representation. A slot with an object code is an OD entry, else the memory
-        /// address of an SMA object.
-        /// </summary>
-        private List<string[]> GetChannels(DDevice device)
-        {
-            List<string[]> channels = new List<string[]>();
-            long[] pointers = _values[TraceConfigurationUploadStMState.ReadChannelPointer];
-            long[] codes = _values[TraceConfigurationUploadStMState.ReadChannel];
-            long count = Math.Min(GetValue(TraceConfigurationUploadStMState.ReadInfo), codes.Length);
-            for (int i = 0; i < count; i++)
-            {
-                if (codes[i] != 0)
-                {
-                    string index = "0x" + ((codes[i] >> 16) & 0xFFFF).ToString("X4");
-                    string subIndex = "0x" + ((codes[i] >> 8) & 0xFF).ToString("X2");
-                    DataRow row = device.ObjectDictionary.Select(index, subIndex).Rows[0];
-                    channels.Add(new[] { DTrace.ChannelType.ODEntry.ToString(), index, subIndex, string.Empty, CTool.ToString(row["name"]),
-                        CTool.ToString(row["dataType"]), CTool.ToString(row["unit"]), Representation.Scaled.ToString() });
-                }
-                else
-                {
-                    string address = CTool.FormatSMAAddress((uint)pointers[i]);
-                    DataRow row = device.SpecialMemoryAccessObjects.Select(address).Rows[0];
-                    channels.Add(new[] { DTrace.ChannelType.SMA.ToString(), string.Empty, string.Empty, address, CTool.ToString(row["Name"]),
-                        CTool.ToString(row["DataType"]), CTool.ToString(row["Unit"]), Representation.Dec.ToString() });
-                }
-            }
-            return channels;
         }
     }
 }

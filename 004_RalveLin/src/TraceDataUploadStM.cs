@@ -75,7 +75,6 @@ namespace RalveLin.D
             catch (Exception ex)
             {
                 _errorMessage = ex.Message;
-                _buffer = null;
                 return false;
             }
         }
@@ -121,66 +120,40 @@ namespace RalveLin.D
             }
         }
 
-        /// <summary>
-        /// The answer to the last request, or null while it has not arrived; a failed answer
-        /// throws.
-        /// </summary>
-        private DCommPar ReceiveChecked()
-        {
-            DCommPar response = ReceiveAnswer();
-            if (response == null)
-                return null;
-            string error = GetResponseError(response);
-            if (error != null)
-                throw new Exception(error);
-            return response;
-        }
-
         private void ReadConf()
         {
             if (_buffer == null)
                 throw new Exception(_errorMessage);
             DTrace.DeleteSamples();
             OnDataUploadStart?.Invoke(this);
-            ODNew();
-            if (_version == 4)
-            {
-                ODAddReadToTable(_variant);
-            }
-            else
-            {
-                ODAddReadToTable(_bufferBegin);
-            }
-            ODAddReadToTable(_bufferEnd);
-            ODAddReadToTable(_writePosition);
-            Send();
+            SendReads(_version == 4 ? _variant : _bufferBegin, _bufferEnd, _writePosition);
             _state = TraceDataUploadStMState.WaitForConf;
         }
 
         private void WaitForConf()
         {
-            DCommPar response = ReceiveChecked();
-            if (response == null)
+            long[] values = ReceiveValues();
+            if (values == null)
                 return;
             if (_version == 4)
             {
                 _begin = 0;
-                _unitBits = (int)GetRawValue(response, 0);
+                _unitBits = (int)values[0];
                 if (_unitBits != 8 && _unitBits != 16 && _unitBits != 32)
                     throw new NotSupportedException(string.Format("Trace variant {0} is not supported!", _unitBits));
             }
             else
             {
-                _begin = GetRawValue(response, 0);
+                _begin = values[0];
             }
-            _end = GetRawValue(response, 1);
-            _writePositionValue = GetRawValue(response, 2);
+            _end = values[1];
+            _writePositionValue = values[2];
             _state = TraceDataUploadStMState.ReadData;
         }
 
         private void WaitForData()
         {
-            DCommPar response = ReceiveChecked();
+            DCommPar response = ReceiveAnswer();
             if (response == null)
                 return;
             string data = CTool.ToString(response.OD.tbl.Rows[0]["Value"]);
@@ -209,7 +182,6 @@ namespace RalveLin.D
                         raw |= (long)(data[offset + b] & 0xFF) << (8 * b);
                     offset += bytes;
                     channel.Value = ToEntryValue(raw, dataType);
-                    channel.Received = true;
                 }
                 OnNewSample?.Invoke(this);
             }

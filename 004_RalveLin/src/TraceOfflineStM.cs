@@ -5,7 +5,7 @@ namespace RalveLin.D
     /// <summary>
     /// Runs an offline trace the download has configured: writes the start command, then polls the
     /// command object, which the device reads back as its trace state (TraceStateStopped,
-    /// TraceStateWaitingForTrigger, TraceStateTriggered), until the trigger has fired and the
+    /// TraceStateWaitingForTrigger, else triggered), until the trigger has fired and the
     /// recording has ended, and hands over to the data upload. ForceStop, set from outside, writes
     /// the stop command and ends in Stop without the upload.
     /// </summary>
@@ -13,7 +13,6 @@ namespace RalveLin.D
     {
         public const long TraceStateStopped = 0;
         public const long TraceStateWaitingForTrigger = 1;
-        public const long TraceStateTriggered = 2;
 
         public event TraceStMHandler OnWaitingForTrigger;
         public event TraceStMHandler OnTrigger;
@@ -59,7 +58,7 @@ namespace RalveLin.D
                         WriteCommand(TraceCommandStart, TraceOfflineStMState.WaitForStarted);
                         break;
                     case TraceOfflineStMState.WaitForStarted:
-                        if (ReceiveState() == null)
+                        if (ReceiveAnswer() == null)
                             break;
                         TraceOfflineStMState = TraceOfflineStMState.RequestForTrigger;
                         OnWaitingForTrigger?.Invoke(this);
@@ -120,30 +119,13 @@ namespace RalveLin.D
 
         private void ReadCommand(TraceOfflineStMState aWaitState)
         {
-            ODNew();
-            ODAddReadToTable(_command);
-            Send();
+            SendReads(_command);
             TraceOfflineStMState = aWaitState;
-        }
-
-        /// <summary>
-        /// The value of the command object in the answer to the last request, or null while it has
-        /// not arrived; a failed answer moves to Error.
-        /// </summary>
-        private long? ReceiveState()
-        {
-            DCommPar response = ReceiveAnswer();
-            if (response == null)
-                return null;
-            string error = GetResponseError(response);
-            if (error != null)
-                throw new Exception(error);
-            return GetRawValue(response, 0);
         }
 
         private void WaitForTrigger()
         {
-            long? state = ReceiveState();
+            long? state = ReceiveValues()?[0];
             if (state == null)
                 return;
             if (state == TraceStateWaitingForTrigger)
@@ -157,7 +139,7 @@ namespace RalveLin.D
 
         private void WaitForStop()
         {
-            long? state = ReceiveState();
+            long? state = ReceiveValues()?[0];
             if (state == null)
                 return;
             TraceOfflineStMState = state == TraceStateStopped ? TraceOfflineStMState.BeforeStop : TraceOfflineStMState.RequestStop;

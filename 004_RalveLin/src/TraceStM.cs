@@ -15,7 +15,6 @@ namespace RalveLin.D
         /// </summary>
         protected class TraceObject
         {
-            public string Name;
             public string Index;
             public string SubIndex;
             public ODDataType DataType;
@@ -86,7 +85,7 @@ namespace RalveLin.D
         /// <summary>
         /// Reads a trace object and stores the value in the device's object dictionary as well.
         /// </summary>
-        protected void ODAddReadToTable(TraceObject aObject)
+        private void ODAddReadToTable(TraceObject aObject)
         {
             string[] timeOuts = GetTimeOuts(aObject.Index, aObject.SubIndex);
             _request.OD.AddReadFromBusToTable(aObject.Index, aObject.SubIndex, aObject.DataType, timeOuts[0], timeOuts[1], timeOuts[2], string.Empty);
@@ -115,6 +114,17 @@ namespace RalveLin.D
             DTrace.GetDevice().AddCommPar(_sent);
         }
 
+        /// <summary>
+        /// Reads the trace objects into the device's object dictionary in one request.
+        /// </summary>
+        protected void SendReads(params TraceObject[] aObjects)
+        {
+            ODNew();
+            foreach (TraceObject traceObject in aObjects)
+                ODAddReadToTable(traceObject);
+            Send();
+        }
+
         #endregion
 
         #region Responses
@@ -134,8 +144,8 @@ namespace RalveLin.D
         }
 
         /// <summary>
-        /// The response to the request sent last, or null while it has not arrived. Responses to
-        /// earlier requests are dropped.
+        /// The response to the request sent last, or null while it has not arrived; a failed
+        /// response throws. Responses to earlier requests are dropped.
         /// </summary>
         protected DCommPar ReceiveAnswer()
         {
@@ -143,15 +153,35 @@ namespace RalveLin.D
             while ((response = ReceiveResponse()) != null)
             {
                 if (response == _sent && response.CommParMode == DCommParMode.Response)
+                {
+                    string error = GetResponseError(response);
+                    if (error != null)
+                        throw new Exception(error);
                     return response;
+                }
             }
             return null;
         }
 
         /// <summary>
+        /// The raw values of the rows of ReceiveAnswer's response, or null while it has not
+        /// arrived.
+        /// </summary>
+        protected long[] ReceiveValues()
+        {
+            DCommPar response = ReceiveAnswer();
+            if (response == null)
+                return null;
+            long[] values = new long[response.OD.tbl.Rows.Count];
+            for (int i = 0; i < values.Length; i++)
+                values[i] = GetRawValue(response, i);
+            return values;
+        }
+
+        /// <summary>
         /// Null when every row of the response succeeded, else the messages of the failed rows.
         /// </summary>
-        protected static string GetResponseError(DCommPar aResponse)
+        private static string GetResponseError(DCommPar aResponse)
         {
             string message = null;
             foreach (DataRow row in aResponse.OD.tbl.Rows)
@@ -170,7 +200,7 @@ namespace RalveLin.D
         /// <summary>
         /// The value of an OD response row as a raw number; REAL32 gives its IEEE bits.
         /// </summary>
-        protected static long GetRawValue(DCommPar aResponse, int aRow)
+        private static long GetRawValue(DCommPar aResponse, int aRow)
         {
             string value = CTool.ToString(aResponse.OD.tbl.Rows[aRow]["Value"]);
             if (string.IsNullOrEmpty(value))
@@ -201,7 +231,6 @@ namespace RalveLin.D
             DataTable entry = TraceConfigurationDownloadStM.RTCO(DTrace.GetDevice(), aEntryName, out index, out subIndex);
             return new TraceObject
             {
-                Name = aEntryName,
                 Index = index,
                 SubIndex = subIndex,
                 DataType = CTool.ToODDataType(CTool.ToString(entry.Rows[0]["dataType"]))
@@ -223,16 +252,12 @@ namespace RalveLin.D
             TraceObject first = GetTraceObject(aPointer ? DTrace.Trace3PointerToChannel : DTrace.Trace3Channel);
             if (aSlot == 0)
                 return first;
-            string subIndex = "0x" + (CTool.HexToInt(first.SubIndex) + aSlot).ToString("X2");
-            DataTable entry = DTrace.GetDevice().ObjectDictionary.Find(first.Index, subIndex);
-            if (entry == null)
-                throw new Exception(string.Format("Object Dictionary entry was not found. Name: {0} + {1}", first.Name, aSlot));
+            string subIndex = CTool.IntToHex2(CTool.HexToInt(first.SubIndex) + aSlot);
             return new TraceObject
             {
-                Name = CTool.ToString(entry.Rows[0]["name"]),
                 Index = first.Index,
                 SubIndex = subIndex,
-                DataType = CTool.ToODDataType(CTool.ToString(entry.Rows[0]["dataType"]))
+                DataType = DTrace.GetDevice().ObjectDictionary.GetDataType(first.Index, subIndex)
             };
         }
 
@@ -245,33 +270,13 @@ namespace RalveLin.D
         }
 
         /// <summary>
-        /// The raw value as the decimal text a write of aDataType takes: the low bits of aRawValue,
-        /// signed for signed types; REAL32 takes aRawValue as IEEE bits.
+        /// The raw value as the decimal text a write of aDataType takes: the low 32 bits of
+        /// aRawValue as one of the trace data types (CTool.ConvertSMAResult); REAL32 takes them as
+        /// IEEE bits.
         /// </summary>
         protected static string ToEntryValue(long aRawValue, ODDataType aDataType)
         {
-            unchecked
-            {
-                switch (aDataType)
-                {
-                    case ODDataType.INT8:
-                        return ((sbyte)aRawValue).ToString();
-                    case ODDataType.UNSIGNED8:
-                        return ((byte)aRawValue).ToString();
-                    case ODDataType.INT16:
-                        return ((short)aRawValue).ToString();
-                    case ODDataType.UNSIGNED16:
-                        return ((ushort)aRawValue).ToString();
-                    case ODDataType.INT32:
-                        return ((int)aRawValue).ToString();
-                    case ODDataType.UNSIGNED32:
-                        return ((uint)aRawValue).ToString();
-                    case ODDataType.REAL32:
-                        return CTool.ToString(new UInt32SingleUnion((uint)aRawValue).AsSingle);
-                    default:
-                        return aRawValue.ToString();
-                }
-            }
+            return CTool.ConvertSMAResult(((int)aRawValue).ToString(), CTool.ToSMADataType(aDataType.ToString()));
         }
 
         /// <summary>

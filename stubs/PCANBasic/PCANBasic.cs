@@ -59,23 +59,13 @@ namespace Peak.Can.Basic
 		public static TPCANStatus Initialize(byte channel, TPCANBaudrate baudrate)
 		{
 			SimulatedCANopenDevice.StartFromEnvironment();
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
 			// The virtual bus has no bit timing, so every baud rate works alike.
-			return c.Open() ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			return OnChannel(channel, c => c.Open());
 		}
 
 		public static TPCANStatus Uninitialize(byte channel)
 		{
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
-			return c.Close() ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			return OnChannel(channel, c => c.Close());
 		}
 
 		/// <summary>
@@ -131,12 +121,8 @@ namespace Peak.Can.Basic
 			{
 				throw new ArgumentException(string.Format("{0} cannot be set from a 32-bit value.", parameter));
 			}
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
-			return c.SetFilter(buffer == FILTER_OPEN) ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			bool open = buffer == FILTER_OPEN;
+			return OnChannel(channel, c => c.SetFilter(open));
 		}
 
 		/// <summary>
@@ -149,12 +135,8 @@ namespace Peak.Can.Basic
 			{
 				throw new ArgumentException(string.Format("{0} cannot be set from a 64-bit value.", parameter));
 			}
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
-			return c.SetReceiveEvent(buffer) ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			ulong handle = buffer;
+			return OnChannel(channel, c => c.SetReceiveEvent(handle));
 		}
 
 		/// <summary>
@@ -163,12 +145,7 @@ namespace Peak.Can.Basic
 		/// </summary>
 		public static TPCANStatus FilterMessages(byte channel, uint fromID, uint toID, TPCANMode mode)
 		{
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
-			return c.AddFilterRange(fromID, toID, mode == TPCANMode.PCAN_MODE_EXTENDED) ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			return OnChannel(channel, c => c.AddFilterRange(fromID, toID, mode == TPCANMode.PCAN_MODE_EXTENDED));
 		}
 
 		public static TPCANStatus Read(byte channel, out TPCANMsg message)
@@ -191,12 +168,8 @@ namespace Peak.Can.Basic
 		/// </summary>
 		public static TPCANStatus Write(byte channel, ref TPCANMsg message)
 		{
-			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
-			if (c == null)
-			{
-				return TPCANStatus.PCAN_ERROR_ILLHW;
-			}
-			return c.Write(message) ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			TPCANMsg frame = message;
+			return OnChannel(channel, c => c.Write(frame));
 		}
 
 		/// <summary>
@@ -204,12 +177,21 @@ namespace Peak.Can.Basic
 		/// </summary>
 		public static TPCANStatus Reset(byte channel)
 		{
+			return OnChannel(channel, c => c.ClearReceiveQueue());
+		}
+
+		/// <summary>
+		/// Runs a call on the channel of a handle: PCAN_ERROR_ILLHW when the handle names no
+		/// hardware, PCAN_ERROR_INITIALIZE when the call finds the channel in the wrong state.
+		/// </summary>
+		private static TPCANStatus OnChannel(byte channel, Func<VirtualPcanChannel, bool> call)
+		{
 			VirtualPcanChannel c = VirtualPcanChannel.Find(channel);
 			if (c == null)
 			{
 				return TPCANStatus.PCAN_ERROR_ILLHW;
 			}
-			return c.ClearReceiveQueue() ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
+			return call(c) ? TPCANStatus.PCAN_ERROR_OK : TPCANStatus.PCAN_ERROR_INITIALIZE;
 		}
 	}
 }

@@ -20,8 +20,8 @@ namespace Peak.Can.Basic
 {
 	public sealed class SimulatedCANopenDevice : IVirtualCanNode, IDisposable
 	{
-		public const string NodeIdVariable = "RALVELIN_SIM_NODEID";
-		public const string ODXmlVariable = "RALVELIN_SIM_ODXML";
+		private const string NodeIdVariable = "RALVELIN_SIM_NODEID";
+		private const string ODXmlVariable = "RALVELIN_SIM_ODXML";
 
 		private const uint ABORT_TOGGLE = 0x05030000;
 		private const uint ABORT_COMMAND = 0x05040001;
@@ -30,7 +30,6 @@ namespace Peak.Can.Basic
 		private const uint ABORT_CRC = 0x05040004;
 		private const uint ABORT_NO_OBJECT = 0x06020000;
 		private const uint ABORT_LENGTH = 0x06070010;
-		private const uint ABORT_NO_SUBINDEX = 0x06090011;
 
 		/// <summary>
 		/// Segments per block this device takes in a block download.
@@ -61,6 +60,7 @@ namespace Peak.Can.Basic
 		private static readonly object environmentSync = new object();
 		private static SimulatedCANopenDevice environmentDevice;
 
+		private readonly int nodeId;
 		private readonly object sync = new object();
 		private readonly Dictionary<int, DeviceObject> objects = new Dictionary<int, DeviceObject>();
 
@@ -92,11 +92,9 @@ namespace Peak.Can.Basic
 			{
 				throw new ArgumentOutOfRangeException("nodeId", nodeId, "A CANopen node ID is 1-127.");
 			}
-			NodeId = nodeId;
+			this.nodeId = nodeId;
 			VirtualCanBus.Attach(this);
 		}
-
-		public int NodeId { get; }
 
 		/// <summary>
 		/// Starts the device the environment asks for, once; nothing when RALVELIN_SIM_NODEID is
@@ -177,18 +175,13 @@ namespace Peak.Can.Basic
 		}
 
 		/// <summary>
-		/// Adds or replaces an object. dataType is an OD XML type name (INT8 or INTEGER8 ...
-		/// UNSIGNED64, REAL32, REAL64, BOOLEAN, VISIBLE_STRING, UNICODE_STRING, OCTET_STRING);
-		/// value is decimal or 0x hex for integers (0 when out of range), invariant for reals, the
-		/// text itself for strings (one byte per character).
+		/// Adds or replaces an object. dataType is an ODDataType name or, as OD XML files may spell
+		/// it, INTEGERn for INTn; value is decimal or 0x hex for integers, invariant for reals, the text
+		/// itself for strings (one byte per character).
 		/// </summary>
 		public void SetObject(int index, int subIndex, string dataType, string value)
 		{
-			DeviceObject o = Encode(dataType, value ?? "");
-			if (o == null)
-			{
-				throw new ArgumentException(string.Format("Object 0x{0:X4} sub 0x{1:X2}: unknown data type \"{2}\".", index, subIndex, dataType));
-			}
+			DeviceObject o = Encode(RalveLin.CTool.ToODDataType(dataType.ToUpperInvariant().Replace("INTEGER", "INT")), value ?? "");
 			lock (sync)
 			{
 				objects[Key(index, subIndex)] = o;
@@ -215,7 +208,7 @@ namespace Peak.Can.Basic
 		void IVirtualCanNode.Receive(TPCANMsg message)
 		{
 			if ((message.MSGTYPE & (TPCANMessageType.PCAN_MESSAGE_RTR | TPCANMessageType.PCAN_MESSAGE_EXTENDED)) != 0
-				|| message.ID != 0x600 + NodeId || message.LEN != 8)
+				|| message.ID != 0x600 + nodeId || message.LEN != 8)
 			{
 				return;
 			}
@@ -586,12 +579,7 @@ namespace Peak.Can.Basic
 			transferSubIndex = subIndex;
 			if (!objects.TryGetValue(Key(index, subIndex), out transferObject))
 			{
-				bool indexExists = false;
-				foreach (int key in objects.Keys)
-				{
-					indexExists |= (key >> 8) == index;
-				}
-				Abort(index, subIndex, indexExists ? ABORT_NO_SUBINDEX : ABORT_NO_OBJECT);
+				Abort(index, subIndex, ABORT_NO_OBJECT);
 				return false;
 			}
 			return true;
@@ -635,7 +623,7 @@ namespace Peak.Can.Basic
 		private void Send(byte[] data)
 		{
 			TPCANMsg message = new TPCANMsg();
-			message.ID = (uint)(0x580 + NodeId);
+			message.ID = (uint)(0x580 + nodeId);
 			message.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_STANDARD;
 			message.LEN = 8;
 			message.DATA = data;
@@ -676,40 +664,18 @@ namespace Peak.Can.Basic
 		}
 
 		/// <summary>
-		/// The object for a type name and value text, or null for an unknown type.
+		/// The object for a data type and value text.
 		/// </summary>
-		private static DeviceObject Encode(string dataType, string value)
+		private static DeviceObject Encode(RalveLin.ODDataType dataType, string value)
 		{
-			switch ((dataType ?? "").Trim().ToUpperInvariant())
+			switch (dataType)
 			{
-				case "INT8":
-				case "INTEGER8":
-					return Integer(value, 1, true);
-				case "INT16":
-				case "INTEGER16":
-					return Integer(value, 2, true);
-				case "INT32":
-				case "INTEGER32":
-					return Integer(value, 4, true);
-				case "INT64":
-				case "INTEGER64":
-					return Integer(value, 8, true);
-				case "BOOLEAN":
-				case "UNSIGNED8":
-					return Integer(value, 1, false);
-				case "UNSIGNED16":
-					return Integer(value, 2, false);
-				case "UNSIGNED32":
-					return Integer(value, 4, false);
-				case "UNSIGNED64":
-					return Integer(value, 8, false);
-				case "REAL32":
+				case RalveLin.ODDataType.REAL32:
 					return new DeviceObject { Size = 4, Data = BitConverter.GetBytes((float)Real(value)) };
-				case "REAL64":
+				case RalveLin.ODDataType.REAL64:
 					return new DeviceObject { Size = 8, Data = BitConverter.GetBytes(Real(value)) };
-				case "VISIBLE_STRING":
-				case "UNICODE_STRING":
-				case "OCTET_STRING":
+				case RalveLin.ODDataType.VISIBLE_STRING:
+				case RalveLin.ODDataType.UNICODE_STRING:
 					byte[] text = new byte[value.Length];
 					for (int i = 0; i < value.Length; i++)
 					{
@@ -717,49 +683,20 @@ namespace Peak.Can.Basic
 					}
 					return new DeviceObject { Size = 0, Data = text };
 				default:
-					return null;
+					return Integer(value, RalveLin.CTool.GetLength(dataType) / 8);
 			}
 		}
 
 		/// <summary>
-		/// Little-endian integer of size bytes. Hex gives the bit pattern; a fraction is floored; a
-		/// value that does not fit, or no number at all, gives 0.
+		/// Little-endian integer of size bytes: hex gives the bit pattern, a negative decimal its
+		/// two's complement, no text 0.
 		/// </summary>
-		private static DeviceObject Integer(string value, int size, bool signed)
+		private static DeviceObject Integer(string value, int size)
 		{
-			ulong bits = 0;
 			string text = value.Trim();
-			int bitCount = 8 * size;
-			try
-			{
-				if (text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-				{
-					bits = ParseNumber(text);
-					if (bitCount < 64 && bits >> bitCount != 0)
-					{
-						bits = 0;
-					}
-				}
-				else if (text.Length > 0)
-				{
-					decimal number = Math.Floor(decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture));
-					decimal half = 1UL << (bitCount - 1);
-					decimal min = signed ? -half : 0;
-					decimal max = (signed ? half : 2 * half) - 1;
-					if (number >= min && number <= max)
-					{
-						bits = number < 0 ? unchecked((ulong)(long)number) : (ulong)number;
-					}
-				}
-			}
-			catch (FormatException)
-			{
-				bits = 0;
-			}
-			catch (OverflowException)
-			{
-				bits = 0;
-			}
+			ulong bits = text.Length == 0 ? 0
+				: text.StartsWith("-") ? unchecked((ulong)long.Parse(text, CultureInfo.InvariantCulture))
+				: ParseNumber(text);
 			byte[] data = new byte[size];
 			for (int i = 0; i < size; i++)
 			{

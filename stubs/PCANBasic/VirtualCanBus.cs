@@ -22,10 +22,7 @@ namespace Peak.Can.Basic
 		{
 			lock (nodes)
 			{
-				if (!nodes.Contains(node))
-				{
-					nodes.Add(node);
-				}
+				nodes.Add(node);
 			}
 		}
 

@@ -32,7 +32,5 @@ public class WizardPage : ContentControl
 
     public string Title { get; set; }
 
-    public string Description { get; set; }
-
     public bool CanFinish { get; set; }
 }

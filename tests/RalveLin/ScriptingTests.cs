@@ -5,7 +5,6 @@ using System.Text;
 using CSharpForIP;
 using IronPython.Hosting;
 using Microsoft.Scripting.Hosting;
-using Peak.Can.Basic;
 using RalveLin;
 using Xunit;
 
@@ -17,8 +16,6 @@ namespace Tests.RalveLin
     /// </summary>
     internal static class ScriptingHost
     {
-        public static string DeviceXml => Path.Combine(TestPaths.Root, "examples", "RalveLinExample", "device.xml");
-
         public static string Run(string script, params (string Name, object Value)[] variables)
         {
             var output = new StringBuilder();
@@ -84,7 +81,7 @@ Device.AddToSMA('Speed', 0x1A0, ScriptODSMADataType.UNSIGNED16, ScriptAccessRigh
             try
             {
                 DDevice device = system.Devices.Add("D1", "Device 1");
-                device.LoadFromXMLFile(File.ReadAllText(ScriptingHost.DeviceXml), true);
+                device.LoadFromXMLFile(File.ReadAllText(CanSystem.DeviceXmlFile), true);
                 var trace = new DTrace(system, "T1", "Trace", "");
                 system.Controls.Add(trace);
                 system.ControlsAndDevices.Add("T1", "D1");
@@ -92,7 +89,7 @@ Device.AddToSMA('Speed', 0x1A0, ScriptODSMADataType.UNSIGNED16, ScriptAccessRigh
                 string log = ScriptingHost.Run(@"
 class Channel:
     Name = 'Speed'
-    Index = '0x2000'
+    Index = '0x2004'
     SubIndex = '0x00'
     Color = 'Red'
 print(Device.GetTrace('trace').AddChannel(Channel()))
@@ -112,39 +109,22 @@ print(Device.GetTrace('trace').AddChannel(Channel()))
     }
 
     /// <summary>
-    /// Scripts talking to a simulated device (node 21) over the virtual CAN bus.
+    /// Scripts talking to the simulated device over the virtual CAN bus.
     /// </summary>
-    [Collection("CAN")]
-    public class ScriptingCanTests
+    [Collection(CanSystem.Collection)]
+    public class ScriptingCanTests : IClassFixture<CanSystem>
     {
-        private const int NodeId = 21;
+        private readonly CanSystem can;
 
-        private static DDevice Build(DSystem system)
+        public ScriptingCanTests(CanSystem can)
         {
-            DBoard board = system.Boards.Add("B1", "PCAN-USB", BoardType.PCAN, "0x00000001", "1", "", false);
-            board.PortNumbers = new[] { "81" };
-            board.HardwarePorts.Add("81", "500", SemiAutomaticConnection.None, out string errors);
-            Assert.True(string.IsNullOrEmpty(errors), errors);
-            system.Buses.Add("BUS1", "CAN1", ProtocolType.CANOpen);
-            system.BusesAndBoards.Add("BUS1", "B1", "81");
-            DDevice device = system.Devices.Add("D1", "Device 1");
-            device.NodeID = NodeId;
-            device.LoadFromXMLFile(File.ReadAllText(ScriptingHost.DeviceXml), true);
-            system.DevicesAndBuses.Add("D1", "BUS1");
-            return device;
+            this.can = can;
         }
 
         [Fact]
         public void ScriptWritesAndReadsODEntriesThroughDeviceWrap()
         {
-            var system = new DSystem("1", "0", "0", "0");
-            using (var simulated = new SimulatedCANopenDevice(NodeId))
-            {
-                try
-                {
-                    simulated.SetObject(0x2000, 0x00, "UNSIGNED32", "1500");
-                    DDevice device = Build(system);
-                    string log = ScriptingHost.Run(@"
+            string log = ScriptingHost.Run(@"
 import time
 from RalveLin import DCommPar, DCommParType, DCommParMode, ODDataType
 
@@ -158,30 +138,20 @@ def transfer(add):
             break
         time.sleep(0.01)
 
-transfer(lambda od: od.AddWriteToBus('0x2000', '0x00', '4711', ODDataType.UNSIGNED32, '1000', ''))
-transfer(lambda od: od.AddReadFromBusToTable('0x2000', '0x00', ODDataType.UNSIGNED32, '1000', '0', '0', ''))
-row = Device._ODEntries.Select(""index = '0x2000'"")[0]
+transfer(lambda od: od.AddWriteToBus('0x2004', '0x00', '4711', ODDataType.UNSIGNED32, '1000', ''))
+transfer(lambda od: od.AddReadFromBusToTable('0x2004', '0x00', ODDataType.UNSIGNED32, '1000', '0', '0', ''))
+row = Device._ODEntries.Select(""index = '0x2004'"")[0]
 print('%s %s' % (row['value'], row['consistency']))
-", ("Device", new DeviceWrap(device)));
+", ("Device", new DeviceWrap(can.Device)));
 
-                    Assert.Equal(BitConverter.GetBytes(4711u), simulated.GetData(0x2000, 0x00));
-                    Assert.Contains("[ OK ] 4711 Uploaded\r\n", log);
-                }
-                finally
-                {
-                    system.Clear(SystemSaveMode.Full);
-                }
-            }
+            Assert.Equal(BitConverter.GetBytes(4711u), can.Simulator.GetData(0x2004, 0x00));
+            Assert.Contains("[ OK ] 4711 Uploaded\r\n", log);
         }
 
         [Fact]
         public void CyclicPDOSendsUntilAborted()
         {
-            var system = new DSystem("1", "0", "0", "0");
-            try
-            {
-                DDevice device = Build(system);
-                string log = ScriptingHost.Run(@"
+            string log = ScriptingHost.Run(@"
 import time
 monitor = Device.CanMonitor
 monitor.SendCyclicPDO(0x205, [[1, 2], [3, 4, 5]], 0.01, -1)
@@ -192,15 +162,10 @@ for _ in range(500):
         break
     time.sleep(0.01)
 print('%d %d' % (aborted, monitor.AbortSendingPDO()))
-", ("Device", new DeviceWrap(device)));
+", ("Device", new DeviceWrap(can.Device)));
 
-                // The sending thread took the aborted PDO off the wrapper's list when it ended.
-                Assert.Contains("[ OK ] 1 0\r\n", log);
-            }
-            finally
-            {
-                system.Clear(SystemSaveMode.Full);
-            }
+            // The sending thread took the aborted PDO off the wrapper's list when it ended.
+            Assert.Contains("[ OK ] 1 0\r\n", log);
         }
     }
 }

@@ -69,7 +69,7 @@ namespace Tests.RalveLin
             opened.Open(file, SystemSaveMode.Full, out string error, null);
 
             Assert.Equal("", error);
-            DBoard openedBoard = opened.Boards["B1"];
+            DBoard openedBoard = opened.Boards[opened.Boards.IndexOf("B1")];
             Assert.Equal(("Gateway", BoardType.CANopen), (openedBoard.Name, openedBoard.Type));
             Assert.Equal(("1", "250"), (openedBoard.HardwarePorts[0].PortNo, openedBoard.HardwarePorts[0].BaudRate));
             Assert.Equal(("CAN1", ProtocolType.CANOpen), (opened.Buses["BUS1"].Name, opened.Buses["BUS1"].Type));
