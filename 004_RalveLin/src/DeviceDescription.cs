@@ -347,13 +347,15 @@ namespace RalveLin
         }
       }
 
-      var firstReal = realLineTypes.First().lineType;
+      var firstIsBit = firstLineType == LineType.Bit || firstLineType == LineType.BitRange;
 
-      // Otherwise every real line of a different type than the first real line is demoted to
-      // information text.
+      // Otherwise every real line of the other kind (bit or enum) than the first real line is
+      // demoted to information text.
       for (int i = 0; i < aLines.Length; i++)
       {
-        if (lineTypes[i].lineType != LineType.Information && lineTypes[i].lineType != firstReal)
+        var isBit = lineTypes[i].lineType == LineType.Bit || lineTypes[i].lineType == LineType.BitRange;
+
+        if (lineTypes[i].lineType != LineType.Information && isBit != firstIsBit)
         {
           lineTypes[i] = (LineType.Information, false);
         }

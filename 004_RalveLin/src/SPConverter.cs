@@ -209,7 +209,8 @@ namespace RalveLin
                     charNum++;
                     if (charNum >= 4)
                     {
-                        serState = States.CharRec;
+                        // A frame with no data (SYNC) goes straight to the checksum.
+                        serState = actCanMsg.Length == 0 ? States.ChkSumRec : States.CharRec;
                         charNum = 0;
                     }
                     if (ch == ESC)

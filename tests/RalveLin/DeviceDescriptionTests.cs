@@ -40,5 +40,19 @@ namespace Tests.RalveLin
             Assert.Equal(-1L, Assert.IsType<EnumEntry>(d.Entries[0]).EnumValue);
             Assert.Equal(-2L, Assert.IsType<EnumEntry>(d.Entries[1]).EnumValue);
         }
+
+        [Fact]
+        public void RangeLinesOfTheFirstLinesKindStay()
+        {
+            DeviceDescription enums = new DeviceDescription().Parse("Error class\n-3: Underflow\n-1..0: Near zero\n7: Overflow\nBit 1: Spare");
+            Assert.Equal(new[] { "Error class", "Bit 1: Spare" }, enums.Information);
+            Assert.Equal(3, enums.Entries.Count);
+            EnumRangeEntry nearZero = Assert.IsType<EnumRangeEntry>(enums.Entries[1]);
+            Assert.Equal((-1L, 0L), (nearZero.StartEnumValue, nearZero.EndEnumValue));
+
+            DeviceDescription bits = new DeviceDescription().Parse("Bit 0-1: Mode\nBit 2: Enable\n-1: Error");
+            Assert.Equal(new[] { "-1: Error" }, bits.Information);
+            Assert.Equal(2, Assert.IsType<BitFieldEntry>(bits.Entries[1]).BitIndex);
+        }
     }
 }

@@ -58,15 +58,17 @@ Logger.warn('careful')
                 DDevice device = system.Devices.Add("D1", "Device 1");
                 ScriptingHost.Run(@"
 from CSharpForIP import ScriptODSMADataType, ScriptAccessRight, ScriptRepresentation
-Device.AddToSMA('Speed', 0x1A0, ScriptODSMADataType.UNSIGNED16, ScriptAccessRight.RW, 1234, ScriptRepresentation.Dec, 'rpm')
+Device.AddToSMA('Coolant temp', 0x2F0, ScriptODSMADataType.INT16, ScriptAccessRight.RO, -1234, ScriptRepresentation.Hex, 'degC')
 ", ("Device", new DeviceWrap(device)));
 
-                var row = device.SpecialMemoryAccessObjects.Table.Select("name = 'Speed'").Single();
-                Assert.Equal("UNSIGNED16", row["DataType"]);
-                Assert.Equal("RW", row["AccessType"]);
-                Assert.Equal("0x000001A0", row["Address"]);
-                Assert.Equal("1234", row["Value"]);
-                Assert.Equal("rpm", row["Unit"]);
+                var row = device.SpecialMemoryAccessObjects.Table.Select("name = 'Coolant temp'").Single();
+                Assert.Equal("INT16", row["DataType"]);
+                Assert.Equal("RO", row["AccessType"]);
+                Assert.Equal("0x000002F0", row["Address"]);
+                Assert.Equal("-1234", row["Value"]);
+                Assert.Equal("degC", row["Unit"]);
+                Assert.Equal("Hex", row["Representation"]);
+                Assert.Equal("0xFB2E", row["ValueRep"]);
             }
             finally
             {

@@ -43,6 +43,21 @@ namespace Tests.RalveLin
         }
 
         [Fact]
+        public void FrameWithNoDataDecodesBack()
+        {
+            var sender = new SPConverter();
+            sender.AddCANMsg(Frame(0x080));
+            sender.AddCANMsg(Frame(0x1A5, 0x01, 0x02, 0x03));
+
+            var receiver = new SPConverter();
+            receiver.AddSerialData(sender.GetSerialData());
+            var sync = receiver.GetCANMsg();
+            Assert.Equal((0x080u, (byte)0), (sync.Ident, sync.Length));
+            Assert.Equal(0x1A5u, receiver.GetCANMsg().Ident);
+            Assert.Null(receiver.GetCANMsg());
+        }
+
+        [Fact]
         public void FrameWithWrongChecksumIsDropped()
         {
             var sender = new SPConverter();

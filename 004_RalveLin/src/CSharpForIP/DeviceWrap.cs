@@ -262,6 +262,7 @@ namespace CSharpForIP
 			dataTable.Rows[0]["DataType"] = dataType.ToString();
 			dataTable.Rows[0]["accesstype"] = accessRight.ToString();
 			dataTable.Rows[0]["unit"] = unit;
+			dataTable.Rows[0]["Representation"] = rep.ToString();
 			dataTable.Rows[0]["address"] = CTool.FormatSMAAddress(address);
 			if (!Tool.IsInDataTypeRange(value, dataType))
 			{ throw new ArgumentException(); }
