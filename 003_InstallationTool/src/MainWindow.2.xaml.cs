@@ -88,7 +88,7 @@ namespace InstallationTool
                     _starterInstallation ? "Starter" : "Engineer", v.Major, v.Minor, v.Build);
                 // The key is under HKLM and separate for each edition and major.minor.build, so
                 // writing it needs administrative rights.
-                var installKey = Registry.LocalMachine.CreateSubKey(installKeyPath);
+                using var installKey = Registry.LocalMachine.CreateSubKey(installKeyPath);
                 installKey.SetValue("InstallLocation", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             }
             catch (Exception ex)

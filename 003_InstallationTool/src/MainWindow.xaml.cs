@@ -128,7 +128,7 @@ public partial class MainWindow : Window
             string key = $"Software\\Obdenor\\MOBILE {(starterInstallation ? "Starter" : "Engineer")} {info.Major}.{info.Minor}.{info.Build}";
             // This opens the key if it exists. Writing under LocalMachine needs administrator
             // rights, otherwise the outer catch closes the wizard.
-            var subKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key);
+            using var subKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key);
             subKey.SetValue("InstallLocation", Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
         }
 

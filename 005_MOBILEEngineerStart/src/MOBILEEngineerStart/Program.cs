@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace MOBILEEngineerStart
@@ -202,10 +203,12 @@ namespace MOBILEEngineerStart
                 var strArgs = string.Empty;
 
                 // Each argument is wrapped in quotes and joined with single spaces, so spaces
-                // survive: {a, b c} becomes "a" "b c".
+                // survive: {a, b c} becomes "a" "b c". A quote, and the backslashes before it or at
+                // the end, are escaped, so {C:\dir\, say "hi"} arrives unchanged.
                 foreach (var strArg in args)
                 {
-                    strArgs += (string.IsNullOrEmpty(strArgs) ? string.Empty : " ") + "\"" + strArg + "\"";
+                    strArgs += (string.IsNullOrEmpty(strArgs) ? string.Empty : " ") + "\"" +
+                               Regex.Replace(Regex.Replace(strArg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
                 }
 
                 processInfo.StartInfo.Arguments = strArgs;

@@ -84,15 +84,10 @@ namespace SharedUtilities
                     OpenSubKey(global::Microsoft.Win32.Registry.CurrentUser,
                         @"Software\Microsoft\Windows\CurrentVersion\Uninstall");
 
-                // A missing key ends the scan here, so the machine views below are not read.
-                if (uninstallKey == null)
+                // A missing key lists nothing here; the machine views below are still read.
+                foreach (string keyName in uninstallKey?.GetSubKeyNames() ?? new string[0])
                 {
-                    return installedApplications;
-                }
-
-                foreach (string keyName in uninstallKey.GetSubKeyNames())
-                {
-                    RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
+                    using RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
                     // Subkeys that hold no values at all are skipped before any value is read.
                     if (subKey != null && subKey.ValueCount > 0)
                     {
@@ -110,6 +105,7 @@ namespace SharedUtilities
                         }
                     }
                 }
+                uninstallKey?.Dispose();
 
                 // Local Machine part of registry (32-bit view)
                 uninstallKey =
@@ -119,19 +115,17 @@ namespace SharedUtilities
                 uninstallKey =
                     OpenSubKey(uninstallKey,
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-                // A missing 32-bit key ends the scan here, so the 64-bit view is not read.
-                if (uninstallKey == null)
+                // A missing 32-bit key lists nothing here; the 64-bit view is still read.
+                foreach (string keyName in uninstallKey?.GetSubKeyNames() ?? new string[0])
                 {
-                    return installedApplications;
-                }
-
-                foreach (string keyName in uninstallKey.GetSubKeyNames())
-                {
-                    RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
+                    using RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
                     if (subKey != null && subKey.ValueCount > 0)
                     {
+                        // On a 64-bit OS this view holds the redirected (WOW) entries.
                         InstalledApplicationInfo info =
-                            new InstalledApplicationInfo(InstalledApplicationInfo.RegistryLocations.LocalMachine,
+                            new InstalledApplicationInfo(Environment.Is64BitOperatingSystem
+                                    ? InstalledApplicationInfo.RegistryLocations.LocalMachineWow
+                                    : InstalledApplicationInfo.RegistryLocations.LocalMachine,
                                 subKey.GetValue("DisplayName") as string ?? string.Empty,
                                 subKey.GetValue("DisplayVersion") as string ?? string.Empty,
                                 subKey.GetValue("Contact") as string ?? string.Empty,
@@ -142,6 +136,7 @@ namespace SharedUtilities
                         }
                     }
                 }
+                uninstallKey?.Dispose();
 
                 // Local Machine part of registry (64-bit OS only)
                 if (Environment.Is64BitOperatingSystem)
@@ -160,12 +155,12 @@ namespace SharedUtilities
 
                     foreach (string keyName in uninstallKey.GetSubKeyNames())
                     {
-                        RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
+                        using RegistryKey subKey = OpenSubKey(uninstallKey, keyName);
                         if (subKey != null && subKey.ValueCount > 0)
                         {
                             InstalledApplicationInfo info =
                                 new InstalledApplicationInfo(InstalledApplicationInfo.RegistryLocations
-                                        .LocalMachineWow,
+                                        .LocalMachine,
                                     subKey.GetValue("DisplayName") as string ?? string.Empty,
                                     subKey.GetValue("DisplayVersion") as string ?? string.Empty,
                                     subKey.GetValue("Contact") as string ?? string.Empty,
@@ -176,6 +171,7 @@ namespace SharedUtilities
                             }
                         }
                     }
+                    uninstallKey.Dispose();
                 }
 
                 return installedApplications;
