@@ -410,7 +410,7 @@ namespace RalveLin
                     return null;
                 }
 
-                return DateTime.Parse(s, null, System.Globalization.DateTimeStyles.AssumeUniversal);
+                return DateTime.Parse(s, null, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal);
             }
 
             if (value is DateTime dateTime)
@@ -1667,9 +1667,9 @@ namespace RalveLin
         }
 
         /// <summary>
-        /// Casts the double to an unsigned integer of the type's width. For signed types this shows
-        /// the bit pattern in two's complement form. 64-bit values are split into two 8-digit
-        /// halves joined by "\n" so each line stays short.
+        /// Casts the double through Int64 (a positive 64-bit value directly) to an unsigned integer
+        /// of the type's width, so signed types show the bit pattern in two's complement form.
+        /// 64-bit values are split into two 8-digit halves joined by "\n" so each line stays short.
         /// </summary>
         private static string ToHex(double aValue, ODDataType aDataType)
         {
@@ -1677,16 +1677,16 @@ namespace RalveLin
             {
                 case ODDataType.INT8:
                 case ODDataType.UNSIGNED8:
-                    return String.Format("0x{0:X2}", (byte)(aValue));
+                    return String.Format("0x{0:X2}", (byte)(Int64)(aValue));
                 case ODDataType.INT16:
                 case ODDataType.UNSIGNED16:
-                    return String.Format("0x{0:X4}", (UInt16)(aValue));
+                    return String.Format("0x{0:X4}", (UInt16)(Int64)(aValue));
                 case ODDataType.INT32:
                 case ODDataType.UNSIGNED32:
-                    return String.Format("0x{0:X8}", (UInt32)(aValue));
+                    return String.Format("0x{0:X8}", (UInt32)(Int64)(aValue));
                 case ODDataType.INT64:
                 case ODDataType.UNSIGNED64:
-                    string UInt64As16chrString = String.Format("{0:X16}", (UInt64)(aValue));
+                    string UInt64As16chrString = String.Format("{0:X16}", aValue < 0 ? (UInt64)(Int64)(aValue) : (UInt64)(aValue));
                     return "0x" + UInt64As16chrString.Remove(8) + "\n" + UInt64As16chrString.Remove(0, 8);
                 case ODDataType.REAL32:
                     // REAL32 and REAL64 show the raw IEEE bytes in BitConverter order, which is

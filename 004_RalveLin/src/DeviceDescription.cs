@@ -21,11 +21,11 @@ namespace RalveLin
     }
 
     /// <summary>
-    /// Despite the name, the decimal branch accepts a leading minus sign; the match is not
-    /// anchored, so it finds the first number anywhere after the read position.
+    /// Despite the name, the decimal branch accepts a leading minus sign; the match is anchored,
+    /// so the number must start at the read position.
     /// </summary>
     private static readonly Regex PositiveDecimalOrHexadecimalNumberRegex =
-      new Regex("(0x[0-9a-f]+|-?\\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+      new Regex("^(0x[0-9a-f]+|-?\\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public List<EntryBase> Entries { get; private set; } = new List<EntryBase>();
 
@@ -387,10 +387,9 @@ namespace RalveLin
       {
         var matchStr = match.Value.Trim();
 
-        // Hex values go through Convert.ToInt32, so they are limited to 32 bits, while decimal
-        // values parse as long.
+        // Hex and decimal values both parse as long.
         result = matchStr.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
-          ? Convert.ToInt32(matchStr, 16)
+          ? Convert.ToInt64(matchStr, 16)
           : long.Parse(matchStr);
         readPos += match.Length;
         return true;

@@ -736,12 +736,11 @@ namespace RalveLin
           int pos = CTool.Locate(tblTable, "RowID", rowID);
           lock (tblGroups)
           {
-            for (int i = 0; i < tblGroups.Rows.Count; i++)
+            for (int i = tblGroups.Rows.Count - 1; i >= 0; i--)
             {
               if (tblGroups.Rows[i]["RowID"].ToString() == rowID)
               {
                 tblGroups.Rows[i].Delete();
-                break;
               }
             }
             tblGroups.AcceptChanges();
@@ -774,8 +773,8 @@ namespace RalveLin
 
 				if(pos<0)
 					throw new Exception("Object Dictionary entry was not found.");
+				tblTable.Rows[pos]["Consistency"] = Consistency;
 			}
-			tblTable.Rows[pos]["Consistency"] = Consistency;
       CollectionChangedItem item = new CollectionChangedItem(RowID, tblTable.Rows[pos]["index"].ToString(), tblTable.Rows[pos]["subindex"].ToString());
       // Passing the same item as both old and new tells listeners the row changed in place under
       // an unchanged key.
@@ -942,7 +941,7 @@ namespace RalveLin
         if (pos < 0)
           return 1;
         string valueString = CTool.ToString(tblTable.Rows[pos]["Value"]);
-        double lDSP = 0;
+        double lDSP = 1;
         try
         {
           lDSP = CTool.ToDouble(valueString);
@@ -1169,18 +1168,18 @@ namespace RalveLin
     /// <summary>
     /// Replaces the dictionary with the parsed XML. If the parser throws, the old rows and group
     /// memberships are restored and the exception is rethrown. Locks are taken in this order:
-    /// groups first, then the table.
+    /// the table first, then groups, as DeleteRow and SelectGroup take them.
     /// </summary>
     public string LoadFromXMLFile(string xmlData, bool isLoadDefaultValues)
     {
-      lock (tblGroups)
+      lock (tblTable)
       {
-        // The copy is handed to the parser and is also the source for restoring the groups on
-        // failure.
-        DataTable tblNewGroups = tblGroups.Copy();
-        tblGroups.Clear();
-        lock (tblTable)
+        lock (tblGroups)
         {
+          // The copy is handed to the parser and is also the source for restoring the groups on
+          // failure.
+          DataTable tblNewGroups = tblGroups.Copy();
+          tblGroups.Clear();
           // Each saved membership carries its entry's index and subindex next to its RowID for the
           // parser.
           tblNewGroups.Columns.Add("index", typeof(string));
@@ -2332,7 +2331,7 @@ namespace RalveLin
                         if (String.Compare(CTool.ToString(tblNewObjectDictionaryGroup.Rows[i]["groupName"]),
                             CTool.ToString(tblNewObjectDictionaryGroup.Rows[j]["groupName"]), true) == 0)
                         {
-                            string index=null, subIndex=null , name=null;
+                            string index="", subIndex="" , name="";
                             for (int k = 0; k < tblNewObjectDictionary.Rows.Count; k++)
                             {
                                 if (String.Compare(CTool.ToString(tblNewObjectDictionary.Rows[k]["rowID"]),

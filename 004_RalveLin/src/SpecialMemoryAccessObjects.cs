@@ -675,9 +675,8 @@ namespace RalveLin
 					}
 					else 
 					{
-						// The numeric address is formatted as four hex digits to match the Address
-						// column format.
-						string address = CTool.IntToHex4(CTool.ToInt(DCommPar.SMA.tbl.Rows[i]["Address"]));
+						// The address is matched as stored, as for the bus requests.
+						string address = CTool.ToString(DCommPar.SMA.tbl.Rows[i]["Address"]);
 						int r = CTool.Locate(tblTable, "Address", address);
 						if (r >= 0)
 						{
@@ -765,6 +764,7 @@ namespace RalveLin
 								// WriteTableToBus takes the value from the table converted for the
 								// bus. For WriteToBus the caller supplies both the value and
 								// SMADataType on the request row.
+								DCommPar.SMA.tbl.Rows[i]["SMADataType"] = dataType.ToString();
 								DCommPar.SMA.tbl.Rows[i]["value"] = CTool.ConvertBackSMAResult(tblTable.Rows[r]["value"].ToString(), dataType);
 								break;
 							}

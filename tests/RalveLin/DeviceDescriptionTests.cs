@@ -54,5 +54,23 @@ namespace Tests.RalveLin
             Assert.Equal(new[] { "-1: Error" }, bits.Information);
             Assert.Equal(2, Assert.IsType<BitFieldEntry>(bits.Entries[1]).BitIndex);
         }
+
+        [Fact]
+        public void WideHexEnumValuesKeepTheirValue()
+        {
+            DeviceDescription d = new DeviceDescription().Parse("0xFFFFFFFF: All set\n0x100000000: Beyond");
+
+            Assert.Equal(0xFFFFFFFFL, Assert.IsType<EnumEntry>(d.Entries[0]).EnumValue);
+            Assert.Equal(0x100000000L, Assert.IsType<EnumEntry>(d.Entries[1]).EnumValue);
+        }
+
+        [Fact]
+        public void NumberAfterTheColonDoesNotMakeAnEnumLine()
+        {
+            DeviceDescription d = new DeviceDescription().Parse("On: 10\n0: Off");
+
+            Assert.Equal(new[] { "On: 10" }, d.Information);
+            Assert.Equal(0L, Assert.IsType<EnumEntry>(Assert.Single(d.Entries)).EnumValue);
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using RalveLin;
 using Xunit;
@@ -22,10 +23,12 @@ namespace Tests.RalveLin
   </Object>
 </ObjectList></ApplicationLayers></Device>";
 
-        private readonly ObjectDictionary od = new DDevice(new DSystem("1", "0", "0", "0"), "D1", "Device 1").ObjectDictionary;
+        private readonly DDevice device = new DDevice(new DSystem("1", "0", "0", "0"), "D1", "Device 1");
+        private readonly ObjectDictionary od;
 
         public ObjectDictionaryTests()
         {
+            od = device.ObjectDictionary;
             od.LoadFromXMLFile(Xml, true);
         }
 
@@ -108,6 +111,49 @@ namespace Tests.RalveLin
             string labelId = Entry("0x2003", "0x00")["rowID"].ToString();
             od.SetRepresentation(labelId, Representation.Hex);
             Assert.Equal("Default", Entry("0x2003", "0x00")["representation"]);
+        }
+
+        [Fact]
+        public void DeletedEntryLeavesAllItsGroups()
+        {
+            string rowId = Entry("0x2000", "0x00")["rowID"].ToString();
+            od.AddToGroup("Drive", "D1", rowId);
+            od.AddToGroup("Tuning", "D1", rowId);
+
+            od.DeleteRow(new List<string> { rowId });
+
+            Assert.Equal(0, od.Groups.Rows.Count);
+            od.LoadFromXMLFile(Xml, true);
+        }
+
+        [Fact]
+        public void SmaRequestsFindTheEntryByItsHexAddressAndUseItsType()
+        {
+            od.LoadFromXMLFile(@"<Device><ApplicationLayers><ObjectList>
+  <Object index='0x2F00' name='Special Communication Module' objectType='9' dataType='UNSIGNED32' accessType='RW'>
+    <SubObject subIndex='0x01' name='Register Address32'/>
+    <SubObject subIndex='0x02' name='Register Value32'/>
+    <SubObject subIndex='0x03' name='Register Address16'/>
+    <SubObject subIndex='0x04' name='Register Value16'/>
+  </Object>
+</ObjectList></ApplicationLayers></Device>", true);
+            SpecialMemoryAccessObjects sma = device.SpecialMemoryAccessObjects;
+            DataTable entry = sma.GetNewRow();
+            entry.Rows[0]["Address"] = "0x000002F0";
+            entry.Rows[0]["DataType"] = "INT32";
+            entry.Rows[0]["Value"] = "70000";
+            sma.AddNewRow(entry);
+            Assert.True(sma.ReadRegisterAddressesValues());
+
+            DCommPar read = new DCommPar(DCommParType.SMA);
+            read.SMA.Add("0x000002F0", "", SMADataType.INT32, SMARequestType.ReadFromTable);
+            sma.RequestPreProcessor(read);
+            Assert.Equal(("OK", "70000"), (read.SMA.tbl.Rows[0]["SMAResponseType"], read.SMA.tbl.Rows[0]["Value"]));
+
+            DCommPar write = new DCommPar(DCommParType.SMA);
+            write.SMA.AddWriteTableToBus("0x000002F0", SMADataType.INT16);
+            sma.RequestProcessor(write);
+            Assert.Equal(("0x02", "70000", "INT32"), (write.OD.tbl.Rows[1]["SubIndex"], write.OD.tbl.Rows[1]["Value"], write.OD.tbl.Rows[1]["ODDataType"]));
         }
     }
 }

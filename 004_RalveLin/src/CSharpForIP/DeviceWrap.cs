@@ -41,9 +41,10 @@ namespace CSharpForIP
 		public void LoadDeviceXML(string path)
 		{
 			CheckDeviceConsistency();
-			var sr = new System.IO.StreamReader(path);
-			_Device.LoadFromXMLFile(sr.ReadToEnd(), true);
-			sr.Dispose();
+			using (var sr = new System.IO.StreamReader(path))
+			{
+				_Device.LoadFromXMLFile(sr.ReadToEnd(), true);
+			}
 			// The path is recorded only after the load returns, so a failed load leaves the
 			// previous path.
 			_Device.DeviceXmlPath = path;
