@@ -879,11 +879,11 @@ namespace RalveLin
                     }
                 }
 
+                newSample.MathError = string.Join(" ", _traceOnlineStM.Channels.Where(channel => !string.IsNullOrEmpty(channel.MathError)).Select(channel => channel.MathError));
+
                 #region Calculate Math Expressions
                 CalculateMathExpressions(newSample);
                 #endregion
-
-                newSample.MathError = string.Join(" ", _traceOnlineStM.Channels.Where(channel => !string.IsNullOrEmpty(channel.MathError)).Select(channel => channel.MathError));
 
 
                 newSamples.SampleAddASample(_tblSamples, _tblSamples.SamplesCount - 1);
@@ -1329,11 +1329,10 @@ namespace RalveLin
 
         public bool StartOfflineData()
         {
-            TraceDataUploadStM = new TraceDataUploadStM(this);
+            var traceDataUploadStM = new TraceDataUploadStM(this);
 
-            if (!TraceDataUploadStM.ReadTraceConfigObjects())
+            if (!traceDataUploadStM.ReadTraceConfigObjects())
             {
-                TraceDataUploadStM = null;
                 return false;
             }
 
@@ -1341,13 +1340,13 @@ namespace RalveLin
             {
                 if (TraceMode.TraceModes == TraceModes.None)
                 {
+                    TraceDataUploadStM = traceDataUploadStM;
                     InitDataUploadStM();
                     TraceMode.TraceModes = TraceModes.OfflineData;
                     _traceInterval.Reset();
                     return true;
                 }
             }
-            _traceOfflineStM = null;
             return false;
         }
         #endregion
@@ -1359,11 +1358,10 @@ namespace RalveLin
 
             GetDevice().CheckTrace(TraceOfflineCfg.TraceModul, TraceOfflineCfg.TraceVersion);
 
-            TraceConfigurationUploadStM = new TraceConfigurationUploadStM(this);
-            TraceConfigurationUploadStM.Init();
-            if (!TraceConfigurationUploadStM.ReadTraceConfigObjects())
+            var traceConfigurationUploadStM = new TraceConfigurationUploadStM(this);
+            traceConfigurationUploadStM.Init();
+            if (!traceConfigurationUploadStM.ReadTraceConfigObjects())
             {
-                TraceConfigurationUploadStM = null;
                 return false;
             }
 
@@ -1371,14 +1369,13 @@ namespace RalveLin
             {
                 if (TraceMode.TraceModes == TraceModes.None)
                 {
-
+                    TraceConfigurationUploadStM = traceConfigurationUploadStM;
                     TraceConfigurationUploadStM.OnStop += TraceConfigurationUploadStM_OnStop;
                     TraceConfigurationUploadStM.OnError += TraceConfigurationUploadStM_OnError;
                     TraceMode.TraceModes = TraceModes.UploadConfiguration;
                     return true;
                 }
             }
-            TraceConfigurationUploadStM = null;
             return false;
         }
 
@@ -1511,6 +1508,7 @@ namespace RalveLin
 
         public void DeleteChannels()
         {
+            lock (_tblSamples)
             lock (_tblChannels)
             {
                 while (_tblChannels.ChannelCount > 0)
@@ -1759,6 +1757,7 @@ namespace RalveLin
 
         public void Fit(string aChId)
         {
+            lock (_tblSamples)
             lock (_tblChannels)
             {
                 lock (_tblTcGroups)
@@ -1832,6 +1831,7 @@ namespace RalveLin
 
         public void FitAll()
         {
+            lock (_tblSamples)
             lock (_tblChannels)
             {
                 HashSet<string> unitsProcessed = new HashSet<string>();
@@ -2216,13 +2216,14 @@ namespace RalveLin
         {
             GetDevice().CheckTrace(TraceOfflineCfg.TraceModul, TraceOfflineCfg.TraceVersion);
 
-            _traceConfigurationDownloadStM = new TraceConfigurationDownloadStM(false, this);
-            _traceConfigurationDownloadStM.ReadTraceConfigObjects();
+            var traceConfigurationDownloadStM = new TraceConfigurationDownloadStM(false, this);
+            traceConfigurationDownloadStM.ReadTraceConfigObjects();
 
             lock (TraceMode)
             {
                 if (TraceMode.TraceModes == TraceModes.None)
                 {
+                    _traceConfigurationDownloadStM = traceConfigurationDownloadStM;
                     _traceConfigurationDownloadStM.OnDownloadingTraceConfiguration += TraceConfigurationDownloadStM_OnStart;
                     _traceConfigurationDownloadStM.OnError += TraceConfigurationDownloadStM_OnError;
                     _traceConfigurationDownloadStM.OnStop += TraceConfigurationDownloadStM_OnStop;
@@ -2231,7 +2232,6 @@ namespace RalveLin
                     return true;
                 }
             }
-            _traceConfigurationDownloadStM = null;
             return false;
         }
 

@@ -307,7 +307,8 @@ namespace RalveLin
                 tracePeriodMs = DTrace.TraceOnlineCfg.OnlineTracePeriodMs;
             }
             
-            var ts = _startTime.AddMilliseconds(tracePeriodMs * _elapsedCycle) - DateTime.Now;
+            _startTime = _startTime.AddMilliseconds(tracePeriodMs);
+            var ts = _startTime - DateTime.Now;
 
             int delta = (int) ts.TotalMilliseconds;
 

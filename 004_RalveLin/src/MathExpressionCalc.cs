@@ -70,13 +70,13 @@ namespace RalveLin
                 script.Append($"errors = [''] * {aTblSamples.SamplesCount}\n");
                 script.Append($"for i in range({aTblSamples.SamplesCount}):\n");
                 script.Append("  try:\n");
-                foreach (string ch in _channelSamples.Keys)
+                foreach (string ch in _physicalChannelErrors.Keys)
                 {
                     script.Append("    if not base_errors['" + ch + "'][i]:\n");
                     script.Append("      " + ch + " = samples['" + ch + "'][i]\n");
                 }
                 script.Append("    result[i] = " + channel.Expression + "\n");
-                foreach (string ch in _channelSamples.Keys)
+                foreach (string ch in _physicalChannelErrors.Keys)
                 {
                     script.Append("    if not base_errors['" + ch + "'][i]:\n");
                     script.Append("      del " + ch + "\n");
@@ -87,6 +87,7 @@ namespace RalveLin
                 var source = _engine.CreateScriptSourceFromString(script.ToString());
 
                 _sourcePerChannelId.Add(channel.ChID, (scope, source));
+                _physicalChannelErrors.Add(channel.ChID, new bool[aTblSamples.Count]);
             }
             _initialized = true;
         }
@@ -222,7 +223,7 @@ namespace RalveLin
                             }
 
                         }
-                        _physicalChannelErrors.Add(chid, mathValues);
+                        _physicalChannelErrors[chid] = mathValues;
 
                     }
 

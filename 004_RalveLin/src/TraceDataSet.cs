@@ -24,12 +24,12 @@ namespace RalveLin
         }
 
         /// <summary>
-        /// Read/Write property handling the column "SelectedTraceType", null when there is no property row.
+        /// Read/Write property handling the column "SelectedTraceType", null when there is no property row or no value.
         /// </summary>
         public string SelectedTraceType { 
             get { 
                 if (PropertyRow != null)
-                { return (string)PropertyRow["SelectedTraceType"]; }
+                { return PropertyRow["SelectedTraceType"] as string; }
                 return null;
             } 
             set {

@@ -698,8 +698,8 @@ namespace RalveLin
                     {
                         // For the custom trigger only '1' sets a mask bit, so the custom bit
                         // string selects bits rather than a value. The width limit is taken from
-                        // BitPatternDataType.
-                        if (CustomBitString[31 - i] == '1' && i < CTool.GetLength(BitPatternDataType))
+                        // CustomDataType.
+                        if (CustomBitString[31 - i] == '1' && i < CTool.GetLength(CustomDataType))
                             mask += Convert.ToUInt32(Math.Pow(2, i));
                     }
                     break;

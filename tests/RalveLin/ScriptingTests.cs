@@ -108,6 +108,18 @@ print(Device.GetTrace('trace').AddChannel(Channel()))
                 system.Clear(SystemSaveMode.Full);
             }
         }
+
+        [Fact]
+        public void SetTraceDataKeepsTheValuesAfterAMissingOne()
+        {
+            var trace = new DTrace(new DSystem("1", "0", "0", "0"), "T1", "Trace", "");
+            string chId = trace.AddNewChannelRowEx("ODEntry", "0x2000", "0x00", "", "", "Speed", "INT16", "", "Dec", "1", "0", "Blue");
+
+            new TraceWrap(trace).SetTraceData(chId, new object[] { 1, null, 3 }, 10);
+
+            TraceSamples samples = trace.Samples;
+            Assert.Equal(new[] { "1", "", "3" }, samples.Select(sample => sample.GetValueOfCh(chId)));
+        }
     }
 
     /// <summary>

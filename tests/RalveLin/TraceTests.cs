@@ -117,5 +117,51 @@ namespace Tests.RalveLin
             Assert.Equal(new[] { "37007", "40091", "43175", "33923" }, ChannelValues(samples, doubled));
             Assert.Equal(new[] { "18504", "20046", "21588", "16962" }, ChannelValues(samples, back));
         }
+
+        [Fact]
+        public void MathExpressionCalcComputesItsChannelOnEveryRun()
+        {
+            string doubled = trace.AddNewChannelRowEx("MathExpression", "", "", "", "CH0 * 2", "Double", "INT32", "", "Dec", "1", "0", "Green");
+            TraceSamples samples = trace.Samples;
+            samples.SampleAdd("0", "", "");
+            samples.SampleAdd("1", "", "");
+            samples[0].SetValueOfCh("CH0", "10");
+            samples[1].SetValueOfCh("CH0", "-3");
+            MathExpressionCalc calc = new MathExpressionCalc();
+            calc.Initialize(trace.Channels, samples);
+
+            for (int run = 0; run < 2; run++)
+            {
+                calc.Process(trace, trace.Channels, samples);
+                Assert.Equal(new[] { "20", "-6" }, ChannelValues(samples, doubled));
+                Assert.Equal(new[] { "", "" }, new[] { samples[0].MathError, samples[1].MathError });
+            }
+        }
+
+        [Fact]
+        public void SecondStartsWhileTheDownloadRunsLeaveItRunning()
+        {
+            // The worker is held, so the download is still running at the second starts.
+            trace.Stop();
+            Assert.True(trace.StartDownloadConfiguration());
+            Assert.False(trace.StartOfflineData());
+            Assert.Null(trace.TraceDataUploadStM);
+            Assert.False(trace.StartDownloadConfiguration());
+            trace.Start();
+            WaitUntilDone();
+
+            Assert.Equal(0x20000000u, DeviceValue(0x11));
+        }
+
+        [Fact]
+        public void CustomTriggerMaskFollowsTheCustomDataType()
+        {
+            trace.TraceOfflineCfg.TraceTriggerType = TraceTriggerType.Custom;
+            trace.TraceOfflineCfg.BitPatternDataType = ODDataType.UNSIGNED8;
+            trace.TraceOfflineCfg.CustomDataType = ODDataType.UNSIGNED32;
+            trace.TraceOfflineCfg.CustomBitString = "10000000000000000000000100000001";
+
+            Assert.Equal(0x80000101u, trace.TraceOfflineCfg.TriggerMask());
+        }
     }
 }

@@ -44,10 +44,9 @@ namespace CSharpForIP
     {
       lock (stopCallbacks)
       {
-        // Callbacks run while the lock is held, and the lock is re-entrant on the same thread. A
-        // callback must not register or unregister here, or the list changes during the
-        // enumeration and the loop throws.
-        foreach (Stop cb in stopCallbacks)
+        // Callbacks run while the lock is held, and the lock is re-entrant on the same thread. The
+        // loop goes over a copy, so a callback may register or unregister here.
+        foreach (Stop cb in stopCallbacks.ToArray())
         {
           cb(this);
         }
@@ -408,6 +407,10 @@ namespace CSharpForIP
           break;
         }
       }
+      if (chIndex < 0)
+      {
+        throw new ArgumentException("Channel does not exist.", "id");
+      }
 
       // The channel's DataType string must name an ODDataType member, or Enum.Parse throws.
       ODDataType chDataType = (ODDataType)Enum.Parse(typeof(ODDataType), _trace.Channels[chIndex].DataType);
@@ -555,9 +558,6 @@ namespace CSharpForIP
 
             try
             {
-              // this call throws exception for incorrect objects (e.g. objects of other types)
-              sampleValueStr = val.ToString();                
-
               // new trace - create samples
               if (createSamples)
               {
@@ -567,6 +567,9 @@ namespace CSharpForIP
 
                 samples.SampleAdd(tempUtcPoint, string.Empty, string.Empty);
               }
+
+              // this call throws exception for incorrect objects (e.g. objects of other types)
+              sampleValueStr = val.ToString();
 
               samples[sampleIndex].SetValueOfCh(chId, sampleValueStr);
             }
