@@ -69,7 +69,7 @@ namespace RalveLin
             {
                 long Value = 0;
                 for (int i = 0; i < 4; i++)
-                    Value += bData[4 + i] << (8 * i);
+                    Value += (long)bData[4 + i] << (8 * i);
 
                 return Value;
             }

@@ -475,12 +475,17 @@ namespace RalveLin
         // **************************
         public void Clear()
         {
+            ArrayList workers;
             lock (CANOpenOverEtherCATList.SyncRoot)
             {
-                // Each Stop blocks until that worker finishes its current request, all while the
-                // list lock is held. SendCommPar callers wait meanwhile.
-                for (int i = 0; i < CANOpenOverEtherCATList.Count; i++)
-                    ((DCANOpenOverEtherCAT)(CANOpenOverEtherCATList[i])).Stop();
+                workers = (ArrayList)CANOpenOverEtherCATList.Clone();
+            }
+            // Each Stop blocks until that worker finishes its current request. The list lock is
+            // not held meanwhile and the worker is still listed, so its replies reach it.
+            for (int i = 0; i < workers.Count; i++)
+                ((DCANOpenOverEtherCAT)(workers[i])).Stop();
+            lock (CANOpenOverEtherCATList.SyncRoot)
+            {
                 CANOpenOverEtherCATList.Clear();
             }
         }

@@ -555,12 +555,17 @@ namespace RalveLin
         // **************************
         public void Clear()
         {
+            DCANOpenOverSerial[] workers;
             lock (cANOpenOverSerialList)
             {
-                // Each Stop blocks until that worker finishes its current request, all while the
-                // list lock is held. SendCommPar callers wait meanwhile.
-                for (int i = 0; i < cANOpenOverSerialList.Count; i++)
-                    cANOpenOverSerialList[i].Stop();
+                workers = cANOpenOverSerialList.ToArray();
+            }
+            // Each Stop blocks until that worker finishes its current request. The list lock is
+            // not held meanwhile and the worker is still listed, so its replies reach it.
+            for (int i = 0; i < workers.Length; i++)
+                workers[i].Stop();
+            lock (cANOpenOverSerialList)
+            {
                 cANOpenOverSerialList.Clear();
             }
         }

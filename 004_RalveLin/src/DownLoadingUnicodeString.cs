@@ -316,8 +316,8 @@ namespace RalveLin
 
 
                     float p;
-                    // With an empty Value, this divides 0 by 0 and gives NaN.
-                    p = (float)(totalNumberOfBytesToDownload - BytesLeft) / (float)totalNumberOfBytesToDownload;
+                    // An empty Value has nothing to divide by and counts as done.
+                    p = totalNumberOfBytesToDownload == 0 ? 1 : (float)(totalNumberOfBytesToDownload - BytesLeft) / (float)totalNumberOfBytesToDownload;
 
 
 

@@ -207,7 +207,7 @@ namespace RalveLin
 
                     // A status row is posted only when the integer percentage changes, so there
                     // are about 101 posts at most however long the string.
-                    float ratio = ((float)(totalNumberOfBytesToDownload - bytesLeft)) / totalNumberOfBytesToDownload;
+                    float ratio = totalNumberOfBytesToDownload == 0 ? 1 : ((float)(totalNumberOfBytesToDownload - bytesLeft)) / totalNumberOfBytesToDownload;
                     if (prevPercent != (int)(ratio * 100))
                     {
                         prevPercent = (int)(ratio * 100);

@@ -213,7 +213,7 @@ namespace RalveLin
                 OnSend(this, canMsg);
             }
 
-            int timeOutMsCopy = TimeOutMs;
+            int timeOutMsCopy = Math.Max(TimeOutMs, TimeOutMsAtBegin);
             do
             {
                 timeOutMsCopy = this.Wait(MrEvent, timeOutMsCopy);

@@ -161,8 +161,7 @@ namespace RalveLin
                     throw new Exception("Bad answer received!");
             }
 
-            // Data bytes hold the total size; it must not be zero or the progress division yields
-            // NaN.
+            // Data bytes hold the total size; an empty entry (0) counts as done for the progress.
             BytesLeft = CanMsgRes.UInt32;
             totalNumberOfBytesToUpload = BytesLeft;    // this is used for calculation progress
 
@@ -265,7 +264,7 @@ namespace RalveLin
             SendCanMsg(CanMsg); // successfull
 
             // display progress
-            float progress = ((float)(totalNumberOfBytesToUpload - BytesLeft) / (float)totalNumberOfBytesToUpload);
+            float progress = totalNumberOfBytesToUpload == 0 ? 1 : ((float)(totalNumberOfBytesToUpload - BytesLeft) / (float)totalNumberOfBytesToUpload);
             if (prevPercent != (int)(progress * 100))
             {
                 prevPercent = (int)(progress * 100);

@@ -103,7 +103,7 @@ namespace RalveLin
             if (OnSend != null)
                 this.OnSend(this, CanMsg);
 
-            Int32 remTimeOut = TimeOutMs;
+            Int32 remTimeOut = Math.Max(TimeOutMs, TimeOutMsAtBegin);
             do
             {
                 remTimeOut = Wait(this.MrEvent, remTimeOut);
@@ -121,11 +121,11 @@ namespace RalveLin
             }
 
             //Expedited Upload Start Response
-            if (CanMsgRes.GetDataBit(0, 0) == 1 && CanMsgRes.GetDataBit(0, 1) == 1)
+            if (CanMsgRes.GetDataBit(0, 1) == 1)
             {
-                // Bits 2-3 give the unused bytes out of four, so n = 2 yields two value bytes read
-                // from data bytes 4 and 5.
-                int numOfValueBytes = 4 - (CanMsgRes.GetDataBit(0, 3) * 2 + CanMsgRes.GetDataBit(0, 2)); // up to 4
+                // Bits 2-3 give the unused bytes out of four when bit 0 (size indicated) is set, so
+                // n = 2 yields two value bytes read from data bytes 4 and 5; else all four count.
+                int numOfValueBytes = CanMsgRes.GetDataBit(0, 0) == 0 ? 4 : 4 - (CanMsgRes.GetDataBit(0, 3) * 2 + CanMsgRes.GetDataBit(0, 2)); // up to 4
                 for (int i = 0; i < numOfValueBytes; i++)
                     byteResult.Add(CanMsgRes.bData[4 + i]);
 

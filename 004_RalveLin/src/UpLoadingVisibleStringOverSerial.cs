@@ -114,11 +114,11 @@ namespace RalveLin
                 Message = DCommPar.GetCANOpenAbortCode(CANOSMsgReceived.UInt32);
                 throw new Exception("Aborted");
             }
-            if ((CANOSMsgReceived.GetDataBit(0, 0) == 1) && (CANOSMsgReceived.GetDataBit(0, 1) == 1))    // expedited and size indicated
+            if (CANOSMsgReceived.GetDataBit(0, 1) == 1)    // expedited
             {
-                // Bits 2-3 hold the count of unused bytes among data bytes 4-7. For example, bits
-                // 3..2 = 01 gives 4 - 0 - 1 = 3 characters.
-                int n = 4 - CANOSMsgReceived.GetDataBit(0, 3) * 2 - CANOSMsgReceived.GetDataBit(0, 2);
+                // With bit 0 (size indicated) set, bits 2-3 hold the count of unused bytes among
+                // data bytes 4-7: bits 3..2 = 01 gives 4 - 0 - 1 = 3 characters. Else all 4 count.
+                int n = CANOSMsgReceived.GetDataBit(0, 0) == 0 ? 4 : 4 - CANOSMsgReceived.GetDataBit(0, 3) * 2 - CANOSMsgReceived.GetDataBit(0, 2);
                 Value = "";
                 for (int i = 0; i < n; i++)
                 {

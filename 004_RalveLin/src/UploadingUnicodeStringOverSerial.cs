@@ -266,7 +266,7 @@ namespace RalveLin
             }
             if (OnSend != null) OnSend(this, cANOSMsg);
             // This is the fraction done: 100 bytes with 44 left gives 0.56, reported as 56%.
-            float percent = (float)(totalNumberOfBytesToUpload - bytesLeft) / (float)totalNumberOfBytesToUpload;
+            float percent = totalNumberOfBytesToUpload == 0 ? 1 : (float)(totalNumberOfBytesToUpload - bytesLeft) / (float)totalNumberOfBytesToUpload;
             
             // A status entry is queued only when the whole percent changes. prevPercent starts at
             // -1, so the first confirm always reports.

@@ -118,5 +118,64 @@ namespace Tests.RalveLin
             Assert.Equal("Aborted by user.", row["Message"]);
             Assert.True(watch.ElapsedMilliseconds < 5000, "The cancelled request waited for its timeout.");
         }
+
+        // The transfers below are driven directly: the test answers the frames they send.
+        private static DCommPar Row(string value, ODDataType dataType, string timeOutMs, string timeOutAtBegin)
+        {
+            DCommPar request = new DCommPar(DCommParType.OD);
+            request.OD.Add("0x2005", "0x00", value, dataType, ODRequestType.ReadFromBus, timeOutMs, "", timeOutAtBegin, "0");
+            return request;
+        }
+
+        private static CANMsg Reply(byte cmd, string data = "")
+        {
+            CANMsg reply = new CANMsg { CmdByte = cmd, Index = 0x2005, SubIndex = 0 };
+            Encoding.ASCII.GetBytes(data).CopyTo(reply.bData, 4);
+            return reply;
+        }
+
+        private static void AnswerLater(CANMsgQueue queue, CANMsg reply)
+        {
+            new Thread(() => { Thread.Sleep(600); queue.Add(reply); }).Start();
+        }
+
+        [Fact]
+        public void ExpeditedUploadWithoutSizeTakesAllFourBytes()
+        {
+            ManualResetEvent mrEvent = new ManualResetEvent(false);
+            CANMsgQueue queue = new CANMsgQueue(mrEvent);
+            queue.Add(Reply(0x42, "abcd"));
+            UpLoadingVisibleString upload = new UpLoadingVisibleString(Row("", ODDataType.VISIBLE_STRING, "100", "0"), 0, 5, mrEvent, queue);
+            upload.Go();
+            Assert.Equal("abcd", upload.Value);
+        }
+
+        [Fact]
+        public void UploadWaitsForTheFirstAnswerUpToTheBeginTimeout()
+        {
+            ManualResetEvent mrEvent = new ManualResetEvent(false);
+            CANMsgQueue queue = new CANMsgQueue(mrEvent);
+            UpLoadingVisibleString upload = new UpLoadingVisibleString(Row("", ODDataType.VISIBLE_STRING, "100", "5000"), 0, 5, mrEvent, queue);
+            upload.OnSend += (sender, msg) => { if (msg.CmdByte == 0x40) AnswerLater(queue, Reply(0x43, "abcd")); };
+            upload.Go();
+            Assert.Equal("abcd", upload.Value);
+        }
+
+        [Fact]
+        public void DownloadWaitsForTheFirstAnswerUpToTheBeginTimeout()
+        {
+            ManualResetEvent mrEvent = new ManualResetEvent(false);
+            CANMsgQueue queue = new CANMsgQueue(mrEvent);
+            DownloadingVisibleString download = new DownloadingVisibleString(Row("abc", ODDataType.VISIBLE_STRING, "100", "5000"), 0, 5, mrEvent, queue);
+            download.OnSend += (sender, msg) =>
+            {
+                if (msg.CmdByte == 0x20)
+                    AnswerLater(queue, Reply(0x60));
+                else if (msg.CmdByte != 0x80)
+                    queue.Add(Reply((byte)(0x20 | (msg.CmdByte & 0x10))));
+            };
+            download.Go();
+            Assert.Equal(DownloadingVisibleStringState.End, download.State);
+        }
     }
 }
