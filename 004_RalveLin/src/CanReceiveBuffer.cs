@@ -62,7 +62,7 @@ namespace RalveLin
                     }
 
                     queue.Enqueue(new PDOReceiveConfigurationItem(msgID, data,
-                        timeStamp, this.IDTypeExtended));
+                        timeStamp, idTypeExtended));
                 }
             }
         }

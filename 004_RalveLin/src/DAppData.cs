@@ -861,6 +861,7 @@ namespace RalveLin
                                                     }
                                                     this.FSystem.DevicesAndBuses.RemoveDevice(this.FSystem.Devices[j].ID);
                                                     this.FSystem.Devices.RemoveAt(j);
+                                                    --j;
                                                 }
                                             }
                                             this.FSystem.DriveUnits.RemoveAt(k);
@@ -1405,8 +1406,9 @@ namespace RalveLin
                                         this.FSystem.Boards[k].HardwarePorts[portidx].PortNo);
                                     j = portidx + 1;
                                 }
-                                catch
+                                catch (Exception e)
                                 {
+                                    errorMessage += String.Format("{0}: {1}\n\n", busid, e.Message);
                                 }
                             }
                             else
@@ -1418,8 +1420,9 @@ namespace RalveLin
                                         this.FSystem.Boards[k].HardwarePorts[j].PortNo);
                                     ++j;
                                 }
-                                catch
+                                catch (Exception e)
                                 {
+                                    errorMessage += String.Format("{0}: {1}\n\n", busid, e.Message);
                                 }
                             }
                         }

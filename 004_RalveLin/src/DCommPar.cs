@@ -83,13 +83,13 @@ namespace RalveLin
                 case 0x5040001:
                     return "0x0504 0001 - Client/server command specifier not valid or unknown.";
                 case 0x5040002:
-                    return "0x0x0504 0002 - Invalid block size (block mode only).";
+                    return "0x0504 0002 - Invalid block size (block mode only).";
                 case 0x5040003:
-                    return "0x0x0504 0003 - Invalid sequence number (block mode only).";
+                    return "0x0504 0003 - Invalid sequence number (block mode only).";
                 case 0x5040004:
-                    return "0x0x0504 0004 - CRC error (block mode only).";
+                    return "0x0504 0004 - CRC error (block mode only).";
                 case 0x5040005:
-                    return "0x0x0504 0005 - Out of memory.";
+                    return "0x0504 0005 - Out of memory.";
                 case 0x6010000:
                     return "0x0601 0000 - Unsupported access to an object.";
                 case 0x6010001:

@@ -52,6 +52,11 @@ namespace RalveLin
         }
         public void Add(string DeviceID, string BusID)
         {
+            // Both IDs must already exist in Devices and Buses. They are looked up before the link
+            // list is locked, so a failed lookup stores no link, and the device list is not locked
+            // inside the link list (Devices.Clear and Devices.Remove lock it before the link list).
+            DDevice linkedDevice = this.FSystem.Devices[DeviceID];
+            DBus linkedBus = this.FSystem.Buses[BusID];
             lock (DevicesAndBusesList)
             {
                 for (int rr = 0; rr < DevicesAndBusesList.Count; rr++)
@@ -68,10 +73,8 @@ namespace RalveLin
                 DevicesAndBusesList.Add(dd);
 
 
-                // Both IDs must already exist in Devices and Buses. The link is added to the list
-                // before these lookups, so a failed lookup leaves it in the list without handlers.
-                this.FSystem.Devices[dd.DeviceID].PropertyChanged += this.FSystem.Buses[dd.BusID].device_PropertyChanged;
-                this.FSystem.Buses[dd.BusID].PropertyChanged += this.FSystem.Devices[dd.DeviceID].bus_PropertyChanged;
+                linkedDevice.PropertyChanged += linkedBus.device_PropertyChanged;
+                linkedBus.PropertyChanged += linkedDevice.bus_PropertyChanged;
 
                 OnItemAdded(dd);
             }
@@ -79,6 +82,9 @@ namespace RalveLin
         }
         public void Remove(string DeviceID, string BusID)
         {
+            // Looked up before the link list is locked, as in Add.
+            DDevice linkedDevice = this.FSystem.Devices[DeviceID];
+            DBus linkedBus = this.FSystem.Buses[BusID];
             lock (DevicesAndBusesList)
             {
                 // Walks the list backwards so that RemoveAt does not shift the entries still to be
@@ -89,8 +95,8 @@ namespace RalveLin
                     if ((device.DeviceID == DeviceID) && (device.BusID == BusID))
                     {
                         DDevicesAndBusesData dd = DevicesAndBusesList[rr];
-                        this.FSystem.Devices[dd.DeviceID].PropertyChanged -= this.FSystem.Buses[dd.BusID].device_PropertyChanged;
-                        this.FSystem.Buses[dd.BusID].PropertyChanged -= this.FSystem.Devices[dd.DeviceID].bus_PropertyChanged;
+                        linkedDevice.PropertyChanged -= linkedBus.device_PropertyChanged;
+                        linkedBus.PropertyChanged -= linkedDevice.bus_PropertyChanged;
                         DevicesAndBusesList.RemoveAt(rr);
                         OnItemRemoved(dd);
                         return;

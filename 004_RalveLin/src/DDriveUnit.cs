@@ -59,7 +59,7 @@ namespace RalveLin
 
         public void SetData(string dataStream)
         {
-            MemoryStream ms = new MemoryStream(Encoding.ASCII.GetBytes(dataStream));
+            MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(dataStream));
             if (ms.Length != 0)
             {
                 EnsureDriveUnitDataTypes(dataStream);
@@ -123,7 +123,7 @@ namespace RalveLin
             SoapFormatter sf = new SoapFormatter();
             sf.Serialize(ms, data);
 
-            return Encoding.ASCII.GetString(ms.GetBuffer());
+            return Encoding.UTF8.GetString(ms.GetBuffer());
         }
 
         public override int GetZDeep()
@@ -396,7 +396,7 @@ namespace RalveLin
                 foreach (string groupName in model.Keys)
                 {
                     DriveUnitGroupEntry entry = model[groupName]
-                        .FirstOrDefault(e => e.Index == oldIndex && e.SubIndex == oldSubIndex);
+                        .FirstOrDefault(e => e.DeviceName == deviceName && e.Index == oldIndex && e.SubIndex == oldSubIndex);
                     if (entry != null)
                     {
                         entry.Index = newIndex;

@@ -596,6 +596,9 @@ namespace RalveLin
                 // rather than answered as not initialised.
                 IsInitialized = true;
                 
+                // Set here as well as in Work, so a Stop right after Start waits for Work to leave
+                // its loop instead of resetting doStop before Work sees it.
+                isRunning = true;
                 workThread = new System.Threading.Thread(new ThreadStart(Work));
                 workThread.Start();
             }
@@ -624,8 +627,8 @@ namespace RalveLin
 
             doStop = true;
             
-            // This waits until Work leaves its loop. isRunning is set only by Work, so without a
-            // started work thread there is no wait.
+            // This waits until Work leaves its loop. isRunning is set when Start starts the work
+            // thread, so without a started work thread there is no wait.
             while (isRunning)
             {
                 Thread.Sleep(10);

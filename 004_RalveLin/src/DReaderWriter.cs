@@ -42,8 +42,9 @@ namespace RalveLin
         public override void Start()
         {
             // Flags are reset before the thread starts so a previous Stop does not end the new
-            // loop at once.
-            IsRunning = false;
+            // loop at once. IsRunning is set here, not only by the worker, so a Stop right after
+            // Start still waits for the worker to leave its loop.
+            IsRunning = true;
             DoStop = false;
 
             WorkThread = new Thread(Work);
@@ -95,11 +96,12 @@ namespace RalveLin
                     switch (DCommPar.CommParMode)
                     {
                         case DCommParMode.Accept:
-                            if (DCommPar.OD.tbl.Rows[0]["ODRequestType"].ToString() == "WriteTableToBus" && OnResponse != null)
+                            // Only an OD request has rows in its OD table; an accepted SMA request has none.
+                            if (DCommPar.CommParType == DCommParType.OD && DCommPar.OD.tbl.Rows[0]["ODRequestType"].ToString() == "WriteTableToBus" && OnResponse != null)
                             {
                                 OnResponse(this, DCommPar);
                             }
-                            if (OnResponse != null)
+                            else if (OnResponse != null)
                             {
                                 OnResponse(this, DCommPar);
                                 // Leaving by continue still releases the lock before the next

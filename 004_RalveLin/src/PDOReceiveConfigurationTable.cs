@@ -116,8 +116,7 @@ namespace RalveLin
                     dicPDORecConfiguration = extendedPDORecConfigurationItems;
                 else
                     dicPDORecConfiguration = standardPDORecConfigurationItems;
-                if (receivePDOs)
-                    dicPDORecConfiguration[cobID] = null;
+                dicPDORecConfiguration.Remove(cobID);
             }
 
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Threading;
 using RalveLin;
@@ -61,6 +62,63 @@ namespace Tests.RalveLin
             {
                 can.Device.CanMonitor.DeleteBuffer(response);
                 can.Device.CanMonitor.DeleteBuffer(other);
+            }
+        }
+
+        [Fact]
+        public void UnfilteredBufferKeepsEachFramesIdentifierType()
+        {
+            CanReceiveBuffer all = new CanReceiveBuffer(null, false);
+
+            all.Add(0x1234567, new byte[] { 0x01 }, DateTime.Now, true);
+            all.Add(0x185, new byte[] { 0x02 }, DateTime.Now, false);
+
+            Assert.True(all.GetCanMessage().IDTypeExtended);
+            Assert.False(all.GetCanMessage().IDTypeExtended);
+        }
+
+        [Fact]
+        public void ReaderWriterHandsAnAcceptedTableWriteOnOnce()
+        {
+            DReaderWriter readerWriter = new DReaderWriter(can.System, "RW2", "ReaderWriter 2");
+            List<DCommParMode> delivered = new List<DCommParMode>();
+            readerWriter.OnResponse += (sender, dCommPar) => { lock (delivered) delivered.Add(dCommPar.CommParMode); };
+            readerWriter.Start();
+            try
+            {
+                DCommPar accepted = new DCommPar(DCommParType.OD) { CommParMode = DCommParMode.Accept };
+                accepted.OD.AddWriteTableToBus("0x2000", "0x00", ODDataType.INT16, "1000", "");
+                readerWriter.AddCommPar(accepted);
+                readerWriter.AddCommPar(new DCommPar(DCommParType.OD) { CommParMode = DCommParMode.Status });
+
+                Assert.True(SpinWait.SpinUntil(() => { lock (delivered) return delivered.Contains(DCommParMode.Status); }, 5000));
+                Assert.Equal(new[] { DCommParMode.Accept, DCommParMode.Status }, delivered.ToArray());
+            }
+            finally
+            {
+                readerWriter.Stop();
+            }
+        }
+
+        [Fact]
+        public void ReaderWriterHandsAnAcceptedMemoryRequestOn()
+        {
+            DReaderWriter readerWriter = new DReaderWriter(can.System, "RW3", "ReaderWriter 3");
+            List<DCommParType> delivered = new List<DCommParType>();
+            readerWriter.OnResponse += (sender, dCommPar) => { lock (delivered) delivered.Add(dCommPar.CommParType); };
+            readerWriter.Start();
+            try
+            {
+                DCommPar accepted = new DCommPar(DCommParType.SMA) { CommParMode = DCommParMode.Accept };
+                accepted.SMA.AddReadFromBus("0x1000", SMADataType.UNSIGNED16);
+                readerWriter.AddCommPar(accepted);
+
+                Assert.True(SpinWait.SpinUntil(() => { lock (delivered) return delivered.Count > 0; }, 5000));
+                Assert.Equal(DCommParType.SMA, delivered[0]);
+            }
+            finally
+            {
+                readerWriter.Stop();
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using RalveLin;
 using Xunit;
 
@@ -114,6 +115,81 @@ namespace Tests.RalveLin
             Assert.Equal(names, string.Join(",", inDriveUnit.Select(d => d.Name).OrderBy(n => n)));
             Assert.Equal(originalKept, inDriveUnit.Contains(device));
             Assert.All(inDriveUnit, d => Assert.Equal("4711", Value(d, "0x2004")));
+        }
+
+        [Fact]
+        public void DriveUnitReplacedOnImportTakesAllItsDevicesAlong()
+        {
+            DDevice second = system.Devices.Add(driveUnit, system.DriveUnitsAndDevices);
+            system.DriveUnitsAndDevices.Add(driveUnit.ID, second.ID);
+            system.Save(file, SystemSaveMode.DriveUnit, driveUnit);
+            system.OnSystemMessage += (sender, e) =>
+                ((NameConflictEventArgs)e).Solution = NameConflictEventArgs.NameConflictResolveModes.ReplaceExisting;
+
+            system.Open(file, SystemSaveMode.DriveUnit, out string error, null);
+
+            Assert.Equal("", error);
+            Assert.Equal(1, system.DriveUnits.Count);
+            Assert.Equal(2, system.Devices.Count);
+            Assert.Null(system.Devices.DeviceByID(device.ID));
+            Assert.Null(system.Devices.DeviceByID(second.ID));
+        }
+
+        [Fact]
+        public void DriveUnitGroupNamesKeepTheirLetters()
+        {
+            driveUnit.Data.DriveUnitGroupModel.Add("Drehzahl \u00e4\u00df", device.Name, "0x2000", "0x00", "Speed \u00b5");
+            system.Save(file, SystemSaveMode.Full);
+
+            opened.Open(file, SystemSaveMode.Full, out string error, null);
+
+            Assert.Equal("", error);
+            DDriveUnit.DriveUnitGroupModel groups = opened.DriveUnits["DU1"].Data.DriveUnitGroupModel;
+            Assert.Equal("Drehzahl \u00e4\u00df", Assert.Single(groups.GetGroupNames()));
+            Assert.Equal("Speed \u00b5", Assert.Single(groups.GetEntries("Drehzahl \u00e4\u00df")).Name);
+        }
+
+        [Fact]
+        public void LinkToABusNotAddedYetIsNotKept()
+        {
+            Assert.ThrowsAny<Exception>(() => system.DevicesAndBuses.Add(device.ID, "BUS1"));
+            system.Buses.Add("BUS1", "CAN1", ProtocolType.CANOpen);
+
+            system.DevicesAndBuses.Add(device.ID, "BUS1");
+
+            Assert.Equal("BUS1", Assert.Single(system.DevicesAndBuses.SelectBuses(device.ID)).BusID);
+            system.DevicesAndBuses.RemoveDevice(device.ID);
+            Assert.Equal(0, system.DevicesAndBuses.Count);
+        }
+
+        [Fact]
+        public void LinkingWhileDevicesAreRemovedDoesNotDeadlock()
+        {
+            DSystem linked = new DSystem("1", "0", "0", "0");
+            DDevice linkedDevice = linked.Devices.Add("D1", "Device 1");
+            linked.Buses.Add("BUS1", "CAN1", ProtocolType.CANOpen);
+            DateTime end = DateTime.Now.AddSeconds(1);
+            Thread links = new Thread(() =>
+            {
+                while (DateTime.Now < end)
+                {
+                    linked.DevicesAndBuses.Add(linkedDevice.ID, "BUS1");
+                    linked.DevicesAndBuses.Remove(linkedDevice.ID, "BUS1");
+                }
+            }) { IsBackground = true };
+            Thread devices = new Thread(() =>
+            {
+                for (int i = 0; DateTime.Now < end; i++)
+                {
+                    linked.Devices.Remove(linked.Devices.Add("X" + i, "Extra " + i));
+                }
+            }) { IsBackground = true };
+            links.Start();
+            devices.Start();
+
+            // A deadlocked system is left alone, since clearing it would block too.
+            Assert.True(links.Join(10000) & devices.Join(10000), "Linking and removing devices deadlocked.");
+            linked.Clear(SystemSaveMode.Full);
         }
 
         [Fact]
