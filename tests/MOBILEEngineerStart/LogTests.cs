@@ -6,7 +6,11 @@ using Xunit;
 
 namespace Tests.LicenceStarter
 {
-    /// <summary>Logger is process-wide, so every test that uses it is in this one class.</summary>
+    /// <summary>
+    /// Logger is process-wide, so every test that uses it is in this one class. Mono's GDI+ crashes
+    /// when two threads lay out forms at once, so every class that builds a form is in one collection.
+    /// </summary>
+    [Collection("Forms")]
     public class LogTests
     {
         private const string Stamp = @"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d ";

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Tests.LicenceStarter
 {
+    [Collection("Forms")]
     public class WizardFormTests
     {
         private class TwoPageWizard : WizardForm
