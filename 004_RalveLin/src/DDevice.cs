@@ -213,7 +213,8 @@ namespace RalveLin
 
         public void Start()
         {
-            IsRunning = false;
+            // Set here, not only by the worker, so a Stop right after Start waits for the worker.
+            IsRunning = true;
             DoStop = false;
             WorkThread = new Thread(Work);
             WorkThread.Start();

@@ -981,7 +981,8 @@ namespace RalveLin
 
         public override void Start()
         {
-            IsRunning = false;
+            // Set here, not only by the worker, so a Stop right after Start waits for the worker.
+            IsRunning = true;
             _doStop = false;
             _workThread = new Thread(Work);
             _workThread.Start();
