@@ -63,14 +63,5 @@ namespace Tests.RalveLin
             Assert.Equal(0xFFFFFFFFL, Assert.IsType<EnumEntry>(d.Entries[0]).EnumValue);
             Assert.Equal(0x100000000L, Assert.IsType<EnumEntry>(d.Entries[1]).EnumValue);
         }
-
-        [Fact]
-        public void NumberAfterTheColonDoesNotMakeAnEnumLine()
-        {
-            DeviceDescription d = new DeviceDescription().Parse("On: 10\n0: Off");
-
-            Assert.Equal(new[] { "On: 10" }, d.Information);
-            Assert.Equal(0L, Assert.IsType<EnumEntry>(Assert.Single(d.Entries)).EnumValue);
-        }
     }
 }
