@@ -78,43 +78,24 @@ namespace Tests.RalveLin
         }
 
         [Fact]
-        public void ReaderWriterHandsAnAcceptedTableWriteOnOnce()
+        public void ReaderWriterHandsEachAcceptedRequestOnOnce()
         {
             DReaderWriter readerWriter = new DReaderWriter(can.System, "RW2", "ReaderWriter 2");
-            List<DCommParMode> delivered = new List<DCommParMode>();
-            readerWriter.OnResponse += (sender, dCommPar) => { lock (delivered) delivered.Add(dCommPar.CommParMode); };
+            List<(DCommParType, DCommParMode)> delivered = new List<(DCommParType, DCommParMode)>();
+            readerWriter.OnResponse += (sender, dCommPar) => { lock (delivered) delivered.Add((dCommPar.CommParType, dCommPar.CommParMode)); };
             readerWriter.Start();
             try
             {
-                DCommPar accepted = new DCommPar(DCommParType.OD) { CommParMode = DCommParMode.Accept };
-                accepted.OD.AddWriteTableToBus("0x2000", "0x00", ODDataType.INT16, "1000", "");
-                readerWriter.AddCommPar(accepted);
+                DCommPar tableWrite = new DCommPar(DCommParType.OD) { CommParMode = DCommParMode.Accept };
+                tableWrite.OD.AddWriteTableToBus("0x2000", "0x00", ODDataType.INT16, "1000", "");
+                readerWriter.AddCommPar(tableWrite);
+                DCommPar memoryRead = new DCommPar(DCommParType.SMA) { CommParMode = DCommParMode.Accept };
+                memoryRead.SMA.AddReadFromBus("0x1000", SMADataType.UNSIGNED16);
+                readerWriter.AddCommPar(memoryRead);
                 readerWriter.AddCommPar(new DCommPar(DCommParType.OD) { CommParMode = DCommParMode.Status });
 
-                Assert.True(SpinWait.SpinUntil(() => { lock (delivered) return delivered.Contains(DCommParMode.Status); }, 5000));
-                Assert.Equal(new[] { DCommParMode.Accept, DCommParMode.Status }, delivered.ToArray());
-            }
-            finally
-            {
-                readerWriter.Stop();
-            }
-        }
-
-        [Fact]
-        public void ReaderWriterHandsAnAcceptedMemoryRequestOn()
-        {
-            DReaderWriter readerWriter = new DReaderWriter(can.System, "RW3", "ReaderWriter 3");
-            List<DCommParType> delivered = new List<DCommParType>();
-            readerWriter.OnResponse += (sender, dCommPar) => { lock (delivered) delivered.Add(dCommPar.CommParType); };
-            readerWriter.Start();
-            try
-            {
-                DCommPar accepted = new DCommPar(DCommParType.SMA) { CommParMode = DCommParMode.Accept };
-                accepted.SMA.AddReadFromBus("0x1000", SMADataType.UNSIGNED16);
-                readerWriter.AddCommPar(accepted);
-
-                Assert.True(SpinWait.SpinUntil(() => { lock (delivered) return delivered.Count > 0; }, 5000));
-                Assert.Equal(DCommParType.SMA, delivered[0]);
+                Assert.True(SpinWait.SpinUntil(() => { lock (delivered) return delivered.Contains((DCommParType.OD, DCommParMode.Status)); }, 5000));
+                Assert.Equal(new[] { (DCommParType.OD, DCommParMode.Accept), (DCommParType.SMA, DCommParMode.Accept), (DCommParType.OD, DCommParMode.Status) }, delivered.ToArray());
             }
             finally
             {
