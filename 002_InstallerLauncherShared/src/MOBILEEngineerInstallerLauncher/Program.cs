@@ -11,9 +11,9 @@ namespace MOBILEEngineerInstallerLauncher
 		[STAThread]
 		public static void Main()
 		{
-			InstallerLauncherShared.InstallerLauncher deInstallerLauncher = new InstallerLauncherShared.InstallerLauncher();
+			InstallerLauncherShared.InstallerLauncher installerLauncher = new InstallerLauncherShared.InstallerLauncher();
 			// False selects the engineer installer rather than the starter one.
-			deInstallerLauncher.Go(false);
+			installerLauncher.Go(false);
         }
     }
 }
