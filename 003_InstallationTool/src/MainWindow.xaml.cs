@@ -44,19 +44,19 @@ public partial class MainWindow : Window
             // The tool must sit in the same folder as the application executable.
             installationPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-            System.Version info;
+            System.Version installedVersion;
             // Check whether there is a Mobile Enginner installtaion or a Mobile Starter installtion at the specified location.
             try
             {
                 // If neither executable is found here, the exception reaches the outer catch and
                 // the wizard closes.
-                info = System.Reflection.AssemblyName.GetAssemblyName(
+                installedVersion = System.Reflection.AssemblyName.GetAssemblyName(
                     Path.Combine(installationPath, "MOBILEEngineer.exe")).Version;
             }
             catch
             {
                 // might be a starter installtion
-                info = System.Reflection.AssemblyName.GetAssemblyName(
+                installedVersion = System.Reflection.AssemblyName.GetAssemblyName(
                     Path.Combine(installationPath, "MOBILEStarter.exe")).Version;
 
                 // set a falg
@@ -64,13 +64,13 @@ public partial class MainWindow : Window
             }
 
             // Consider the  revision number
-            info = new System.Version(info.Major, info.Minor, info.Build, RevisionNumber);
+            installedVersion = new System.Version(installedVersion.Major, installedVersion.Minor, installedVersion.Build, RevisionNumber);
 
             // Generate the Documentation folder argument using GetDocumentationFolder method.
-            currentDocumentationFolder = GetDocumentationFolder(info);
+            currentDocumentationFolder = GetDocumentationFolder(installedVersion);
 
             // Generate the default DD folder argument using GetDeviceDataFolder method.
-            currentDeviceDataFolder = GetDeviceDataFolder(info);
+            currentDeviceDataFolder = GetDeviceDataFolder(installedVersion);
 
             // Gets all the folders created under the MOBILE Engineer folder and generate the names.
             string DataFolder = Path.Combine(
@@ -91,10 +91,10 @@ public partial class MainWindow : Window
                     {
                         // Method name "GetVersion" helps in checking the existence of  version folders
                         var v = GetVersion(folder);
-                        // Folder versions and info both carry revision RevisionNumber, so only
-                        // major.minor.build decide equality. Every other version, older or newer,
-                        // is offered for import.
-                        switch (v.CompareTo(info))
+                        // Folder versions and installedVersion both carry revision RevisionNumber,
+                        // so only major.minor.build decide equality. Every other version, older or
+                        // newer, is offered for import.
+                        switch (v.CompareTo(installedVersion))
                         {
                             case 0: folderExists = true; break;
                             case -1: folders.Add(GetDeviceDataFolder(v)); break;
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             listViewDeviceDataFolders.DataContext = folders;
 
             // Create the correct Mobile Engineer registry key using actual version number.
-            string key = $"Software\\Obdenor\\MOBILE {(starterInstallation ? "Starter" : "Engineer")} {info.Major}.{info.Minor}.{info.Build}";
+            string key = $"Software\\Obdenor\\MOBILE {(starterInstallation ? "Starter" : "Engineer")} {installedVersion.Major}.{installedVersion.Minor}.{installedVersion.Build}";
             // This opens the key if it exists. Writing under LocalMachine needs administrator
             // rights, otherwise the outer catch closes the wizard.
             using var subKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(key);
