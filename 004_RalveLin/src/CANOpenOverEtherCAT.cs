@@ -256,7 +256,7 @@ namespace RalveLin
                     {
                         // Enum.Parse is case-sensitive and throws ArgumentException for text that
                         // names no member. Nothing in this method catches it.
-                        ODDataType odDataType = (ODDataType)(ODDataType)Enum.Parse(typeof(ODDataType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODDataType"]));
+                        ODDataType odDataType = (ODDataType)Enum.Parse(typeof(ODDataType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODDataType"]));
                         ODRequestType ODRequestType = (ODRequestType)Enum.Parse(typeof(ODRequestType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODRequestType"]));
 
                         switch (odDataType)

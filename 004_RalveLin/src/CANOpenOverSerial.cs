@@ -112,7 +112,7 @@ namespace RalveLin
             {
                 // Enum.Parse is case-sensitive and throws ArgumentException for text that names no
                 // member. Nothing in this method catches it.
-                ODDataType odDataType = (ODDataType)(ODDataType)Enum.Parse(typeof(ODDataType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODDataType"]));
+                ODDataType odDataType = (ODDataType)Enum.Parse(typeof(ODDataType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODDataType"]));
                 ODRequestType ODRequestType = (ODRequestType)Enum.Parse(typeof(ODRequestType), CTool.ToString(DCommParCopy.OD.tbl.Rows[ODPos]["ODRequestType"]));
 
                 // Data types not listed fall to default and leave the row without Value, Message
@@ -179,7 +179,7 @@ namespace RalveLin
                             case ODRequestType.DOWNLOAD:
                                 lock (DCommPar)
                                 {
-                                    this.DownloadingingVisibleString(DCommPar, ODPos);
+                                    this.DownloadingVisibleString(DCommPar, ODPos);
                                 }
                                 break;
                         }
@@ -189,7 +189,7 @@ namespace RalveLin
                 }
             }
         }
-        private void DownloadingingVisibleString(DCommPar DCommPar, int oDPos)
+        private void DownloadingVisibleString(DCommPar DCommPar, int oDPos)
         {
             // Drops frames left from an earlier transaction, so this one only consumes replies
             // that arrive from here on.

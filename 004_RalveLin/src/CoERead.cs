@@ -145,7 +145,7 @@ namespace RalveLin
                             // come out. Both string types are decoded this way.
                             for (int i = 0; i < CANOEMsg.DataLength; i++)
                             {
-                                byte b = (byte)CANOEMsg.Data[i];
+                                byte b = CANOEMsg.Data[i];
                                 Value += ((char)b).ToString();
                             }
                             break;
@@ -153,7 +153,7 @@ namespace RalveLin
                             Value = "";
                             for (int i = 0; i < CANOEMsg.DataLength; i++)
                             {
-                                byte b = (byte)CANOEMsg.Data[i];
+                                byte b = CANOEMsg.Data[i];
                                 Value += ((char)b).ToString();
                             }
                             break;

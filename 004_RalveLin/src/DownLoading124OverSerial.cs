@@ -89,10 +89,10 @@ namespace RalveLin
 
                     // The remaining budget carries across loop passes, so replies for other
                     // entries are dropped without extending the total wait.
-                    int repeats = timeOutMs;
+                    int timeout = timeOutMs;
                     do
                     {
-                        repeats = Wait(mrEvent, repeats);
+                        timeout = Wait(mrEvent, timeout);
 
                         CANOSMsg = cANOSMsgQueue.Read();
                     }
@@ -120,18 +120,17 @@ namespace RalveLin
         /// </summary>
         int Wait(ManualResetEvent mre, int timeout)
         {
-            int timeWated = 0;
-            while (timeWated <= timeout)
+            int timeWaited = 0;
+            while (timeWaited <= timeout)
             {
                 CheckIfAbortedByUser(true);
 
                 if (cANOSMsgQueue.Count != 0)
-                    return timeout - timeWated;
+                    return timeout - timeWaited;
 
-                timeWated += 100;
-                bool b = mre.WaitOne(100, false);
-                if (b)
-                    return timeout - timeWated;
+                timeWaited += 100;
+                if (mre.WaitOne(100, false))
+                    return timeout - timeWaited;
             }
 
             State = DownLoading124OverSerialState.Error;

@@ -156,7 +156,7 @@ namespace RalveLin
 
                     // 1536 is 0x600, the client-to-server SDO base COB-ID. Node 5, for example,
                     // gives ident 0x605.
-                    canMsg.Ident = (uint)((int)NodeID | 1536);
+                    canMsg.Ident = (uint)(NodeID | 1536);
                     canMsg.IsTypeExtended = DCommPar.IsTypeExtended;
                     canMsg.Length = 8;
                     // 198 is 0xC6: initiate block download with size indicated and CRC supported
@@ -272,7 +272,7 @@ namespace RalveLin
                     this.CheckIfAbortedByUser(true);
 
                     canMsg = new CANMsg();
-                    canMsg.Ident = (uint)((int)NodeID | 1536);
+                    canMsg.Ident = (uint)(NodeID | 1536);
                     canMsg.IsTypeExtended = this.DCommPar.IsTypeExtended;
                     canMsg.Length = 8;
 
@@ -280,7 +280,7 @@ namespace RalveLin
                     {
                         // Segment numbers run from 1 to SegSize. Bit 7 marks the last segment of
                         // the whole transfer.
-                        canMsg.CmdByte = (byte)(SegNumber);
+                        canMsg.CmdByte = SegNumber;
                     }
                     else
                     {
@@ -315,24 +315,24 @@ namespace RalveLin
                     SendCANMsg(canMsg);
 
 
-                    float p;
+                    float progress;
                     // An empty Value has nothing to divide by and counts as done.
-                    p = totalNumberOfBytesToDownload == 0 ? 1 : (float)(totalNumberOfBytesToDownload - BytesLeft) / (float)totalNumberOfBytesToDownload;
+                    progress = totalNumberOfBytesToDownload == 0 ? 1 : (float)(totalNumberOfBytesToDownload - BytesLeft) / (float)totalNumberOfBytesToDownload;
 
 
 
 
                     // Progress is queued only when the whole percent changes, which limits status
                     // traffic to at most about 101 entries.
-                    if (this.prevPercent != (int)(p * 100))
+                    if (this.prevPercent != (int)(progress * 100))
                     {
-                        this.prevPercent = (int)(p * 100);
+                        this.prevPercent = (int)(progress * 100);
 
                         dStatus = DCommPar.Copy();
                         dStatus.CommParMode = DCommParMode.Status;
                         dStatus.OD.tbl.Clear();
                         dr_odStatus = DCommPar.OD.tbl.Rows[ODPos];
-                        dStatus.OD.AddStatus(dr_odStatus["Index"].ToString(), dr_odStatus["SubIndex"].ToString(), string.Format("Downloading... {0:0}%", p * 100));
+                        dStatus.OD.AddStatus(dr_odStatus["Index"].ToString(), dr_odStatus["SubIndex"].ToString(), string.Format("Downloading... {0:0}%", progress * 100));
                         dStatus.OD.tbl.AcceptChanges();
                         commQueue.Add(dStatus);
                     }
@@ -363,7 +363,7 @@ namespace RalveLin
                         // A positive value means the device confirmed fewer segments than were
                         // sent. The data pointer is moved back by that many 7-byte segments to
                         // resend them.
-                        int numSent = SegNumber - (int)recvCanMsg.bData[1];
+                        int numSent = SegNumber - recvCanMsg.bData[1];
 
 
                         if (numSent > 0)
@@ -401,7 +401,7 @@ namespace RalveLin
                     this.CheckIfAbortedByUser(true);
 
                     canMsg = new CANMsg();
-                    canMsg.Ident = (uint)((int)NodeID | 1536);
+                    canMsg.Ident = (uint)(NodeID | 1536);
                     canMsg.IsTypeExtended = this.DCommPar.IsTypeExtended;
                     canMsg.Length = 8;
                     // 193 is 0xC1, end block download; bits 2 to 4 carry the unused byte count of
@@ -413,8 +413,8 @@ namespace RalveLin
                         // The CRC is sent little-endian in bytes 1 and 2 and is computed over the
                         // string as a whole.
                         ushort CRC = CANOpenCRC.CRC(Value);
-                        canMsg.bData[1] = (byte)(CRC & (UInt16)(0x000000FF));
-                        canMsg.bData[2] = (byte)((CRC & (UInt16)(0x0000FF00)) >> 8);
+                        canMsg.bData[1] = (byte)(CRC & 0x000000FF);
+                        canMsg.bData[2] = (byte)((CRC & 0x0000FF00) >> 8);
                         for (i = 3; i < 8; i++)
                         {
                             canMsg.bData[i] = 0;

@@ -102,24 +102,24 @@ namespace RalveLin
 
                     // Progress reaches the caller as a copy of dCommPar in Status mode, holding a
                     // single status row for this index and subindex.
-                    var dCommPar1 = dCommPar.Copy();
-                    dCommPar1.CommParMode = DCommParMode.Status;
-                    dCommPar1.OD.tbl.Clear();
+                    var dCommParStatus = dCommPar.Copy();
+                    dCommParStatus.CommParMode = DCommParMode.Status;
+                    dCommParStatus.OD.tbl.Clear();
                     var dataRow = dCommPar.OD.tbl.Rows[oDPos];
-                    dCommPar1.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), "Initializing downloading");
-                    dCommPar1.OD.tbl.AcceptChanges();
-                    commQueue.Add(dCommPar1);
+                    dCommParStatus.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), "Initializing downloading");
+                    dCommParStatus.OD.tbl.AcceptChanges();
+                    commQueue.Add(dCommParStatus);
 
                     State = DownLoadingUnicodeStringOverSerialState.BeginDownloading;
                     break;
 
                 case DownLoadingUnicodeStringOverSerialState.BeginDownloading:
-                    int repeats = 0;
+                    int timeout = 0;
                     try
                     {
                         // Takes whichever is larger; e.g. TimeOutMs 500 and TimeOutAtBegin 5000
                         // allow 5000 ms, on top of the fixed 1 s sleep below.
-                        repeats = Math.Max(timeOutMsAtBegin, timeOutMs);
+                        timeout = Math.Max(timeOutMsAtBegin, timeOutMs);
                     }
                     catch
                     {
@@ -130,7 +130,7 @@ namespace RalveLin
 
                     do
                     {
-                        repeats = Wait(mrEvent, repeats);
+                        timeout = Wait(mrEvent, timeout);
 
                         RcvMsg = cANOSMsgQueue.Read();
                     }
@@ -212,13 +212,13 @@ namespace RalveLin
                     {
                         prevPercent = (int)(ratio * 100);
 
-                        dCommPar1 = dCommPar.Copy();
-                        dCommPar1.CommParMode = DCommParMode.Status;
-                        dCommPar1.OD.tbl.Clear();
+                        dCommParStatus = dCommPar.Copy();
+                        dCommParStatus.CommParMode = DCommParMode.Status;
+                        dCommParStatus.OD.tbl.Clear();
                         dataRow = dCommPar.OD.tbl.Rows[oDPos];
-                        dCommPar1.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), string.Format("Downloading... {0:0}%", (ratio * 100)));
-                        dCommPar1.OD.tbl.AcceptChanges();
-                        commQueue.Add(dCommPar1);
+                        dCommParStatus.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), string.Format("Downloading... {0:0}%", (ratio * 100)));
+                        dCommParStatus.OD.tbl.AcceptChanges();
+                        commQueue.Add(dCommParStatus);
                     }
 
                     break;
@@ -241,13 +241,13 @@ namespace RalveLin
                     if ((RcvMsg.Cmd & 0b11100011) == 0b10100010)
                     {
                         segSize = RcvMsg.bData[2];
-                        // n3 is the number of segments to resend. With segNumber 5 and ack 3, two
+                        // segmentsToResend is the number of segments to resend. With segNumber 5 and ack 3, two
                         // segments are rewound: 14 bytes, or 14 - lastUnusedBytes when the last of
                         // them was short.
-                        int n3 = segNumber - RcvMsg.bData[1];
-                        if (n3 > 0)
+                        int segmentsToResend = segNumber - RcvMsg.bData[1];
+                        if (segmentsToResend > 0)
                         {
-                            bytesLeft += (uint)(n3 * 7 - lastUnusedBytes);
+                            bytesLeft += (uint)(segmentsToResend * 7 - lastUnusedBytes);
                             // Sequence numbers restart at 1 in every block.
                             segNumber = 1;
                             State = DownLoadingUnicodeStringOverSerialState.Downloading;
@@ -294,13 +294,13 @@ namespace RalveLin
 
                     State = DownLoadingUnicodeStringOverSerialState.FinishDownloading;
 
-                    dCommPar1 = dCommPar.Copy();
-                    dCommPar1.CommParMode = DCommParMode.Status;
-                    dCommPar1.OD.tbl.Clear();
+                    dCommParStatus = dCommPar.Copy();
+                    dCommParStatus.CommParMode = DCommParMode.Status;
+                    dCommParStatus.OD.tbl.Clear();
                     dataRow = dCommPar.OD.tbl.Rows[oDPos];
-                    dCommPar1.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), "Finishing Downloading");
-                    dCommPar1.OD.tbl.AcceptChanges();
-                    commQueue.Add(dCommPar1);
+                    dCommParStatus.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), "Finishing Downloading");
+                    dCommParStatus.OD.tbl.AcceptChanges();
+                    commQueue.Add(dCommParStatus);
 
                     if (OnSend != null)
                         OnSend(this, SndMsg);
@@ -308,17 +308,17 @@ namespace RalveLin
                     break;
 
                 case DownLoadingUnicodeStringOverSerialState.FinishDownloading:
-                    repeats = 0;
+                    timeout = 0;
                     try
                     {
-                        repeats = Math.Max(timeOutMs, timeOutMsAtEnd);
+                        timeout = Math.Max(timeOutMs, timeOutMsAtEnd);
                     }
                     catch { }
 
                     // A fixed second passes before the end wait begins.
                     Thread.Sleep(1000);
 
-                    Wait(mrEvent, repeats);
+                    Wait(mrEvent, timeout);
                     RcvMsg = cANOSMsgQueue.Read();
 
                     if (RcvMsg.Cmd == 0x80)
@@ -346,18 +346,17 @@ namespace RalveLin
         /// </summary>
         int Wait(ManualResetEvent mre, int timeout)
         {
-            int timeWated = 0;
-            while (timeWated <= timeout)
+            int timeWaited = 0;
+            while (timeWaited <= timeout)
             {
                 CheckIfAbortedByUser(true);
 
                 if (cANOSMsgQueue.Count != 0)
-                    return timeout - timeWated;
+                    return timeout - timeWaited;
 
-                timeWated += 100;
-                bool b = mre.WaitOne(100, false);
-                if (b)
-                    return timeout - timeWated;
+                timeWaited += 100;
+                if (mre.WaitOne(100, false))
+                    return timeout - timeWaited;
             }
 
             State = DownLoadingUnicodeStringOverSerialState.Error;

@@ -164,7 +164,7 @@ namespace RalveLin
 
                 case DownloadingVisibleStringState.Cycle:
                     this.CheckIfAbortedByUser(true);
-                    this.CycleToCyleOrEnd();
+                    this.CycleToCycleOrEnd();
                     break;
             }
         }
@@ -178,7 +178,7 @@ namespace RalveLin
         private void BeginToEndOrCycle()
         {
             CANMsg canMsg = new CANMsg();
-            canMsg.Ident = (uint)((int)NodeID | 1536);
+            canMsg.Ident = (uint)(NodeID | 1536);
             canMsg.IsTypeExtended = this.DCommPar.IsTypeExtended;
             canMsg.Length = 8;
             // 32 is 0x20, initiate segmented download without a size indicated, so bytes 4 to 7
@@ -235,10 +235,10 @@ namespace RalveLin
         /// Sends a download message to the communication partner.
         /// Waits for the confirmation message of the communication partner
         /// </summary>
-        private void CycleToCyleOrEnd()
+        private void CycleToCycleOrEnd()
         {
             CANMsg canMsg = new CANMsg();
-            canMsg.Ident = (uint)((int)NodeID | 1536);
+            canMsg.Ident = (uint)(NodeID | 1536);
             canMsg.IsTypeExtended = this.DCommPar.IsTypeExtended;
             canMsg.Length = 8;
             canMsg.CmdByte = 0;

@@ -85,7 +85,7 @@ namespace RalveLin
                     break;
                 case DownloadingVisibleStringState.Cycle:
                     CheckIfAbortedByUser(true);
-                    CycleToCyleOrEnd();
+                    CycleToCycleOrEnd();
                     break;
                    
             }
@@ -141,7 +141,7 @@ namespace RalveLin
        
         }
         
-        private void CycleToCyleOrEnd()
+        private void CycleToCycleOrEnd()
         {
             //Send Download Cycle Request
             CANOSMsg cANOSMsg = new CANOSMsg();
@@ -175,15 +175,15 @@ namespace RalveLin
                 cANOSMsg.bData[i] = 0;
             }
           
-            int i2 = Math.Min(7, bytesLeft);
-            for (int i = 0; i < i2; i++)
+            int actLength = Math.Min(7, bytesLeft);
+            for (int i = 0; i < actLength; i++)
             {
                 // Each char is cast to byte, so only its low 8 bits are sent. For a 10-character
                 // value, the first segment takes characters 0 to 6 and the second takes 7 to 9.
                 cANOSMsg.bData[i + 1] = (byte)value[value.Length-bytesLeft+i];
             }
 
-            bytesLeft = bytesLeft-i2;
+            bytesLeft = bytesLeft-actLength;
          
             if (OnSend != null) OnSend(this, cANOSMsg);
 

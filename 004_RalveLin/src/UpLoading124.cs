@@ -66,7 +66,7 @@ namespace RalveLin
             CanMsg.Length = 8;
             // 0x40 is the initiate-upload request; Index and SubIndex name the entry the device
             // must answer for.
-            CanMsg.CmdByte = (byte)0x40;
+            CanMsg.CmdByte = 0x40;
             CANMsg CanMsgRes;
 
             int index = CTool.HexToInt(CTool.ToString(this.DCommPar.OD.tbl.Rows[ODPos]["Index"]));
@@ -96,7 +96,7 @@ namespace RalveLin
 
             // 0x80 is an abort from the device; the abort code in the data bytes is turned into
             // the user-facing Message before throwing.
-            if (CanMsgRes.CmdByte == (byte)0x80)
+            if (CanMsgRes.CmdByte == 0x80)
             {
                 State = UpLoading124State.Abort;
                 Message = this.DCommPar.GetCANOpenAbortCode(CanMsgRes.UInt32);
@@ -160,7 +160,7 @@ namespace RalveLin
                 // Types not listed pass without a size check, and the second switch then leaves
                 // Value unchanged.
                 default:
-                    break; ;
+                    break;
             }
 
             switch (odDataType)

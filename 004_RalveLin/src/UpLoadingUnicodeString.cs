@@ -310,8 +310,8 @@ namespace RalveLin
                     // CRC is carried little-endian in bytes 1 and 2.
                     UInt16 crc = (UInt16)((CanMsgRes.bData[2] << 8) | CanMsgRes.bData[1]);
 
-                    UInt16 crcCalulated = CANOpenCRC.CRC(Value);
-                    if (crc != crcCalulated)
+                    UInt16 crcCalculated = CANOpenCRC.CRC(Value);
+                    if (crc != crcCalculated)
                     {
                         Message = this.DCommPar.GetCANOpenAbortCode(CanMsgRes.UInt32);
                         {

@@ -70,7 +70,7 @@ namespace RalveLin
 
                 case UpLoadingVisibleStringState.Cycle:
                     this.CheckIfAbortedByUser(true);
-                    CycleToCyleOrEnd();
+                    CycleToCycleOrEnd();
                     break;
             }
         }
@@ -157,7 +157,7 @@ namespace RalveLin
             }
         }
 
-        private void CycleToCyleOrEnd()
+        private void CycleToCycleOrEnd()
         {
             CANMsg CanMsg = new CANMsg();
             CanMsg.Ident = (UInt32)(NodeID | 0x600);
@@ -285,11 +285,11 @@ namespace RalveLin
             throw new TimeoutException("Time Out!");
         }
 
-        private void CheckIfAbortedByUser(bool sendAbortMEssage)
+        private void CheckIfAbortedByUser(bool sendAbortMessage)
         {
             if (this.DCommPar.IsAborted != DCommParAbort.NoAbort)
             {
-                if (sendAbortMEssage)
+                if (sendAbortMessage)
                 {
                     CANMsg CanMsg = DCANOpen.GetAbortMessage(NodeID, DCANOpen.AbortMessage.General, ExpectedIndex, ExpectedSubindex);
                     if (OnSend != null)

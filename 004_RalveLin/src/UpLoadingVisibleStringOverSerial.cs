@@ -35,13 +35,13 @@ namespace RalveLin
         /// </summary>
         bool toggleBit = true;
 
-        public UpLoadingVisibleStringOverSerial(DCommPar DCommPar, int ODPos, int NodeID, ManualResetEvent MrEvent, CANOSMsgQueue cANOSMSgQueue)
+        public UpLoadingVisibleStringOverSerial(DCommPar DCommPar, int ODPos, int NodeID, ManualResetEvent MrEvent, CANOSMsgQueue cANOSMsgQueue)
         {
             this.DCommPar = DCommPar;
             this.ODPos = ODPos;
             this.NodeID = NodeID;
             this.MrEvent = MrEvent;
-            this.cANOSMsgQueue = cANOSMSgQueue;
+            this.cANOSMsgQueue = cANOSMsgQueue;
             // Timeouts are read from the dictionary row once per instance, in milliseconds.
             timeOutMs = CTool.ToInt(DCommPar.OD.tbl.Rows[ODPos]["TimeOutMs"]);
             timeOutMsAtBegin = CTool.ToInt(DCommPar.OD.tbl.Rows[ODPos]["TimeOutAtBegin"]);
@@ -71,7 +71,7 @@ namespace RalveLin
                     break;
                 case UpLoadingVisibleStringOverSerialState.Cycle:
                     CheckIfAbortedByUser(true);
-                    CycleToCyleOrEnd();
+                    CycleToCycleOrEnd();
                     break;
             }
         }
@@ -118,9 +118,9 @@ namespace RalveLin
             {
                 // With bit 0 (size indicated) set, bits 2-3 hold the count of unused bytes among
                 // data bytes 4-7: bits 3..2 = 01 gives 4 - 0 - 1 = 3 characters. Else all 4 count.
-                int n = CANOSMsgReceived.GetDataBit(0, 0) == 0 ? 4 : 4 - CANOSMsgReceived.GetDataBit(0, 3) * 2 - CANOSMsgReceived.GetDataBit(0, 2);
+                int numOfValueBytes = CANOSMsgReceived.GetDataBit(0, 0) == 0 ? 4 : 4 - CANOSMsgReceived.GetDataBit(0, 3) * 2 - CANOSMsgReceived.GetDataBit(0, 2);
                 Value = "";
-                for (int i = 0; i < n; i++)
+                for (int i = 0; i < numOfValueBytes; i++)
                 {
                     Value += ((char)CANOSMsgReceived.bData[4 + i]).ToString();
                 }
@@ -134,7 +134,7 @@ namespace RalveLin
             return;
         }
 
-        void CycleToCyleOrEnd() // or end
+        void CycleToCycleOrEnd() // or end
         {
             CANOSMsg CANOSMsg = new CANOSMsg();
             CANOSMsg.Ident = (uint)(NodeID + 0x600);

@@ -159,11 +159,11 @@ namespace RalveLin
             throw new TimeoutException("Time Out!");
         }
 
-        private void CheckIfAbortedByUser(bool sendAbortMEssage)
+        private void CheckIfAbortedByUser(bool sendAbortMessage)
         {
             if (dCommPar.IsAborted != DCommParAbort.NotAborted)
             {
-                if (sendAbortMEssage)
+                if (sendAbortMessage)
                 {
                     CANOSMsg cANOSMsg = DCANOpenOverSerial.GetAbortMessage(nodeID, DCANOpen.AbortMessage.General, expectedIndex, expectedSubindex);
 

@@ -214,7 +214,7 @@ namespace RalveLin
             // still close the block below.
             if ((cANOSResponseMsg.Cmd & 0x7f) == segNumber)
             {
-                uint tmpBytesLeft = bytesLeft; 
+                uint prevBytesLeft = bytesLeft; 
                 if (bytesLeft > 0)
                 {
                     int ch = 1;
@@ -233,7 +233,7 @@ namespace RalveLin
                 {
                     lastUnusedBytes = 0;
                 }
-                lastUploadedBytes = lastUploadedBytes + tmpBytesLeft - bytesLeft;
+                lastUploadedBytes = lastUploadedBytes + prevBytesLeft - bytesLeft;
                 segNumber++;
             }
 
@@ -255,7 +255,7 @@ namespace RalveLin
             CANOSMsg cANOSMsg = new CANOSMsg();
             cANOSMsg.Ident = (uint)(nodeID |     DCANOpenOverSerial.NodeIDNumber.SDORequest);
             cANOSMsg.Length = 8;
-            cANOSMsg.Cmd =  (byte)0xa2;
+            cANOSMsg.Cmd = 0xa2;
             
             cANOSMsg.bData[1] = segNumber;
             cANOSMsg.bData[2] = BLOCKSIZE;
@@ -266,20 +266,20 @@ namespace RalveLin
             }
             if (OnSend != null) OnSend(this, cANOSMsg);
             // This is the fraction done: 100 bytes with 44 left gives 0.56, reported as 56%.
-            float percent = totalNumberOfBytesToUpload == 0 ? 1 : (float)(totalNumberOfBytesToUpload - bytesLeft) / (float)totalNumberOfBytesToUpload;
+            float progress = totalNumberOfBytesToUpload == 0 ? 1 : (float)(totalNumberOfBytesToUpload - bytesLeft) / (float)totalNumberOfBytesToUpload;
             
             // A status entry is queued only when the whole percent changes. prevPercent starts at
             // -1, so the first confirm always reports.
-            if (prevPercent != (int)(percent * 100))
+            if (prevPercent != (int)(progress * 100))
             {
-                prevPercent = (int)(percent * 100);
-                DCommPar dCommProGressPar = dCommPar.Copy();
-                dCommProGressPar.CommParMode = DCommParMode.Status;
-                dCommProGressPar.OD.tbl.Clear();
+                prevPercent = (int)(progress * 100);
+                DCommPar dCommParStatus = dCommPar.Copy();
+                dCommParStatus.CommParMode = DCommParMode.Status;
+                dCommParStatus.OD.tbl.Clear();
                 DataRow dataRow = dCommPar.OD.tbl.Rows[oDPos];
-                dCommProGressPar.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), string.Format("Uploading... {0:0}%", (percent * 100))); 
-                dCommProGressPar.OD.tbl.AcceptChanges(); 
-                commQueue.Add(dCommProGressPar); 
+                dCommParStatus.OD.AddStatus(dataRow["Index"].ToString(), dataRow["SubIndex"].ToString(), string.Format("Uploading... {0:0}%", (progress * 100))); 
+                dCommParStatus.OD.tbl.AcceptChanges(); 
+                commQueue.Add(dCommParStatus); 
             }
 
 
@@ -290,7 +290,7 @@ namespace RalveLin
                 segNumber = 1;
                 lastUploadedBytes = 0;
 
-                State = State = UpLoadingUnicodeStringOverSerialState.Uploading;
+                State = UpLoadingUnicodeStringOverSerialState.Uploading;
             }
             else
             {
@@ -312,10 +312,10 @@ namespace RalveLin
                 if (useCRC)
                 {
                     // The CRC arrives low byte first, so bytes 0x34 then 0x12 give 0x1234.
-                    ushort readCRCC = (ushort)((cANOSResponseMsg.bData[2] << 8) | cANOSResponseMsg.bData[1]);
+                    ushort readCRC = (ushort)((cANOSResponseMsg.bData[2] << 8) | cANOSResponseMsg.bData[1]);
                     ushort countedCRC = CANOpenCRC.CRC(Value);
 
-                    if (readCRCC != countedCRC)
+                    if (readCRC != countedCRC)
                     {
                         Message = dCommPar.GetCANOpenAbortCode(cANOSResponseMsg.UInt32);
                         throw new Exception("Bad CRC!");
