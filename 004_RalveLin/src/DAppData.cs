@@ -617,7 +617,7 @@ namespace RalveLin
         /// Opens xml file that represents most of the SDT-system's data.
         /// </summary>
         /// <param name="filename">Name of the file.</param>
-        /// <param name="saveMode">SystemScriptSave enumeration value.</param>
+        /// <param name="saveMode">SystemSaveMode enumeration value.</param>
         /// <param name="errorMessage">Returns error description on failure.</param>
         /// <param name="parentComponent">Device or Drive Unit to be saved/loaded into.</param>
         /// <returns>True when successfull.</returns>
@@ -1309,12 +1309,12 @@ namespace RalveLin
                     board.PortNumbers = HardwarePortNo[i].ToArray();
                 }
 
-                List<int> validNumberOfPorts = new List<int>();
+                List<int> boardsWithChangedNumberOfPorts = new List<int>();
                 for (int k = 0; k < this.FSystem.Boards.Count; ++k)
                 {
                     if (HardwarePortNo[k].Count != 0)
                     {
-                        string s = this.FSystem.Boards[k].NumberOfPorts;
+                        string loadedNumberOfPorts = this.FSystem.Boards[k].NumberOfPorts;
                         string errors;
                         this.FSystem.Boards[k].HardwarePorts.Add(
                             HardwarePortNo[k][0],
@@ -1327,9 +1327,9 @@ namespace RalveLin
                             errorMessage += String.Format("{0}\n\n", errors);
                         }
 
-                        if (this.FSystem.Boards[k].NumberOfPorts != s)
+                        if (this.FSystem.Boards[k].NumberOfPorts != loadedNumberOfPorts)
                         {
-                            validNumberOfPorts.Add(k);
+                            boardsWithChangedNumberOfPorts.Add(k);
                             int max = int.Parse(this.FSystem.Boards[k].NumberOfPorts);
                             for (int j = 1; j < max; ++j)
                             {
@@ -1359,27 +1359,27 @@ namespace RalveLin
 
                 for (int k = 0; k < this.FSystem.Boards.Count; ++k)
                 {
-                    DBoard b = this.FSystem.Boards[k];
+                    DBoard board = this.FSystem.Boards[k];
                     if (DBoard.GetFilterTypeOfBoardType(oldTypes[k])
                         != DBoard.GetFilterTypeOfBoardType(this.FSystem.Boards[k].Type)
-                        || validNumberOfPorts.Contains(k))
+                        || boardsWithChangedNumberOfPorts.Contains(k))
                     {
                         // reset global filter settings only if needed
                         bool sameSettings = this.FSystem.Boards[k].AreFilterSettingsDefault();
 
                         // reset filter
-                        b.ResetBoardFilterSettings();
+                        board.ResetBoardFilterSettings();
 
                         // notify only if needed
                         if (!sameSettings && this.OnBoardTypeChanged != null)
                         {
                             BoardTypeChangeEventArgs e =
-                                new BoardTypeChangeEventArgs(b.Name, oldTypes[k], b.Type);
+                                new BoardTypeChangeEventArgs(board.Name, oldTypes[k], board.Type);
                             this.OnBoardTypeChanged(this, e);
                         }
                     }
 
-                    b.ApplyLoadedFilterSettingsToPorts();
+                    board.ApplyLoadedFilterSettingsToPorts();
                 }
 
                 for (int k = 0; k < this.FSystem.Boards.Count; ++k)
@@ -1680,7 +1680,7 @@ namespace RalveLin
             DataTable tblTraceModes = dtsResult.Tables[TraceModesTablename];
 
             // Save only an specific Trace. Skip this section for other saving modes.
-            for (int control = 0; control < this.FSystem.Controls.Count; ++control)
+            for (int controlIndex = 0; controlIndex < this.FSystem.Controls.Count; ++controlIndex)
             {
                 if (savingSystemSaveMode != SystemSaveMode.DriveUnit &&
                     savingSystemSaveMode != SystemSaveMode.Device &&
@@ -1689,15 +1689,15 @@ namespace RalveLin
                     savingSystemSaveMode != SystemSaveMode.Trace ||
                     (savingSystemSaveMode == SystemSaveMode.DriveUnit && 
                         controlIDs.Contains(
-                            this.FSystem.Controls[control].ID.ToUpper()) ||
+                            this.FSystem.Controls[controlIndex].ID.ToUpper()) ||
                     savingSystemSaveMode == SystemSaveMode.Device && 
                         controlIDs.Contains(
-                            this.FSystem.Controls[control].ID.ToUpper()) ||
-                    saveForTrace && control == indexOfControlToSave))
+                            this.FSystem.Controls[controlIndex].ID.ToUpper()) ||
+                    saveForTrace && controlIndex == indexOfControlToSave))
                 {
-                    if (this.FSystem.Controls[control].Type == ControlType.Trace)
+                    if (this.FSystem.Controls[controlIndex].Type == ControlType.Trace)
                     {
-                        DTrace trace = (DTrace)this.FSystem.Controls[control];
+                        DTrace trace = (DTrace)this.FSystem.Controls[controlIndex];
                         tblTraceChannels.Merge(trace.Channels.ConvertToDataTable());
                         tblTraceChannelGroups.Merge(trace.TCGroups);
                         tblTraceSamples.Merge(trace.Samples.ConvertToDataTable());
@@ -1716,7 +1716,7 @@ namespace RalveLin
 
             for (int i = 0; i < this.FSystem.Controls.Count; ++i)
             {
-                if ((int)this.FSystem.Controls[i].Type != 0) // NotSupported
+                if (this.FSystem.Controls[i].Type != ControlType.ReaderWriter) // NotSupported
                 {
                     if (savingSystemSaveMode != SystemSaveMode.DriveUnit &&
                         savingSystemSaveMode != SystemSaveMode.Device &&
@@ -2151,7 +2151,7 @@ namespace RalveLin
         /// Saves xml file that represents most of the SDT-system's data.
         /// </summary>
         /// <param name="filename">File name to save data to.</param>
-        /// <param name="saving">SystemScriptSave enumeration value.</param>
+        /// <param name="saving">SystemSaveMode enumeration value.</param>
         /// <param name="component">Component to be saved.</param>
         public void Save(string filename, SystemSaveMode saving, DComponent component)
         {

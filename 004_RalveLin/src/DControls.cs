@@ -157,15 +157,15 @@ namespace RalveLin
             {
                 int c = 0;
 
-                List<DControlsAndDevicesData> controls = FSystem.ControlsAndDevices.SelectControls(forDevice.ID);
+                List<DControlsAndDevicesData> controlLinks = FSystem.ControlsAndDevices.SelectControls(forDevice.ID);
 
                 while (true)
                 {
                     result = string.Format("{0} {1}", prefix, ++c);
                     var ok = true;
-                    for (int rr = 0; rr < controls.Count; rr++)
+                    for (int rr = 0; rr < controlLinks.Count; rr++)
                     {
-                        DControlsAndDevicesData cad = controls[rr];
+                        DControlsAndDevicesData cad = controlLinks[rr];
                         if (this[cad.ControlID].Name == result)
                         {
                             ok = false;

@@ -78,48 +78,46 @@ public class DDevices
 					throw new Exception(string.Format("Device ID \"{0}\" already exists.", ID));
 				}
 			}
-			DDevice DDevice2 = new DDevice(FSystem, ID, Name);
+			DDevice device = new DDevice(FSystem, ID, Name);
 			// The device is started before it enters the list, so a failing Start leaves the list
 			// unchanged.
-			DDevice2.Start();
-			DeviceList.Add(DDevice2);
-			return DDevice2;
+			device.Start();
+			DeviceList.Add(device);
+			return device;
 		}
 	}
 
 	public DDevice Add(DDriveUnit dUnit, DDriveUnitsAndDevices unitAndDevices)
 	{
-		string text;
+		string name;
 		lock (DeviceList.SyncRoot)
 		{
 			// Picks the lowest free "Device N" name among devices already linked to this drive
 			// unit, starting at "Device 1". With "Device 1" and "Device 3" taken, N goes 1, 2 and
 			// stops at 2. Names on other drive units are not checked.
-			List<DDriveUnitsAndDevicesData> list = unitAndDevices.SelectDevices(dUnit.ID);
-			int num = 0;
-			bool flag;
+			List<DDriveUnitsAndDevicesData> deviceLinks = unitAndDevices.SelectDevices(dUnit.ID);
+			int number = 0;
+			bool unique;
 			do
 			{
-				string text2 = "Device ";
-				int num2 = ++num;
-				text = text2 + num2;
-				flag = true;
-				for (int i = 0; i < list.Count; i++)
+				name = "Device " + ++number;
+				unique = true;
+				for (int i = 0; i < deviceLinks.Count; i++)
 				{
-					DDriveUnitsAndDevicesData dDriveUnitsAndDevicesData = list[i];
+					DDriveUnitsAndDevicesData dDriveUnitsAndDevicesData = deviceLinks[i];
 					// Throws if a linked device ID is not in this list, since the string indexer
 					// throws instead of returning null.
-					if (this[dDriveUnitsAndDevicesData.DeviceID].Name == text)
+					if (this[dDriveUnitsAndDevicesData.DeviceID].Name == name)
 					{
-						flag = false;
+						unique = false;
 					}
 				}
 			}
-			while (!flag);
+			while (!unique);
 		}
 		// Add is called after this lock is released and takes it again, so another thread can take
 		// the same name between the two.
-		return Add(Guid.NewGuid().ToString().ToUpper(), text);
+		return Add(Guid.NewGuid().ToString().ToUpper(), name);
 	}
 
 	public void Stop()
@@ -253,11 +251,11 @@ public class DDevices
 	{
 		// Device IDs on the bus are read before the lock is taken, so links changed meanwhile can
 		// be missed or stale.
-		DDevicesAndBusesData[] array = FSystem.DevicesAndBuses.SelectDevices(busID);
-		List<string> list = new List<string>();
-		for (int i = 0; i < array.Length; i++)
+		DDevicesAndBusesData[] busLinks = FSystem.DevicesAndBuses.SelectDevices(busID);
+		List<string> deviceIDsOnBus = new List<string>();
+		for (int i = 0; i < busLinks.Length; i++)
 		{
-			list.Add(array[i].DeviceID);
+			deviceIDsOnBus.Add(busLinks[i].DeviceID);
 		}
 		lock (DeviceList.SyncRoot)
 		{
@@ -266,12 +264,11 @@ public class DDevices
 			// bus; otherwise false.
 			if (commParType == DCommParType.OD || commParType == DCommParType.SMA)
 			{
-				int num;
-				for (num = 0; num < DeviceList.Count; num++)
+				for (int i = 0; i < DeviceList.Count; i++)
 				{
-					if (((DDevice)DeviceList[num]).ID == DCommPar.DeviceID && list.IndexOf(DCommPar.DeviceID) != -1)
+					if (((DDevice)DeviceList[i]).ID == DCommPar.DeviceID && deviceIDsOnBus.IndexOf(DCommPar.DeviceID) != -1)
 					{
-						return ((DDevice)DeviceList[num]).AddCommPar(DCommPar);
+						return ((DDevice)DeviceList[i]).AddCommPar(DCommPar);
 					}
 				}
 				return false;
@@ -285,7 +282,7 @@ public class DDevices
 				{
 					for (int j = 0; j < DeviceList.Count; j++)
 					{
-						if (((DDevice)DeviceList[j]).ID == DCommPar.DeviceID && list.IndexOf(DCommPar.DeviceID) != -1)
+						if (((DDevice)DeviceList[j]).ID == DCommPar.DeviceID && deviceIDsOnBus.IndexOf(DCommPar.DeviceID) != -1)
 						{
 							return ((DDevice)DeviceList[j]).AddCommPar(DCommPar);
 						}
@@ -295,7 +292,7 @@ public class DDevices
 				for (int k = 0; k < DeviceList.Count; k++)
 				{
 					DDevice DDevice = (DDevice)DeviceList[k];
-					if (list.IndexOf(DDevice.ID) != -1)
+					if (deviceIDsOnBus.IndexOf(DDevice.ID) != -1)
 					{
 						DDevice.SetPDO(DCommPar.PDO.CobID, DCommPar.PDO.Data, DCommPar.TimeStamp, DCommPar.IsTypeExtended);
 					}
@@ -309,7 +306,7 @@ public class DDevices
 				{
 					for (int l = 0; l < DeviceList.Count; l++)
 					{
-						if (((DDevice)DeviceList[l]).ID == DCommPar.DeviceID && list.IndexOf(DCommPar.DeviceID) != -1)
+						if (((DDevice)DeviceList[l]).ID == DCommPar.DeviceID && deviceIDsOnBus.IndexOf(DCommPar.DeviceID) != -1)
 						{
 							return ((DDevice)DeviceList[l]).AddCommPar(DCommPar);
 						}
@@ -318,10 +315,10 @@ public class DDevices
 				}
 				for (int m = 0; m < DeviceList.Count; m++)
 				{
-					DDevice DDevice2 = (DDevice)DeviceList[m];
-					if (list.IndexOf(DDevice2.ID) != -1)
+					DDevice device = (DDevice)DeviceList[m];
+					if (deviceIDsOnBus.IndexOf(device.ID) != -1)
 					{
-						DDevice2.SetRTR(DCommPar.RTR.CobID, DCommPar.RTR.Length, DCommPar.TimeStamp, DCommPar.IsTypeExtended);
+						device.SetRTR(DCommPar.RTR.CobID, DCommPar.RTR.Length, DCommPar.TimeStamp, DCommPar.IsTypeExtended);
 					}
 				}
 				return true;

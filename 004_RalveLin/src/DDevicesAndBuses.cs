@@ -61,9 +61,9 @@ namespace RalveLin
             {
                 for (int rr = 0; rr < DevicesAndBusesList.Count; rr++)
                 {
-                    DDevicesAndBusesData device = DevicesAndBusesList[rr];
+                    DDevicesAndBusesData link = DevicesAndBusesList[rr];
                     // Throws when the device and bus are already linked.
-                    if ((device.DeviceID == DeviceID) & (device.BusID == BusID))
+                    if ((link.DeviceID == DeviceID) & (link.BusID == BusID))
                     {
                         throw new Exception("Bus already added to the device.");
                     }
@@ -91,8 +91,8 @@ namespace RalveLin
                 // checked.
                 for (int rr = DevicesAndBusesList.Count - 1; rr >= 0; rr--)
                 {
-                    DDevicesAndBusesData device = DevicesAndBusesList[rr];
-                    if ((device.DeviceID == DeviceID) && (device.BusID == BusID))
+                    DDevicesAndBusesData link = DevicesAndBusesList[rr];
+                    if ((link.DeviceID == DeviceID) && (link.BusID == BusID))
                     {
                         DDevicesAndBusesData dd = DevicesAndBusesList[rr];
                         linkedDevice.PropertyChanged -= linkedBus.device_PropertyChanged;

@@ -206,12 +206,12 @@ namespace RalveLin
             XElement driveUnitXElement = new XElement("DriveUnit");
             driveUnitXElement.SetAttributeValue("name", this.Name);
 
-            List<DDriveUnitsAndDevicesData> DDriveUnitsAndDevices = System.DriveUnitsAndDevices.SelectDevices(this.ID);
+            List<DDriveUnitsAndDevicesData> deviceLinks = System.DriveUnitsAndDevices.SelectDevices(this.ID);
 
-            for (int i = 0; i < DDriveUnitsAndDevices.Count; i++)
+            for (int i = 0; i < deviceLinks.Count; i++)
             {
-                XElement deviceXElement = System.Devices[DDriveUnitsAndDevices[i].DeviceID].GetRawDeviceXml();
-                deviceXElement.SetAttributeValue("name", System.Devices[DDriveUnitsAndDevices[i].DeviceID].Name);
+                XElement deviceXElement = System.Devices[deviceLinks[i].DeviceID].GetRawDeviceXml();
+                deviceXElement.SetAttributeValue("name", System.Devices[deviceLinks[i].DeviceID].Name);
                 driveUnitXElement.Add(deviceXElement);
             }
 
@@ -385,7 +385,7 @@ namespace RalveLin
             {
                 return model.Keys
                     .FirstOrDefault(g => g == groupName) != null &&
-                    model[groupName].Cast<DriveUnitGroupEntry>()
+                    model[groupName]
                     .Any(e => e.DeviceName == deviceName &&
                          e.Index == index &&
                          e.SubIndex == subIndex);

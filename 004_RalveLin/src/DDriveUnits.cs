@@ -96,20 +96,20 @@ namespace RalveLin
             lock (DriveUnitList.SyncRoot)
             {
                 int i = DriveUnitList.Count;
-                bool found;
+                bool unique;
                 do
                 {
                     name = "Drive Unit " + (++i).ToString();
-                    found = true;
+                    unique = true;
                     for (int ii = 0; ii < DriveUnitList.Count; ii++)
                     {
                         if (((DDriveUnit)DriveUnitList[ii]).Name == name)
                         {
-                            found = false;
+                            unique = false;
                         }
                     }
                 }
-                while (!found);
+                while (!unique);
             }
 
             return Add(Guid.NewGuid().ToString().ToUpper(), name);

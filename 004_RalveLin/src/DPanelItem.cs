@@ -267,11 +267,11 @@ Run(PanelItem)";
 					throw new Exception(string.Format("DriveUnit \"{0}\" does not exist!", DriveUnitName));
 				}
 
-				var driveUndsAndDevices = system.DriveUnitsAndDevices.SelectDevices(driveUnit.ID);
+				var driveUnitsAndDevices = system.DriveUnitsAndDevices.SelectDevices(driveUnit.ID);
 
-				for (int driveUndsAndDevicesIdx = 0; driveUndsAndDevicesIdx < driveUndsAndDevices.Count; driveUndsAndDevicesIdx++)
+				for (int driveUnitsAndDevicesIdx = 0; driveUnitsAndDevicesIdx < driveUnitsAndDevices.Count; driveUnitsAndDevicesIdx++)
 				{
-					var testDevice = system.Devices[driveUndsAndDevices[driveUndsAndDevicesIdx].DeviceID];
+					var testDevice = system.Devices[driveUnitsAndDevices[driveUnitsAndDevicesIdx].DeviceID];
 
 					if (testDevice.Name == this.DeviceName)
 					{

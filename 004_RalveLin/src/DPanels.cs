@@ -114,8 +114,6 @@ namespace RalveLin
 		 {
 			  lock(PanelList.SyncRoot)
 			  {
-				   DPanel item;
-				   item = (DPanel)PanelList[index];
 				   PanelList.RemoveAt(index);
 			  }
 		 }

@@ -81,8 +81,7 @@ namespace RalveLin
 			dataRow["Load"] = "";
 			dataRow["LoadRemarks"] = "";
 			dataRow["Tester"] = "";
-			DateTime dt = DateTime.Now;
-			dataRow["DateTimeOfTest"] = dt;
+			dataRow["DateTimeOfTest"] = DateTime.Now;
 
 			dataRow.EndEdit();
 			tblTestSpecifications.Rows.Add(dataRow);
