@@ -321,7 +321,7 @@ namespace RalveLin
         public static double ToDouble(object value)
         {
             // An empty string is checked first so it gives 0 instead of a FormatException.
-            if (value as string is string v && string.IsNullOrEmpty(v))
+            if (value is string v && string.IsNullOrEmpty(v))
             {
                 return 0;
             }
@@ -352,7 +352,7 @@ namespace RalveLin
             String NumberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             if (value == System.DBNull.Value)
             {
-                return (float)0;
+                return 0;
             }
             value = value.ToString().Replace(".", NumberDecimalSeparator).Replace(",", NumberDecimalSeparator);
             return Convert.ToSingle(value);
@@ -366,7 +366,7 @@ namespace RalveLin
             String NumberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             if (value == System.DBNull.Value || value == null)
             {
-                return (float)0;
+                return 0;
             }
             float sValue;
 
@@ -478,14 +478,14 @@ namespace RalveLin
         {
             string[] cols;
             cols = SavedColumns.Split('|');
-            string[] coloper;
+            string[] columnParts;
             for (int i = 0; i < Grid.Columns.Count; i++)
             {
                 try
                 {
-                    coloper = cols[i].Split(';');
-                    Grid.Columns[i].DisplayIndex = Convert.ToInt32(coloper[0]);
-                    Grid.Columns[i].Width = Convert.ToInt32(coloper[1]);
+                    columnParts = cols[i].Split(';');
+                    Grid.Columns[i].DisplayIndex = Convert.ToInt32(columnParts[0]);
+                    Grid.Columns[i].Width = Convert.ToInt32(columnParts[1]);
                 }
                 catch { /* nothing to do */ }
             }
@@ -527,13 +527,12 @@ namespace RalveLin
 
             using (DataView dv = new DataView(tbl))
             {
-                string tmp = FieldName + " " + Direction;
-                dv.Sort = tmp;
-                using (DataTable tbl2 = dv.ToTable())
+                dv.Sort = FieldName + " " + Direction;
+                using (DataTable sortedTable = dv.ToTable())
                 {
                     {
                         tbl.Clear();
-                        tbl.Merge(tbl2);
+                        tbl.Merge(sortedTable);
                     }
                     tbl.AcceptChanges();
                 }
@@ -925,8 +924,8 @@ namespace RalveLin
                 case SMADataType.REAL32:
                     {
                         value = Convert.ToInt32(data);
-                        UInt32SingleUnion switchTest = new UInt32SingleUnion((UInt32)value);
-                        return ToString(switchTest.AsSingle);
+                        UInt32SingleUnion bits = new UInt32SingleUnion((UInt32)value);
+                        return ToString(bits.AsSingle);
                     }
                 case SMADataType.UNSIGNED32:
                     {
@@ -973,8 +972,8 @@ namespace RalveLin
                 case SMADataType.REAL32:
                     {
                         Single singleValue = ToSingle(data);
-                        UInt32SingleUnion switchTest = new UInt32SingleUnion(singleValue);
-                        return ((int)switchTest.AsUInt32).ToString();
+                        UInt32SingleUnion bits = new UInt32SingleUnion(singleValue);
+                        return ((int)bits.AsUInt32).ToString();
                     }
             }
             return data;
@@ -1304,7 +1303,7 @@ namespace RalveLin
         {
             long retVal = long.Parse(value);
             long comparator = 1;
-            long comparator2 = comparator << bitIndex;
+            long bitMask = comparator << bitIndex;
             long maxValOfDataType = MaxValueOfDataType(dataType);
 
             // The shifted bit is compared against the type's maximum to detect the sign bit. For
@@ -1331,11 +1330,11 @@ namespace RalveLin
             {
                 if (bitValue)
                 {
-                    retVal = retVal | comparator2; //high
+                    retVal = retVal | bitMask; //high
                 }
                 else
                 {
-                    retVal = retVal & ~comparator2; //low
+                    retVal = retVal & ~bitMask; //low
                 }
             }
 
@@ -1444,7 +1443,7 @@ namespace RalveLin
         {
             long retVal = long.Parse(value);
             long comparator = 1;
-            long comparator2 = comparator << bitIndex;
+            long bitMask = comparator << bitIndex;
             long maxValOfDataType = MaxValueOfDataType(dataType);
 
             if (CTool.IsSignedDataType(dataType) && (comparator << bitIndex) > maxValOfDataType)
@@ -1456,7 +1455,7 @@ namespace RalveLin
                 return 0;
             }
 
-            if ((retVal & comparator2) != 0)
+            if ((retVal & bitMask) != 0)
             {
                 return 1; //high
             }
@@ -1532,21 +1531,21 @@ namespace RalveLin
             try
             {
                 string NumberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-                int m = CTool.ToInt(s.Substring(0, 2)) * 60;
-                m = m + CTool.ToInt(s.Substring(3, 2));
-                string tmp = s.Substring(6, 3);
-                tmp = tmp + s.Substring(10, 6);
+                int seconds = CTool.ToInt(s.Substring(0, 2)) * 60;
+                seconds = seconds + CTool.ToInt(s.Substring(3, 2));
+                string fraction = s.Substring(6, 3);
+                fraction = fraction + s.Substring(10, 6);
                 // With all fraction digits zero the result is the whole seconds alone, with no
                 // separator.
-                tmp = tmp.TrimEnd('0');
+                fraction = fraction.TrimEnd('0');
                 string t = "";
-                if (tmp == "")
+                if (fraction == "")
                 {
-                    t = String.Format("{0}", m);
+                    t = String.Format("{0}", seconds);
                 }
                 else
                 {
-                    t = String.Format("{0}{1}{2}", m, NumberDecimalSeparator, tmp);
+                    t = String.Format("{0}{1}{2}", seconds, NumberDecimalSeparator, fraction);
                 }
                 return t;
             }
@@ -1565,10 +1564,10 @@ namespace RalveLin
         public static double GetTimeMsFromTimeFormatForTrace(string s)
         {
             string NumberDecimalSeparator = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-            int idx1 = s.IndexOf(":");
-            return CTool.ToDouble(s.Substring(0, idx1)) * 60000
-                 + CTool.ToDouble(s.Substring(idx1 + 1, 2)) * 1000
-                 + CTool.ToDouble(s.Substring(idx1 + 1 + 2 + 1, s.Length - (idx1 + 1 + 2 + 1)).Replace(CTool.SUB_MILLI_SECOND_SEPARATOR, NumberDecimalSeparator)); ;
+            int colonIndex = s.IndexOf(":");
+            return CTool.ToDouble(s.Substring(0, colonIndex)) * 60000
+                 + CTool.ToDouble(s.Substring(colonIndex + 1, 2)) * 1000
+                 + CTool.ToDouble(s.Substring(colonIndex + 1 + 2 + 1, s.Length - (colonIndex + 1 + 2 + 1)).Replace(CTool.SUB_MILLI_SECOND_SEPARATOR, NumberDecimalSeparator));
         }
 
         /// <summary>
@@ -1652,18 +1651,18 @@ namespace RalveLin
             }
 
             String valuestring = aValue.ToString("0." + new String('0', rangeLength) + "E00");
-            string sv = valuestring.Substring(0, valuestring.IndexOf('E'));
-            string rangeEnding = valuestring.Substring(valuestring.IndexOf('E'));
+            string mantissa = valuestring.Substring(0, valuestring.IndexOf('E'));
+            string exponent = valuestring.Substring(valuestring.IndexOf('E'));
 
             //Remove extra zeroes at the end of the value
-            int svLength = sv.Length;
+            int mantissaLength = mantissa.Length;
             // Mantissa trailing zeros and separator are stripped; the exponent part is re-appended
             // unchanged. For example, "1.2000E03" becomes "1.2E03".
-            while (sv.Substring(0, svLength).EndsWith("0") || sv.Substring(0, svLength).EndsWith(decimalSeparator))
+            while (mantissa.Substring(0, mantissaLength).EndsWith("0") || mantissa.Substring(0, mantissaLength).EndsWith(decimalSeparator))
             {
-                svLength--;
+                mantissaLength--;
             }
-            return sv.Substring(0, svLength) + rangeEnding;
+            return mantissa.Substring(0, mantissaLength) + exponent;
         }
 
         /// <summary>

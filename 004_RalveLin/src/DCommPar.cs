@@ -139,11 +139,11 @@ namespace RalveLin
 
                     // Left-pads the hex text to eight digits and adds "0x". For example, 0x6090040
                     // becomes "0x06090040".
-                    string n = AbortCode.ToString("X"); string m = "00000000"; n = "0x" + m.Substring(0, 8 - n.Length) + n;
+                    string hexCode = AbortCode.ToString("X"); hexCode = "0x" + "00000000".Substring(0, 8 - hexCode.Length) + hexCode;
                     // Splits the padded text into "0x0609" and "0040" so it reads like the listed
                     // codes. A value over eight hex digits cannot occur, because a uint has at
                     // most eight.
-                    return string.Format("Unknown abort code: {0} {1}", n.Substring(0, 6), n.Substring(6, 4));
+                    return string.Format("Unknown abort code: {0} {1}", hexCode.Substring(0, 6), hexCode.Substring(6, 4));
             }            
         }
 

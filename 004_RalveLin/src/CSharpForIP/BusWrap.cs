@@ -49,7 +49,7 @@ namespace CSharpForIP
             }
 
             //返回a中的bus的数据与b中的bus数据的的布尔值
-            return ((object)a._Bus == (object)b._Bus);
+            return (a._Bus == b._Bus);
         }
 
         public static bool operator !=(BusWrap a, BusWrap b)

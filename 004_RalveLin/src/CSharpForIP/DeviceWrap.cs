@@ -244,7 +244,6 @@ namespace CSharpForIP
 			}
 			throw new Exception("No trace found");
 		}
-		/* ADDED FOR PASSTHROUGH SCRIPTS */
 		public string Name
 		{
 			get { CheckDeviceConsistency(); return _Device.Name; }

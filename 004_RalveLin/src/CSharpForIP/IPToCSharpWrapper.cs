@@ -125,7 +125,7 @@ namespace CSharpForIP
         public void SendCyclicPDO(UInt32 cobID, IronPython.Runtime.PythonList listOfPDOData,
             float cycleTimeInS, int count, bool idTypeExtended = false)
         {
-            List<byte[]> l = new List<byte[]>();
+            List<byte[]> pdoMessages = new List<byte[]>();
 
             // Any failure during conversion, such as an item that is not a list or a value outside
             // 0..255, is reported as FormatException and the original exception is dropped.
@@ -134,7 +134,7 @@ namespace CSharpForIP
                 for (int i = 0; i < listOfPDOData.__len__(); i++) //iterate through SingleMessage
                 {
                     byte[] msg = Tool.ByteIPListToCSharpArray((IronPython.Runtime.PythonList)listOfPDOData[i]); //listOfPDOData[i] is single message
-                    l.Add(msg);
+                    pdoMessages.Add(msg);
                 }
             }
             catch
@@ -145,7 +145,7 @@ namespace CSharpForIP
             // Seconds become whole milliseconds by truncation: 1.5 s gives 1500 ms, 0.0004 s gives
             // 0 ms.
             int cycleTimeInMS = (int)(cycleTimeInS * 1000);
-            DCommPar dCommPar = _canMonitor.GetDevice().SendCyclicPDO(cobID, l, cycleTimeInMS, count, idTypeExtended);
+            DCommPar dCommPar = _canMonitor.GetDevice().SendCyclicPDO(cobID, pdoMessages, cycleTimeInMS, count, idTypeExtended);
             // Adding and linking happen under the same lock AbortSendingPDO uses, so an abort
             // never sees a half-registered entry.
             lock (sentPDOs)
@@ -250,13 +250,12 @@ namespace CSharpForIP
 
         public PDOReceiveItemWrap GetCanMessage()
         {
-            PDOReceiveConfigurationItem ms = null;
-            ms = _Buffer.GetCanMessage();
+            PDOReceiveConfigurationItem message = _Buffer.GetCanMessage();
 
             // A null from the buffer reaches the script as None instead of a wrapper.
-            if (ms != null)
+            if (message != null)
             {
-                return new PDOReceiveItemWrap(ms);
+                return new PDOReceiveItemWrap(message);
             }
             else
             {
@@ -290,7 +289,7 @@ namespace CSharpForIP
             // Stores the result of p.Clone(), not p itself; p must not be null, or this line
             // throws NullReferenceException.
             _PDOReceiveConfigurationItem =
-                (PDOReceiveConfigurationItem)p.Clone(); ;
+                (PDOReceiveConfigurationItem)p.Clone();
         }
 
         public UInt32 CobID
@@ -377,14 +376,14 @@ namespace CSharpForIP
 
         private static string _SaveFileDialogCore(string initialDict, string filter, String fileName)
         {
-            System.Windows.Forms.SaveFileDialog saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
-            saveFileDialog1.InitialDirectory = initialDict;
+            System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
+            saveFileDialog.InitialDirectory = initialDict;
             // The suggested name goes through ReplaceInvalidFileNameChars here, unlike the open
             // dialog, which takes fileName as given.
-            saveFileDialog1.FileName = RalveLin.CTool.ReplaceInvalidFileNameChars(fileName);
-            saveFileDialog1.Filter = filter;
-            if (saveFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                return saveFileDialog1.FileName;
+            saveFileDialog.FileName = RalveLin.CTool.ReplaceInvalidFileNameChars(fileName);
+            saveFileDialog.Filter = filter;
+            if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                return saveFileDialog.FileName;
             else
                 return null;
         }
@@ -397,12 +396,12 @@ namespace CSharpForIP
         }
         private static string _OpenFileDialogCore(string initialDict, string filter, String fileName)
         {
-            System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
-            openFileDialog1.InitialDirectory = initialDict;
-            openFileDialog1.FileName = fileName;
-            openFileDialog1.Filter = filter;
-            if (openFileDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                return openFileDialog1.FileName;
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog.InitialDirectory = initialDict;
+            openFileDialog.FileName = fileName;
+            openFileDialog.Filter = filter;
+            if (openFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                return openFileDialog.FileName;
             else
                 return null;
         }
@@ -532,11 +531,11 @@ namespace CSharpForIP
                         break;
                     case ScriptODSMADataType.INT32:
                         Int32 normalint;
-                        normalint = (Int32)(int)value;
+                        normalint = (int)value;
                         break;
                     case ScriptODSMADataType.INT64:
                         Int64 longint;
-                        longint = (Int64)(long)value;
+                        longint = (long)value;
                         break;
                     case ScriptODSMADataType.UNSIGNED8:
                         Byte ubyte;

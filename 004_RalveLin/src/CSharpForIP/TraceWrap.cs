@@ -193,16 +193,16 @@ namespace CSharpForIP
       string chId;
       // Exactly one source must be given: an address, a complete index and subIndex pair, or an
       // expression. An index without a subIndex counts as no source at all.
-      bool chIsNotUseIndexSubIndex = address != null;
+      bool chIsSMA = address != null;
       bool chIsOD = index != null && subIndex != null;
       bool chIsMathExpression = expression != null;
       // Memory channels take their data type and unit from the first matching row, not from the
       // script. The address must match at least one row, or Rows[0] throws.
-      if (chIsNotUseIndexSubIndex && !chIsOD && !chIsMathExpression)
+      if (chIsSMA && !chIsOD && !chIsMathExpression)
       {
         DataTable tb = _trace.GetDevice().SpecialMemoryAccessObjects.Select(address);
-        string chIndexDataType = CTool.ToString(tb.Rows[0]["datatype"]);
-        string chIndexUnit = CTool.ToString(tb.Rows[0]["unit"]);
+        string smaEntryDataType = CTool.ToString(tb.Rows[0]["datatype"]);
+        string smaEntryUnit = CTool.ToString(tb.Rows[0]["unit"]);
         chId = _trace.AddNewChannelRowEx(
                        DTrace.ChannelType.SMA.ToString(),
                        string.Empty,
@@ -210,15 +210,15 @@ namespace CSharpForIP
                        address,
                        string.Empty,
                        name,
-                       chIndexDataType,
-                       chIndexUnit,
+                       smaEntryDataType,
+                       smaEntryUnit,
                        representation,
                        CTool.ToString(gain),
                        CTool.ToString(zeroLinePercent),
                        colour
                        );
       }
-      else if (chIsOD && !chIsNotUseIndexSubIndex && !chIsMathExpression)
+      else if (chIsOD && !chIsSMA && !chIsMathExpression)
       {
         // Dictionary entries also take their data type and unit from the first row returned for
         // index and subIndex.
@@ -240,7 +240,7 @@ namespace CSharpForIP
                        colour
                        );
       }
-      else if (chIsMathExpression && !chIsNotUseIndexSubIndex && !chIsOD)
+      else if (chIsMathExpression && !chIsSMA && !chIsOD)
       {
         // Only expression channels use the script's DataType and Unit, because nothing on the
         // device describes them.
