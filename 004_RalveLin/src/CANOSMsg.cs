@@ -40,8 +40,8 @@ namespace RalveLin
 
                 // Bytes 2 and 3 are always cleared, so this setter only produces 11-bit
                 // identifiers.
-                this.bIdent[2] = (byte)0x00;
-                this.bIdent[3] = (byte)0x00;
+                this.bIdent[2] = 0x00;
+                this.bIdent[3] = 0x00;
             }
         }
 
@@ -142,13 +142,13 @@ namespace RalveLin
         public sbyte Int8
         {
             get { return (SByte)(this.bData[4]); }
-            set { this.bData[4] = (byte)value; ; }
+            set { this.bData[4] = (byte)value; }
         }
 
         public byte UInt8
         {
             get { return this.bData[4]; }
-            set { this.bData[4] = value; ; }
+            set { this.bData[4] = value; }
         }
 
         public short Int16

@@ -31,7 +31,7 @@ namespace RalveLin
 
             for (int i = 0; i < b.Length; i++)
             {
-                x = (UInt16)b[i];
+                x = b[i];
 
                 crc = (UInt16)(crc ^ (x << 8));
                 for (int j = 0; j < 8; j++)

@@ -161,7 +161,7 @@ namespace RalveLin
 
                         // Types of up to four bytes fit in a single expedited SDO frame and go
                         // through the 124 transfers.
-                        bool IsRtrDataType = false ||
+                        bool Is124DataType = false ||
                             ODDataType == ODDataType.INT8 ||
                             ODDataType == ODDataType.INT16 ||
                             ODDataType == ODDataType.INT32 ||
@@ -178,7 +178,7 @@ namespace RalveLin
                             ODDataType == ODDataType.UNSIGNED64 ||
                             ODDataType == ODDataType.REAL64;
 
-                        if (IsRtrDataType)
+                        if (Is124DataType)
                         {
                             if (ODRequestType == ODRequestType.ReadFromBus ||
                                 ODRequestType == ODRequestType.ReadFromBusToTable)

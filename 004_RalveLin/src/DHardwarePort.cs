@@ -205,12 +205,11 @@ namespace RalveLin
 
             public CodeMaskFilterOption()
             {
-                // All four defaults are zero, so a new option accepts every identifier; the MASK
-                // and CODE constants are interchangeable here.
-                StdCode = STANDARD_ENABLE_ALL_INT_MASK;
-                StdMask = STANDARD_ENABLE_ALL_INT_CODE;
-                ExtCode = EXTENDED_ENABLE_ALL_INT_MASK;
-                ExtMask = EXTENDED_ENABLE_ALL_INT_CODE;
+                // All four defaults are zero, so a new option accepts every identifier.
+                StdCode = STANDARD_ENABLE_ALL_INT_CODE;
+                StdMask = STANDARD_ENABLE_ALL_INT_MASK;
+                ExtCode = EXTENDED_ENABLE_ALL_INT_CODE;
+                ExtMask = EXTENDED_ENABLE_ALL_INT_MASK;
             }
 
             public override FilterOptionBase Clone()
@@ -688,7 +687,7 @@ namespace RalveLin
             vectorXLDriver.XL_GetDriverConfig(ref driver_config);
 
             // look for our interface: either first CAN interface or one that has specific serial number
-            XLDefine.XL_HardwareType value = XLDefine.XL_HardwareType.XL_HWTYPE_NONE;
+            XLDefine.XL_HardwareType hwType = XLDefine.XL_HardwareType.XL_HWTYPE_NONE;
 
             uint hwIndex = 0;
             uint hwChannel = 0;
@@ -754,24 +753,24 @@ namespace RalveLin
                     // The bitrate is stored only in the local driver_config copy. The chip is
                     // configured by XL_CanSetChannelParams below.
                     driver_config.channel[firstAppropriateDeviceChannelIndex].busParams.bitrate = uint.Parse(BaudRate);
-                    value = driver_config.channel[firstAppropriateDeviceChannelIndex].hwType;
+                    hwType = driver_config.channel[firstAppropriateDeviceChannelIndex].hwType;
                     hwIndex = driver_config.channel[firstAppropriateDeviceChannelIndex].hwIndex;
                     hwChannel = driver_config.channel[firstAppropriateDeviceChannelIndex].hwChannel;
                 }
-                else if (!FindVectorPort(driver_config, ref value, ref hwIndex, ref hwChannel))
+                else if (!FindVectorPort(driver_config, ref hwType, ref hwIndex, ref hwChannel))
                 {
                     // With several devices present and no match found, AmbiguousException tells
                     // Start not to try another adapter type.
                     throw new AmbiguousException(STR_BoardAmbiguous);
                 }
             }
-            else if (!FindVectorPort(driver_config, ref value, ref hwIndex, ref hwChannel))
+            else if (!FindVectorPort(driver_config, ref hwType, ref hwIndex, ref hwChannel))
             {
                 throw new Exception(VECTORNOADAPTERERRORMESSAGE);
             }
             // The access mask selects the single channel used by every later open, activate,
             // filter, transmit and flush call.
-            accessMask = vectorXLDriver.XL_GetChannelMask(value, (int)hwIndex, (int)hwChannel);
+            accessMask = vectorXLDriver.XL_GetChannelMask(hwType, (int)hwIndex, (int)hwChannel);
             ulong mask = accessMask;
 
             vectorXLDriver.XL_OpenPort(ref portHandle, vectorXLAppName, accessMask,
@@ -874,20 +873,20 @@ namespace RalveLin
             }
 
             // convert baud rate from COM protocol to PCAN format
-            TPCANBaudrate vectorCanBusType;
+            TPCANBaudrate pcanBaudrate;
             // BaudRate is in kbit/s. Unlisted values fall back to 1 Mbit/s here, whereas the
             // Vector path throws for unlisted rates.
             int baudRate = CTool.ToInt(BaudRate);
             switch (baudRate)
             {
-                case 1000: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_1M; break;
-                case 500: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_500K; break;
-                case 250: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_250K; break;
-                case 125: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_125K; break;
-                case 100: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_100K; break;
-                case 20: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_20K; break;
-                case 10: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_10K; break;
-                default: vectorCanBusType = TPCANBaudrate.PCAN_BAUD_1M; break;
+                case 1000: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_1M; break;
+                case 500: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_500K; break;
+                case 250: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_250K; break;
+                case 125: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_125K; break;
+                case 100: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_100K; break;
+                case 20: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_20K; break;
+                case 10: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_10K; break;
+                default: pcanBaudrate = TPCANBaudrate.PCAN_BAUD_1M; break;
             }
             PCAN_Device device = null;
             
@@ -942,7 +941,7 @@ namespace RalveLin
                 PortNo = activePCANHardware.ToString();
             }
 
-            TPCANStatus errRet = PCANBasic.Initialize(activePCANHardware, vectorCanBusType);
+            TPCANStatus errRet = PCANBasic.Initialize(activePCANHardware, pcanBaudrate);
             switch(errRet)
             {
                 case TPCANStatus.PCAN_ERROR_OK:
@@ -962,8 +961,8 @@ namespace RalveLin
                         board.HardwareName = GetPCANHardwareName(pcanDescription.ToString());
                     }
                     {
-                        UInt32 channelUInt32;
-                        if (TPCANStatus.PCAN_ERROR_OK != PCANBasic.GetValue(activePCANHardware, TPCANParameter.PCAN_DEVICE_NUMBER, out channelUInt32, 4))
+                        UInt32 deviceNumber;
+                        if (TPCANStatus.PCAN_ERROR_OK != PCANBasic.GetValue(activePCANHardware, TPCANParameter.PCAN_DEVICE_NUMBER, out deviceNumber, 4))
                         {
                             throw new Exception("Internal error");
                         }
@@ -997,13 +996,13 @@ namespace RalveLin
         {
             List<byte> aDeviceHandles = new List<byte>();
             // check USB channels
-            for (byte channelIndex = 0x51; channelIndex <= 0x58; channelIndex++)
+            for (byte channelHandle = 0x51; channelHandle <= 0x58; channelHandle++)
             {
-                aDeviceHandles.Add(channelIndex);
+                aDeviceHandles.Add(channelHandle);
             }
-            for (byte channelIndex = 0x41; channelIndex <= 0x48; channelIndex++)
+            for (byte channelHandle = 0x41; channelHandle <= 0x48; channelHandle++)
             {
-                aDeviceHandles.Add(channelIndex);
+                aDeviceHandles.Add(channelHandle);
             }
             
             // Handles this process already holds are left out unless requested, so a second port
@@ -1045,19 +1044,19 @@ namespace RalveLin
         {
             PCAN_Device pcanDevice = new PCAN_Device();
 
-            UInt32 channelUInt32;
-            TPCANStatus errRet = PCANBasic.GetValue(aDeviceHandle, TPCANParameter.PCAN_CHANNEL_CONDITION, out channelUInt32, 4);
+            UInt32 channelCondition;
+            TPCANStatus conditionStatus = PCANBasic.GetValue(aDeviceHandle, TPCANParameter.PCAN_CHANNEL_CONDITION, out channelCondition, 4);
 
             const ushort pcanDescriptionLength = 256;
             StringBuilder pcanDescription = new StringBuilder(pcanDescriptionLength);
-            TPCANStatus errRet3 = PCANBasic.GetValue(aDeviceHandle, TPCANParameter.PCAN_CHANNEL_VERSION, pcanDescription, pcanDescriptionLength);
+            TPCANStatus versionStatus = PCANBasic.GetValue(aDeviceHandle, TPCANParameter.PCAN_CHANNEL_VERSION, pcanDescription, pcanDescriptionLength);
             pcanDevice.Info = GetPCANHardwareName(pcanDescription.ToString());
             // initialize adapter in order to load its value
-            TPCANStatus errRet2 = PCANBasic.Initialize(aDeviceHandle, TPCANBaudrate.PCAN_BAUD_250K);
+            TPCANStatus initializeStatus = PCANBasic.Initialize(aDeviceHandle, TPCANBaudrate.PCAN_BAUD_250K);
             bool wasInited = false;
             try
             {
-                switch (errRet2)
+                switch (initializeStatus)
                 {
                     case TPCANStatus.PCAN_ERROR_OK:
                         wasInited = true;
@@ -1082,7 +1081,7 @@ namespace RalveLin
             }
             // A device is returned only if condition and version could both be read and the
             // condition equals 1, the value PCAN-Basic uses for an available channel.
-            if (errRet == TPCANStatus.PCAN_ERROR_OK && channelUInt32 == (UInt32)1 && errRet3 == TPCANStatus.PCAN_ERROR_OK)
+            if (conditionStatus == TPCANStatus.PCAN_ERROR_OK && channelCondition == 1 && versionStatus == TPCANStatus.PCAN_ERROR_OK)
             {
                 PCAN_DevicePort p = new PCAN_DevicePort();
                 p.Handle = aDeviceHandle;
@@ -1361,7 +1360,7 @@ namespace RalveLin
                         // identifier is 29-bit; this mirrors RemoveExtFlagFromXLMsgCobID on
                         // receive.
                         xlEventCollection.xlEvent[0].tagData.can_Msg.id = canMsg.Ident | ((canMsg.IsTypeExtended == true) ? XL_CAN_EXT_MSG_ID : 0);
-                        xlEventCollection.xlEvent[0].tagData.can_Msg.dlc = (byte)canMsg.Length;
+                        xlEventCollection.xlEvent[0].tagData.can_Msg.dlc = canMsg.Length;
                         // Only Length bytes are copied, so canMsg.Data must hold at least Length
                         // bytes.
                         for (int i = 0; i < canMsg.Length; i++)
@@ -1377,7 +1376,7 @@ namespace RalveLin
                 case BoardType.PCAN:
                     TPCANMsg msg = new TPCANMsg();
                     msg.ID = canMsg.Ident;
-                    msg.LEN = (byte)canMsg.Length;
+                    msg.LEN = canMsg.Length;
                     msg.MSGTYPE = TPCANMessageType.PCAN_MESSAGE_STANDARD;
                     // PCAN_MESSAGE_STANDARD adds no bits, so OR-ing builds the type from the
                     // extended and RTR flags alone.
@@ -1547,10 +1546,10 @@ namespace RalveLin
                     {
                         //Pcan's message filtering
                         //close the message filter before the new ranges are set
-                        UInt32 offsetUInt32 = 0; 
+                        UInt32 filterClose = 0; 
                         // Each FilterMessages call adds a range to what is already open, so the
                         // filter is closed first; otherwise old ranges would remain.
-                        PCANBasic.SetValue(activePCANHardware, TPCANParameter.PCAN_MESSAGE_FILTER, ref offsetUInt32, 4);
+                        PCANBasic.SetValue(activePCANHardware, TPCANParameter.PCAN_MESSAGE_FILTER, ref filterClose, 4);
 
                         if (fromToFO.IsStdFilterOn == true)
                         {

@@ -107,7 +107,7 @@ namespace RalveLin
             {
 
 
-                int n = 0;
+                int dataIndex = 0;
                 // A Count of -1 means repeat until aborted.
                 for (int i = 0; (cdCommPar.PDO.Count == -1 || i < cdCommPar.PDO.Count); i++)
                 {
@@ -130,12 +130,12 @@ namespace RalveLin
                     canMsg.IsTypeExtended = cdCommPar.IsTypeExtended;
 
                     byte[] data = new byte[8];
-                    for (int j = 0; j < cdCommPar.PDO.ListOfPDOData[n].Length; j++)
+                    for (int j = 0; j < cdCommPar.PDO.ListOfPDOData[dataIndex].Length; j++)
                     {
-                        data[j] = cdCommPar.PDO.ListOfPDOData[n][j];
+                        data[j] = cdCommPar.PDO.ListOfPDOData[dataIndex][j];
                     }
 
-                    canMsg.Length = (byte)cdCommPar.PDO.ListOfPDOData[n].Length;
+                    canMsg.Length = (byte)cdCommPar.PDO.ListOfPDOData[dataIndex].Length;
                     canMsg.Data = data;
 
 
@@ -144,10 +144,10 @@ namespace RalveLin
 
                     System.Threading.Thread.Sleep(cdCommPar.PDO.CycleTime);
 
-                    n++;
+                    dataIndex++;
                     // Wraps around, so a Count above the list length repeats the data list from
                     // the start.
-                    n %= cdCommPar.PDO.ListOfPDOData.Count;
+                    dataIndex %= cdCommPar.PDO.ListOfPDOData.Count;
 
 
                 }
