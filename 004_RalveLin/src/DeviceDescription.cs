@@ -21,10 +21,10 @@ namespace RalveLin
     }
 
     /// <summary>
-    /// Despite the name, the decimal branch accepts a leading minus sign; the match is anchored,
-    /// so the number must start at the read position.
+    /// The decimal branch accepts a leading minus sign; the match is anchored, so the number must
+    /// start at the read position.
     /// </summary>
-    private static readonly Regex PositiveDecimalOrHexadecimalNumberRegex =
+    private static readonly Regex DecimalOrHexadecimalNumberRegex =
       new Regex("^(0x[0-9a-f]+|-?\\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public List<EntryBase> Entries { get; private set; } = new List<EntryBase>();
@@ -312,22 +312,22 @@ namespace RalveLin
         }
       }
 
-      var distinctLineTypes = lineTypes.Select(lt => lt.lineType).ToArray();
+      var plainLineTypes = lineTypes.Select(lt => lt.lineType).ToArray();
       var realLineTypes = lineTypes.Where(lt => lt.lineType != LineType.Information).ToList();
 
       if (realLineTypes.Count == 0) // No real lines
       {
-        return distinctLineTypes;
+        return plainLineTypes;
       }
 
       if (realLineTypes.All(ul => ul.lineType == LineType.Enum || ul.lineType == LineType.EnumRange))
       {
-        return distinctLineTypes;
+        return plainLineTypes;
       }
 
       if (realLineTypes.All(ul => ul.lineType == LineType.Bit || ul.lineType == LineType.BitRange))
       {
-        return distinctLineTypes;
+        return plainLineTypes;
       }
 
       // When bit lines come first, enum lines may stay as values of those bits, but only if none
@@ -342,7 +342,7 @@ namespace RalveLin
           if (realLineTypes.Where(ul => ul.lineType == LineType.Enum || ul.lineType == LineType.EnumRange)
             .All(ul => !ul.negative))
           {
-            return distinctLineTypes;
+            return plainLineTypes;
           }
         }
       }
@@ -381,7 +381,7 @@ namespace RalveLin
     private static bool ExpectDecimalOrHexadecimalInteger(string aProcessedLine, ref int readPos, out long result)
     {
       result = 0;
-      var match = PositiveDecimalOrHexadecimalNumberRegex.Match(aProcessedLine.Substring(readPos));
+      var match = DecimalOrHexadecimalNumberRegex.Match(aProcessedLine.Substring(readPos));
 
       if (match.Success)
       {

@@ -384,7 +384,7 @@ namespace RalveLin
 			KILOGRAM_METER2          =178
 		}
 
-		private readonly string STR_SIGN_OF_UNKOWNSCALING = "??";
+		private readonly string STR_SIGN_OF_UNKNOWNSCALING = "??";
 		private const string MISSING = "Missing From XML!";
 
 		/// <summary>
@@ -941,15 +941,15 @@ namespace RalveLin
         if (pos < 0)
           return 1;
         string valueString = CTool.ToString(tblTable.Rows[pos]["Value"]);
-        double lDSP = 1;
+        double scalingValue = 1;
         try
         {
-          lDSP = CTool.ToDouble(valueString);
+          scalingValue = CTool.ToDouble(valueString);
         }
         catch (FormatException)
         {
         }
-        return lDSP;
+        return scalingValue;
       }
     }
 
@@ -1178,30 +1178,30 @@ namespace RalveLin
         {
           // The copy is handed to the parser and is also the source for restoring the groups on
           // failure.
-          DataTable tblNewGroups = tblGroups.Copy();
+          DataTable tblOldGroups = tblGroups.Copy();
           tblGroups.Clear();
           // Each saved membership carries its entry's index and subindex next to its RowID for the
           // parser.
-          tblNewGroups.Columns.Add("index", typeof(string));
-          tblNewGroups.Columns.Add("subindex", typeof(string));
-          for (int i = 0; i < tblNewGroups.Rows.Count; i++)
+          tblOldGroups.Columns.Add("index", typeof(string));
+          tblOldGroups.Columns.Add("subindex", typeof(string));
+          for (int i = 0; i < tblOldGroups.Rows.Count; i++)
           {
             // Rows.Find works only because RowID is tblTable's primary key.
-            DataRow dr = tblTable.Rows.Find(tblNewGroups.Rows[i]["rowid"]);
-            tblNewGroups.Rows[i]["index"] = dr["index"];
-            tblNewGroups.Rows[i]["subindex"] = dr["subindex"];
+            DataRow dr = tblTable.Rows.Find(tblOldGroups.Rows[i]["rowid"]);
+            tblOldGroups.Rows[i]["index"] = dr["index"];
+            tblOldGroups.Rows[i]["subindex"] = dr["subindex"];
           }
           DataTable tblOld = tblTable.Copy();
           tblTable.Clear();
           tblHash.Clear();
-          string trHelpStr = "";
+          string report = "";
           try
           {
             if(Device != null)
               Device.HelpFiles.Clear();
 						ObjectDictionaryXmlParser ObjDictXmlParser = new ObjectDictionaryXmlParser();
 						List<string> helpFiles = new List<string>();
-            trHelpStr = ObjDictXmlParser.ParseXMLFile(xmlData, tblOld, tblTable, tblNewGroups, tblGroups, isLoadDefaultValues,helpFiles);
+            report = ObjDictXmlParser.ParseXMLFile(xmlData, tblOld, tblTable, tblOldGroups, tblGroups, isLoadDefaultValues,helpFiles);
 						if(Device != null) 
 							Device.HelpFiles = helpFiles;
           }
@@ -1219,11 +1219,11 @@ namespace RalveLin
             }
             tblTable.AcceptChanges();
             tblGroups.Clear();
-            for (int i = 0; i < tblNewGroups.Rows.Count; i++)
+            for (int i = 0; i < tblOldGroups.Rows.Count; i++)
             {
               DataRow dr = tblGroups.NewRow();
               for (int j = 0; j < tblGroups.Columns.Count; j++)
-                dr[tblGroups.Columns[j].ColumnName] = tblNewGroups.Rows[i][tblGroups.Columns[j].ColumnName];
+                dr[tblGroups.Columns[j].ColumnName] = tblOldGroups.Rows[i][tblGroups.Columns[j].ColumnName];
               tblGroups.Rows.Add(dr);
             }
             tblGroups.AcceptChanges();
@@ -1240,7 +1240,7 @@ namespace RalveLin
 						if(Device != null)
 							Device.DeviceXMLLoaded();
           }
-          return trHelpStr;
+          return report;
         }
       }
     }
@@ -1640,7 +1640,7 @@ namespace RalveLin
 		/// </summary>
 		public bool GetDeviceXMLInformation(ref string SWversion, ref string HWversion, ref string DeviceName, ref string XMLChecksum)
 		{
-			bool flag = true;
+			bool allFound = true;
 			DataTable dt;
 			try
 			{
@@ -1650,7 +1650,7 @@ namespace RalveLin
 			catch
 			{
 				SWversion = MISSING;
-				flag = false;
+				allFound = false;
 			}
 			try
 			{
@@ -1660,7 +1660,7 @@ namespace RalveLin
 			catch
 			{
 				HWversion = MISSING;
-				flag = false;
+				allFound = false;
 			}
 			try
 			{
@@ -1670,7 +1670,7 @@ namespace RalveLin
 			catch
 			{
 				DeviceName = MISSING;
-				flag = false;
+				allFound = false;
 			}
 			try
 			{
@@ -1682,9 +1682,9 @@ namespace RalveLin
 			catch
 			{
 				XMLChecksum = MISSING;
-				flag = false;
+				allFound = false;
 			}
-			return flag;
+			return allFound;
 		}
 
 		public void SetAllScalingValuesAndUnits()
@@ -1917,16 +1917,16 @@ namespace RalveLin
             string ThirdPartOfUnit = "";
 
             // Check SI-Unit
-            byte bySIUnit = Convert.ToByte((lUnitCode >> 16) & 0xFF);
-            byte bySIUnit2 = Convert.ToByte((lUnitCode >> 8) & 0xFF);
-            SecondPartOfUnit = GetSIUnit(bySIUnit);
-            ThirdPartOfUnit = GetSIUnit(bySIUnit2);
+            byte byNumeratorUnit = Convert.ToByte((lUnitCode >> 16) & 0xFF);
+            byte byDenominatorUnit = Convert.ToByte((lUnitCode >> 8) & 0xFF);
+            SecondPartOfUnit = GetSIUnit(byNumeratorUnit);
+            ThirdPartOfUnit = GetSIUnit(byDenominatorUnit);
             // A nonzero unit byte with no symbol, such as 77, turns the whole result into "??". A
             // zero byte means that part is absent.
-            if (((bySIUnit != 0) && (SecondPartOfUnit == string.Empty))
-                || ((bySIUnit2 != 0) && (ThirdPartOfUnit == string.Empty)))
+            if (((byNumeratorUnit != 0) && (SecondPartOfUnit == string.Empty))
+                || ((byDenominatorUnit != 0) && (ThirdPartOfUnit == string.Empty)))
             {
-                UnitString = STR_SIGN_OF_UNKOWNSCALING;
+                UnitString = STR_SIGN_OF_UNKNOWNSCALING;
                 return UnitString;
             }
 
@@ -2433,18 +2433,18 @@ namespace RalveLin
 			/// Set index and subindex or rowID in DataRow
 			/// </summary>
 			/// <param name="dr">DataRow</param>
-			/// <param name="val">Value</param>
-			public void SetHash(DataRow dr, int val)
+			/// <param name="pos">Position of the row in tblTable</param>
+			public void SetHash(DataRow dr, int pos)
 			{
 				// Hashtable.Add throws ArgumentException when the key is already present, so a
 				// second row with the same RowID or the same index and subindex cannot be
 				// registered. Keys are upper-cased here and in GetPos, which makes lookups ignore
 				// case. Each stored value is the row's position in tblTable, so any removal that
 				// shifts rows invalidates every later entry until the hash is rebuilt.
-				this.rowIDHash.Add(dr["rowID"].ToString().ToUpper(), val);
+				this.rowIDHash.Add(dr["rowID"].ToString().ToUpper(), pos);
 				// The key is the upper-cased index followed directly by the upper-cased subindex.
 				// For example, "0x1008" and "0x00" give "0X10080X00".
-				this.indexSubIndexHash.Add(dr["index"].ToString().ToUpper()+dr["subindex"].ToString().ToUpper(), val);
+				this.indexSubIndexHash.Add(dr["index"].ToString().ToUpper()+dr["subindex"].ToString().ToUpper(), pos);
 			}
 			/// <summary>
 			/// Removes item with given rowID
@@ -2458,16 +2458,16 @@ namespace RalveLin
 				string rowId = dr["rowID"].ToString().ToUpper();
 				int position = (int)this.rowIDHash[rowId];
 				this.rowIDHash.Remove(rowId);
-				string index = null;
+				string indexSubIndexKey = null;
 				foreach (string key in indexSubIndexHash.Keys)
 				{
 					if (position == (int)indexSubIndexHash[key])
 					{
-						index = key;
+						indexSubIndexKey = key;
 						break;
 					}
 				}
-				this.indexSubIndexHash.Remove(index);
+				this.indexSubIndexHash.Remove(indexSubIndexKey);
 			}
 			/// <summary>
 			/// Deletes the memories.(item will not exists anymore)

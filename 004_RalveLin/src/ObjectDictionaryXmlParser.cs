@@ -160,11 +160,11 @@ namespace RalveLin
                             // Handle Description element
                             for (int k = 0; k < XmlObSub.ChildNodes.Count; k++)
                             {
-                                XmlNode TestNode = XmlObSub.ChildNodes[k];
+                                XmlNode childNode = XmlObSub.ChildNodes[k];
                                 // The Description child element replaces any Description attribute
                                 // read just above.
-                                if (TestNode.Name == "Description")
-                                    tblSubobject.Rows[subobnr]["Description"] = CTool.ReplaceLFCharacter(TestNode.InnerText);
+                                if (childNode.Name == "Description")
+                                    tblSubobject.Rows[subobnr]["Description"] = CTool.ReplaceLFCharacter(childNode.InnerText);
                             }
 
                             tblSubobject.Rows[subobnr].EndEdit();
@@ -239,11 +239,11 @@ namespace RalveLin
                             if ((oldGroups.Rows[row]["index"].ToString().ToUpper() == index)
                                     && (oldGroups.Rows[row]["subIndex"].ToString().ToUpper() == subIndex))
                             {
-                                DataRow oldRow = newGroups.NewRow();
-                                oldRow["DeviceId"] = oldGroups.Rows[row]["DeviceId"];
-                                oldRow["GroupName"] = oldGroups.Rows[row]["GroupName"];
-                                oldRow["RowId"] = newRow["RowId"];
-                                newGroups.Rows.Add(oldRow);
+                                DataRow groupRow = newGroups.NewRow();
+                                groupRow["DeviceId"] = oldGroups.Rows[row]["DeviceId"];
+                                groupRow["GroupName"] = oldGroups.Rows[row]["GroupName"];
+                                groupRow["RowId"] = newRow["RowId"];
+                                newGroups.Rows.Add(groupRow);
 
                                 // The added group rows are marked unchanged straight away, as if
                                 // they had been loaded.
@@ -310,11 +310,11 @@ namespace RalveLin
                                 if ((oldGroups.Rows[row]["index"].ToString().ToUpper() == index)
                                         && (oldGroups.Rows[row]["subIndex"].ToString().ToUpper() == subIndex))
                                 {
-                                    DataRow oldRow = newGroups.NewRow();
-                                    oldRow["DeviceId"] = oldGroups.Rows[row]["DeviceId"];
-                                    oldRow["GroupName"] = oldGroups.Rows[row]["GroupName"];
-                                    oldRow["RowId"] = newRow["RowId"];
-                                    newGroups.Rows.Add(oldRow);
+                                    DataRow groupRow = newGroups.NewRow();
+                                    groupRow["DeviceId"] = oldGroups.Rows[row]["DeviceId"];
+                                    groupRow["GroupName"] = oldGroups.Rows[row]["GroupName"];
+                                    groupRow["RowId"] = newRow["RowId"];
+                                    newGroups.Rows.Add(groupRow);
 
                                     newGroups.Rows[newGroups.Rows.Count - 1].AcceptChanges();
                                 }
@@ -546,8 +546,7 @@ namespace RalveLin
                     // a known name, and anything unknown or empty becomes RO.
                     try
                     {
-                        object temp_acctype =
-                            Enum.Parse(typeof(ODAccessType), tblTable.Rows[i]["accessType"].ToString());
+                        Enum.Parse(typeof(ODAccessType), tblTable.Rows[i]["accessType"].ToString());
                     }
                     catch { tblTable.Rows[i]["accessType"] = ODAccessType.RO.ToString(); }
 
@@ -562,8 +561,8 @@ namespace RalveLin
                 }
             }
             tblTable.AcceptChanges();
-            List<string> removedOD = new List<string>();
-            List<string> addedOD = new List<string>();
+            List<string> changedOD = new List<string>();
+            List<string> deletedOD = new List<string>();
             int modifiedGroupOD = 0;
             int deletedGroupOD = 0;
             int unChangedRows = 0;
@@ -574,13 +573,13 @@ namespace RalveLin
                 string oldIndex = oldTblTable.Rows[row]["index"].ToString().ToLower();
                 string oldSubIndex = oldTblTable.Rows[row]["subindex"].ToString().ToLower();
                 bool existsInNewTable = false;
-                int updateCount = -1;
+                int newRowIndex = -1;
                 for (int row2 = 0; row2 < tblTable.Rows.Count; row2++)
                 {
                     if (tblTable.Rows[row2]["index"].ToString().ToLower() == oldIndex && tblTable.Rows[row2]["subindex"].ToString().ToLower() == oldSubIndex)
                     {
                         existsInNewTable = true;
-                        updateCount = row2;
+                        newRowIndex = row2;
                         break;
                     }
                 }
@@ -596,7 +595,7 @@ namespace RalveLin
                     bool changed = false;
                     for (int attrIx = 0; attrIx < attrs.Length; attrIx++)
                     {
-                        if (oldTblTable.Rows[row][attrs[attrIx]].ToString().ToLower() != tblTable.Rows[updateCount][attrs[attrIx]].ToString().ToLower())
+                        if (oldTblTable.Rows[row][attrs[attrIx]].ToString().ToLower() != tblTable.Rows[newRowIndex][attrs[attrIx]].ToString().ToLower())
                         {
                             changed = true;
                             break;
@@ -607,7 +606,7 @@ namespace RalveLin
                     // name, followed by any groups the old row belonged to.
                     if (changed)
                     {
-                        string none = string.Format("{0}/{1}\t\"{2}\"", oldIndex, oldSubIndex, oldTblTable.Rows[row]["name"].ToString());
+                        string entryLine = string.Format("{0}/{1}\t\"{2}\"", oldIndex, oldSubIndex, oldTblTable.Rows[row]["name"].ToString());
                         string oldRowID = oldTblTable.Rows[row]["rowid"].ToString().ToLower();
                         List<string> groups = new List<string>();
                         for (int row2 = 0; row2 < oldGroups.Rows.Count; row2++)
@@ -621,16 +620,16 @@ namespace RalveLin
                         }
                         if (groups.Count != 0)
                         {
-                            none = string.Format("{0}\tIn group(s): {1}", none, groups[0]);
+                            entryLine = string.Format("{0}\tIn group(s): {1}", entryLine, groups[0]);
                             // This counts entries that belong to at least one group, not the
                             // number of group memberships.
                             modifiedGroupOD++;
                             for (int i = 1; i < groups.Count; i++)
                             {
-                                none += string.Format(", {0}", groups[i]);
+                                entryLine += string.Format(", {0}", groups[i]);
                             }
                         }
-                        removedOD.Add(none);
+                        changedOD.Add(entryLine);
                     }
                     else
                     {
@@ -640,7 +639,7 @@ namespace RalveLin
                         {
                             for (int i = 0; i < ignoreAttrs.Length; i++)
                             {
-                                tblTable.Rows[updateCount][ignoreAttrs[i]] = oldTblTable.Rows[row][ignoreAttrs[i]];
+                                tblTable.Rows[newRowIndex][ignoreAttrs[i]] = oldTblTable.Rows[row][ignoreAttrs[i]];
                             }
                         }
                         unChangedRows++;
@@ -651,7 +650,7 @@ namespace RalveLin
                 {
                     // An old entry with no match in the new table is reported in the deleted
                     // section of the report.
-                    string none = string.Format("{0}/{1}\t\"{2}\"", oldIndex, oldSubIndex, oldTblTable.Rows[row]["name"].ToString());
+                    string entryLine = string.Format("{0}/{1}\t\"{2}\"", oldIndex, oldSubIndex, oldTblTable.Rows[row]["name"].ToString());
                     string oldRowID = oldTblTable.Rows[row]["rowid"].ToString().ToLower();
                     List<string> groups = new List<string>();
                     for (int row2 = 0; row2 < oldGroups.Rows.Count; row2++)
@@ -663,18 +662,18 @@ namespace RalveLin
                     }
                     if (groups.Count != 0)
                     {
-                        none = string.Format("{0}\tIn group(s): {1}", none, groups[0]);
+                        entryLine = string.Format("{0}\tIn group(s): {1}", entryLine, groups[0]);
                         // This counts deleted entries that belonged to at least one group.
                         deletedGroupOD++;
                         for (int i = 1; i < groups.Count; i++)
                         {
-                            none += string.Format(", {0}", groups[i]);
+                            entryLine += string.Format(", {0}", groups[i]);
                         }
                     }
-                    addedOD.Add(none);
+                    deletedOD.Add(entryLine);
                 }
             }
-            List<string> changedInNew = new List<string>();
+            List<string> newOD = new List<string>();
             // A new-table row with no matching old index/subindex is reported as a new entry.
             for (int row = 0; row < tblTable.Rows.Count; row++)
             {
@@ -693,7 +692,7 @@ namespace RalveLin
 
                 if (newEntry)
                 {
-                    changedInNew.Add(string.Format("{0}/{1}\t\"{2}\"", newIndex, newSubIndex, name));
+                    newOD.Add(string.Format("{0}/{1}\t\"{2}\"", newIndex, newSubIndex, name));
                 }
             }
 
@@ -701,20 +700,20 @@ namespace RalveLin
             tblTable.AcceptChanges();
             StringBuilder sb = new StringBuilder();
             sb.Append("\n");
-            if (removedOD.Count != 0 || addedOD.Count != 0 || changedInNew.Count != 0)
+            if (changedOD.Count != 0 || deletedOD.Count != 0 || newOD.Count != 0)
             {
 
                 // Placeholders: {0} is a tab, {1}–{6} are the counts, and {7}–{9} are notes that
                 // depend on whether defaults were loaded.
                 sb.Append(string.Format("Overview\n========\n{7}Unchanged entries:\t\t\t{0}{1}{8}\n(Description changes are not considered)\nChanged entries in total:\t\t{0}{2}{9}\nChanged entries in user-defined group(s):{0}{3}{9}\nDeleted entries in total:\t\t{0}{4}\nDeleted entries from user-defined group(s):{0}{5}\nNew entries:\t\t\t{0}{6}{9}\n",
-                    "\t", unChangedRows, removedOD.Count, modifiedGroupOD, addedOD.Count, deletedGroupOD, changedInNew.Count,
+                    "\t", unChangedRows, changedOD.Count, modifiedGroupOD, deletedOD.Count, deletedGroupOD, newOD.Count,
                     isLoadDefaultValues ? "All entry values are set to default values.\n" : "",
                     isLoadDefaultValues ? "" : "\t(value kept)",
                     isLoadDefaultValues ? "" : "\t(set to default value)"
                     ));
 
-                // removedOD holds the changed entries, so it fills the "Changed entries" section.
-                if (removedOD.Count != 0)
+                // changedOD fills the "Changed entries" section.
+                if (changedOD.Count != 0)
                 {
                     sb.Append("\n");
                     sb.Append("Changed entries:\n================" +
@@ -722,32 +721,32 @@ namespace RalveLin
                         "- For changed entries, values are set to the default.\n" +
                         "- If the name changed, the old name is shown.\n");
                     sb.Append("\n");
-                    for (int i = 0; i < removedOD.Count; i++)
+                    for (int i = 0; i < changedOD.Count; i++)
                     {
-                        sb.Append(string.Format("{0}\n", removedOD[i]));
+                        sb.Append(string.Format("{0}\n", changedOD[i]));
                     }
                 }
 
-                // addedOD holds the entries missing from the new table, so it fills the "Deleted
+                // deletedOD holds the entries missing from the new table and fills the "Deleted
                 // entries" section.
-                if (addedOD.Count != 0)
+                if (deletedOD.Count != 0)
                 {
                     sb.Append("\n");
                     sb.Append("Deleted entries:\n================\n");
                     sb.Append("\n");
-                    for (int i = 0; i < addedOD.Count; i++)
+                    for (int i = 0; i < deletedOD.Count; i++)
                     {
-                        sb.Append(string.Format("{0}\n", addedOD[i]));
+                        sb.Append(string.Format("{0}\n", deletedOD[i]));
                     }
                 }
-                if (changedInNew.Count != 0)
+                if (newOD.Count != 0)
                 {
                     sb.Append("\n");
                     sb.Append("New entries:\n============\n");
                     sb.Append("\n");
-                    for (int i = 0; i < changedInNew.Count; i++)
+                    for (int i = 0; i < newOD.Count; i++)
                     {
-                        sb.Append(string.Format("{0}\n", changedInNew[i]));
+                        sb.Append(string.Format("{0}\n", newOD[i]));
                     }
                 }
             }
@@ -1106,21 +1105,21 @@ namespace RalveLin
             switch (DataType)
             {
                 case ODDataType.INT8:
-                    return ((SByte)(-128)).ToString();
+                    return SByte.MinValue.ToString();
                 case ODDataType.INT16:
-                    return ((Int16)(-32768)).ToString();
+                    return Int16.MinValue.ToString();
                 case ODDataType.INT32:
                     return Int32.MinValue.ToString();
                 case ODDataType.INT64:
                     return Int64.MinValue.ToString();
                 case ODDataType.UNSIGNED8:
-                    return ((Byte)0).ToString();
+                    return Byte.MinValue.ToString();
                 case ODDataType.UNSIGNED16:
-                    return ((UInt16)0).ToString();
+                    return UInt16.MinValue.ToString();
                 case ODDataType.UNSIGNED32:
-                    return ((UInt32)0).ToString();
+                    return UInt32.MinValue.ToString();
                 case ODDataType.UNSIGNED64:
-                    return ((UInt64)0).ToString();
+                    return UInt64.MinValue.ToString();
                 case ODDataType.REAL32:
                     return Single.MinValue.ToString();
                 case ODDataType.REAL64:
@@ -1139,17 +1138,17 @@ namespace RalveLin
             switch (DataType)
             {
                 case ODDataType.INT8:
-                    return ((SByte)(127)).ToString();
+                    return SByte.MaxValue.ToString();
                 case ODDataType.INT16:
-                    return ((Int16)(32767)).ToString();
+                    return Int16.MaxValue.ToString();
                 case ODDataType.INT32:
                     return Int32.MaxValue.ToString();
                 case ODDataType.INT64:
                     return Int64.MaxValue.ToString();
                 case ODDataType.UNSIGNED8:
-                    return ((Byte)255).ToString();
+                    return Byte.MaxValue.ToString();
                 case ODDataType.UNSIGNED16:
-                    return ((UInt16)65535).ToString();
+                    return UInt16.MaxValue.ToString();
                 case ODDataType.UNSIGNED32:
                     return UInt32.MaxValue.ToString();
                 case ODDataType.UNSIGNED64:

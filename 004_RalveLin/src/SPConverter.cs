@@ -313,11 +313,11 @@ namespace RalveLin
             // The returned high byte XORs ident bytes 0 and 2 with the even data bytes. The low
             // byte XORs Length, ident bytes 1 and 3 and the odd data bytes. All eight data bytes
             // count whatever Length is, so bytes past Length must match on both sides.
-            int resultH = cm.Length ^ cm.bIdent[1] ^ cm.bIdent[3]
+            int resultLow = cm.Length ^ cm.bIdent[1] ^ cm.bIdent[3]
                 ^ cm.bData[1] ^ cm.bData[3] ^ cm.bData[5] ^ cm.bData[7];
-            int resultL = cm.bIdent[0] ^ cm.bIdent[2]
+            int resultHigh = cm.bIdent[0] ^ cm.bIdent[2]
                 ^ cm.bData[0] ^ cm.bData[2] ^ cm.bData[4] ^ cm.bData[6];
-            return (ushort)(resultL * 256 + resultH);
+            return (ushort)(resultHigh * 256 + resultLow);
         }
     }
 }

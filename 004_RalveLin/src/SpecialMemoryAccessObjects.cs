@@ -206,8 +206,8 @@ namespace RalveLin
 					throw new Exception("Special Memory Access Object was not found.");
 				}
 				string address = tbl.Rows[0]["address"].ToString();
-				int[] a = CTool.LocateAll(tblTable, "address", address);
-				if (a.Length == 1 && a[0] != r)
+				int[] sameAddressRows = CTool.LocateAll(tblTable, "address", address);
+				if (sameAddressRows.Length == 1 && sameAddressRows[0] != r)
 				{
 					throw new Exception(string.Format("Multiple rows with same address: {0}!", address));
 				}
@@ -502,47 +502,47 @@ namespace RalveLin
         /// </summary>
         public string[] GroupNames(ArrayList ExcludingGroups)
 		{
-			ArrayList a = new ArrayList();
+			ArrayList groupNames = new ArrayList();
 			if (ExcludingGroups != null)
 			{
 				if (!ExcludingGroups.Contains(ALLGroup))
 				{
-					a.Add(ALLGroup);
+					groupNames.Add(ALLGroup);
 				}
 			}
 			else
 			{
-				a.Add(ALLGroup);
+				groupNames.Add(ALLGroup);
 			}
 
 			lock(tblGroups)
 			{
 				for(int i=0;i<tblGroups.Rows.Count;)
 				{
-					string gn = CTool.ToString(tblGroups.Rows[i]["groupname"]);
-					if (!a.Contains(gn))
+					string groupName = CTool.ToString(tblGroups.Rows[i]["groupname"]);
+					if (!groupNames.Contains(groupName))
 					{
 						if (ExcludingGroups != null)
 						{
-							if (!ExcludingGroups.Contains(gn))
+							if (!ExcludingGroups.Contains(groupName))
 							{
-								a.Add(gn);
+								groupNames.Add(groupName);
 							}
 						}
 						else
 						{
-							a.Add(gn);
+							groupNames.Add(groupName);
 						}
 					}
 					i++;
 				}
 			}
-			string[] s = new string[a.Count];
-			for(int i=0;i<a.Count;i++)
+			string[] result = new string[groupNames.Count];
+			for(int i=0;i<groupNames.Count;i++)
 			{
-				s[i] = (string)a[i];
+				result[i] = (string)groupNames[i];
 			}
-			return s;
+			return result;
 		}
 		/// <summary>
 		/// ALL returns the whole table. Otherwise the "group" column of every row is overwritten as
@@ -851,9 +851,9 @@ namespace RalveLin
 					}
 					else
 					{
-						ODResponseType od1ResType = (ODResponseType)Enum.Parse(typeof(ODResponseType), CTool.ToString(dv[0]["ODResponseType"]));
-						ODResponseType od2ResType = (ODResponseType)Enum.Parse(typeof(ODResponseType), CTool.ToString(dv[1]["ODResponseType"]));
-						if ((od1ResType != ODResponseType.OK) || (od2ResType != ODResponseType.OK))
+						ODResponseType addressResType = (ODResponseType)Enum.Parse(typeof(ODResponseType), CTool.ToString(dv[0]["ODResponseType"]));
+						ODResponseType dataResType = (ODResponseType)Enum.Parse(typeof(ODResponseType), CTool.ToString(dv[1]["ODResponseType"]));
+						if ((addressResType != ODResponseType.OK) || (dataResType != ODResponseType.OK))
 						{
 							// If the pre-processor already marked this request as an error, its
 							// message is kept instead of the bus messages.
