@@ -56,14 +56,14 @@ namespace RalveLin
             return string.Format("Trace{0}", trModul);
         }
 
-        public static string GetChannelPointerEntryName(int trType, int n)
+        public static string GetChannelPointerEntryName(int trModul, int n)
         {
-            return GetTrace4EntryName(trType, string.Format(Trace4PointerToChannel, n.ToString()));
+            return GetTrace4EntryName(trModul, string.Format(Trace4PointerToChannel, n.ToString()));
         }
 
-        public static string GetChannelObjectEntryName(int trType, int n)
+        public static string GetChannelObjectEntryName(int trModul, int n)
         {
-            return GetTrace4EntryName(trType, string.Format(Trace4Channel, n.ToString()));
+            return GetTrace4EntryName(trModul, string.Format(Trace4Channel, n.ToString()));
         }
         #endregion
 
@@ -117,10 +117,10 @@ namespace RalveLin
             if (string.IsNullOrEmpty(ID))
                 throw new Exception("Internal Error. First set the Id!");
             string deviceId = FSystem.ControlsAndDevices.GetDeviceOfControl(ID).DeviceID;
-            List<DControlsAndDevicesData> controls = FSystem.ControlsAndDevices.SelectControls(deviceId);
-            for (int i = 0; i < controls.Count; i++)
+            List<DControlsAndDevicesData> controlLinks = FSystem.ControlsAndDevices.SelectControls(deviceId);
+            for (int i = 0; i < controlLinks.Count; i++)
             {
-                DControl control = FSystem.Controls[controls[i].ControlID];
+                DControl control = FSystem.Controls[controlLinks[i].ControlID];
                 if (control.Name.ToUpper() == aValue.ToUpper()
                     && control.ID != ID
                     && FSystem.ControlsAndDevices.GetDeviceOfControl(control.ID).DeviceID == deviceId)
@@ -511,7 +511,7 @@ namespace RalveLin
                                 {
                                     value = Convert.ToSingle(results[i]);
                                     if (eDataType != ODDataType.REAL32 && eRepresentation != Representation.Scaled)
-                                        value = (float)Math.Round((double)value, MidpointRounding.AwayFromZero);
+                                        value = (float)Math.Round(value, MidpointRounding.AwayFromZero);
                                     error = DetectValueOutOfDataTypeRange(value, eDataType);
                                     if (!string.IsNullOrEmpty(error))
                                         value = 0f;
@@ -1303,10 +1303,10 @@ namespace RalveLin
 
         private void CheckOfflineTraceModuleIsStarted(int traceModul)
         {
-            List<DControlsAndDevicesData> ls = FSystem.ControlsAndDevices.SelectControls(GetDevice().ID);
-            for (int i = 0; i < ls.Count; i++)
+            List<DControlsAndDevicesData> controlLinks = FSystem.ControlsAndDevices.SelectControls(GetDevice().ID);
+            for (int i = 0; i < controlLinks.Count; i++)
             {
-                string traceId = ls[i].ControlID;
+                string traceId = controlLinks[i].ControlID;
                 var trace = FSystem.Controls[traceId] as DTrace;
                 if (trace != null)
                 {
@@ -1475,12 +1475,12 @@ namespace RalveLin
             return channelID;
         }
 
-        public void UpdateChannelRow(TraceChannelItem tbl)
+        public void UpdateChannelRow(TraceChannelItem aChannel)
         {
             lock (_tblChannels)
             {
-                int pos = FindChannelItemPositionByChannelID(tbl.ChID);
-                tbl.Update(_tblChannels[pos]);
+                int pos = FindChannelItemPositionByChannelID(aChannel.ChID);
+                aChannel.Update(_tblChannels[pos]);
             }
         }
 
@@ -1537,8 +1537,8 @@ namespace RalveLin
             lock (_tblSamples)
             {
                 _tblSamples.SamplesClear();
-                int num = _tblSamples.ChannelsCount;
-                for (int l = 0; l < num; l++)
+                int channelsCount = _tblSamples.ChannelsCount;
+                for (int l = 0; l < channelsCount; l++)
                 {
                     _tblSamples.RemoveAt(0);
                 }
@@ -2111,10 +2111,10 @@ namespace RalveLin
 
             dtsTrace.Tables[TracePropertyTableName].Rows[0][strColLastTraceUploadTimeStampUtc] = CTool.ToIsoDateTimeUtc(LastTraceUploadTimeStampUtc);
 
-            var buildder = new StringBuilder();
-            var writer = new StringWriter(buildder);
+            var builder = new StringBuilder();
+            var writer = new StringWriter(builder);
             tempTblTraceProperties.WriteXml(writer, XmlWriteMode.WriteSchema);
-            return buildder.ToString();
+            return builder.ToString();
         }
 
         public override int GetZDeep()
@@ -2245,7 +2245,7 @@ namespace RalveLin
         {
             if (TraceOfflineCfg.TraceTriggerFiredType == TraceTriggerFiredType.Pre)
             {
-                float fTotalSampleCount = TraceOfflineCfg.PreTrigger * TraceOfflineCfg.MeasurementTime * (float)10 /
+                float fTotalSampleCount = TraceOfflineCfg.PreTrigger * TraceOfflineCfg.MeasurementTime * 10 /
                                            TraceOfflineCfg.SamplingTime;
                 dtsTrace.Tables[TracePropertyTableName].Rows[0][strColTriggerPosition] = CTool.ToString((int)Math.Ceiling(fTotalSampleCount));
                 dtsTrace.Tables[TracePropertyTableName].Rows[0].AcceptChanges();
@@ -2264,18 +2264,18 @@ namespace RalveLin
 
         public uint GetMaxTraceBufferSize(int aTraceVersion)
         {
-            string iName;
-            string sIndex;
+            string index;
+            string subIndex;
             uint maxTraceBufferByteCount;
             switch (aTraceVersion)
             {
                 case 2:
-                    TraceConfigurationDownloadStM.RTCO(GetDevice(), Trace23TraceBuffer, out iName, out sIndex);
-                    maxTraceBufferByteCount = CTool.ToUInt(GetDevice().ObjectDictionary.Select(iName, sIndex).Rows[0]["length"]);
+                    TraceConfigurationDownloadStM.RTCO(GetDevice(), Trace23TraceBuffer, out index, out subIndex);
+                    maxTraceBufferByteCount = CTool.ToUInt(GetDevice().ObjectDictionary.Select(index, subIndex).Rows[0]["length"]);
                     break;
                 case 3:
-                    TraceConfigurationDownloadStM.RTCO(GetDevice(), Trace3TraceBufferLength, out iName, out sIndex);
-                    maxTraceBufferByteCount = CTool.ToUInt(GetDevice().ObjectDictionary.Select(iName, sIndex).Rows[0]["value"]);
+                    TraceConfigurationDownloadStM.RTCO(GetDevice(), Trace3TraceBufferLength, out index, out subIndex);
+                    maxTraceBufferByteCount = CTool.ToUInt(GetDevice().ObjectDictionary.Select(index, subIndex).Rows[0]["value"]);
                     break;
                 default:
                     throw new NotImplementedException("Bad trace version!");
@@ -2292,9 +2292,9 @@ namespace RalveLin
                     throw new NotImplementedException("Bad trace version!");
                 case 4:
                     {
-                        string iName;
-                        string sIndex;
-                        return CTool.ToUInt(TraceConfigurationDownloadStM.RTCO(GetDevice(), GetTrace4EntryName(TraceOfflineCfg.TraceModul, Trace4MaxBufferSize), out iName, out sIndex).Rows[0]["value"]);
+                        string index;
+                        string subIndex;
+                        return CTool.ToUInt(TraceConfigurationDownloadStM.RTCO(GetDevice(), GetTrace4EntryName(TraceOfflineCfg.TraceModul, Trace4MaxBufferSize), out index, out subIndex).Rows[0]["value"]);
                     }
             }
 
@@ -2316,22 +2316,22 @@ namespace RalveLin
 
         #region Diagram Channel Group Methods
 
-        public void GroupChannelItem(TraceChannelItem itemIdToAdd)
+        public void GroupChannelItem(TraceChannelItem itemToAdd)
         {
-            string unit = string.IsNullOrEmpty(itemIdToAdd.Unit) ? "-" : itemIdToAdd.Unit;
-            itemIdToAdd.UnitGroup = unit;
+            string unit = string.IsNullOrEmpty(itemToAdd.Unit) ? "-" : itemToAdd.Unit;
+            itemToAdd.UnitGroup = unit;
             lock (_tblTcGroups)
             {
-                if (_tblTcGroups.Rows.Find(itemIdToAdd.ItemID) == null)
+                if (_tblTcGroups.Rows.Find(itemToAdd.ItemID) == null)
                 {
                     string filter = DDevice.NewCCUnitPropertyStr + " = '" + unit.Replace("'", "''") + "'";
                     DataRow[] foundRows = _tblTcGroups.Select(filter);
 
                     DataRow row = _tblTcGroups.NewRow();
                     row.BeginEdit();
-                    row[DTable.ColControlID] = itemIdToAdd.ControlID;
+                    row[DTable.ColControlID] = itemToAdd.ControlID;
                     row[DDevice.NewCCUnitPropertyStr] = unit;
-                    row[DTable.ColItemID] = itemIdToAdd.ItemID;
+                    row[DTable.ColItemID] = itemToAdd.ItemID;
                     row.EndEdit();
                     _tblTcGroups.Rows.Add(row);
                     _tblTcGroups.AcceptChanges();
@@ -2342,24 +2342,24 @@ namespace RalveLin
                         filter = DTable.ColItemID + " = '" + key + "'";
                         lock (_tblChannels)
                         {
-                            DataRow arrow = _tblChannels.ConvertToDataTable().Select(filter)[0];
-                            itemIdToAdd.Gain = CTool.ToString(arrow["Gain"]);
-                            itemIdToAdd.Offset = CTool.ToString(arrow["Offset"]);
-                            itemIdToAdd.ZeroLinePercent = CTool.ToString(arrow["ZeroLinePercent"]);
+                            DataRow channelRow = _tblChannels.ConvertToDataTable().Select(filter)[0];
+                            itemToAdd.Gain = CTool.ToString(channelRow["Gain"]);
+                            itemToAdd.Offset = CTool.ToString(channelRow["Offset"]);
+                            itemToAdd.ZeroLinePercent = CTool.ToString(channelRow["ZeroLinePercent"]);
                         }
                     }
                 }
             }
 
-            UpdateChannelRow(itemIdToAdd);
+            UpdateChannelRow(itemToAdd);
         }
 
-        public void UngroupChannelItem(TraceChannelItem itemIdToRemove)
+        public void UngroupChannelItem(TraceChannelItem itemToRemove)
         {
-            itemIdToRemove.UnitGroup = string.Empty;
+            itemToRemove.UnitGroup = string.Empty;
             lock (_tblTcGroups)
             {
-                DataRow row = _tblTcGroups.Rows.Find(itemIdToRemove.ItemID);
+                DataRow row = _tblTcGroups.Rows.Find(itemToRemove.ItemID);
                 if (row != null)
                 {
                     row.Delete();
@@ -2367,7 +2367,7 @@ namespace RalveLin
                 }
             }
 
-            UpdateChannelRow(itemIdToRemove);
+            UpdateChannelRow(itemToRemove);
         }
 
         public void CopyUnitGroupSettings(string aChId)

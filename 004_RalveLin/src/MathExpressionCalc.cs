@@ -51,12 +51,12 @@ namespace RalveLin
             {
                 if (aTblChannels[i].ChannelType != DTrace.ChannelType.MathExpression.ToString())
                 {
-                    var erros = new bool[aTblSamples.Count];
+                    var errors = new bool[aTblSamples.Count];
                     for (int j = 0; j < aTblSamples.Count; j++)
                     {
-                        erros[j] = false;
+                        errors[j] = false;
                     }
-                    _physicalChannelErrors.Add($"{DTrace.STRCHID}{i}", erros);
+                    _physicalChannelErrors.Add($"{DTrace.STRCHID}{i}", errors);
                 }
             }
 
@@ -128,25 +128,25 @@ namespace RalveLin
                             var channelId = $"{DTrace.STRCHID}{j}";
                             if (CTool.ToRepresentation(aTblChannels[j].Representation) == Representation.Hex)
                             {
-                                int[] channelSam = new int[aTblSamples.Count];
+                                int[] channelSamples = new int[aTblSamples.Count];
                                 for (int k = 0; k < aTblSamples.Count; k++)
                                 {
                                     var hexString = aTblSamples[k].GetValueOfCh(j);
                                     if (string.IsNullOrEmpty(hexString))
-                                        channelSam[k] = Convert.ToInt32("0", 16);
+                                        channelSamples[k] = Convert.ToInt32("0", 16);
                                     else
-                                        channelSam[k] = Convert.ToInt32(hexString, 16);
+                                        channelSamples[k] = Convert.ToInt32(hexString, 16);
                                 }
-                                _channelSamples[channelId] = channelSam;
+                                _channelSamples[channelId] = channelSamples;
                             }
                             else
                             {
-                                var channelSam = new double[aTblSamples.Count];
+                                var channelSamples = new double[aTblSamples.Count];
                                 for (int k = 0; k < aTblSamples.Count; k++)
                                 {
-                                    channelSam[k] = CTool.ToDouble(aTblSamples[k].GetValueOfCh(j));
+                                    channelSamples[k] = CTool.ToDouble(aTblSamples[k].GetValueOfCh(j));
                                 }
-                                _channelSamples[channelId] = channelSam;
+                                _channelSamples[channelId] = channelSamples;
                             }
                         }
                     }
@@ -167,7 +167,7 @@ namespace RalveLin
                         var dataType = CTool.ToODDataType(strDataType);
 
                         var representation = CTool.ToRepresentation(aTblChannels[i].Representation);
-                        var mathValues = new bool[aTblSamples.Count];
+                        var mathErrors = new bool[aTblSamples.Count];
 
                         if (representation == Representation.Hex)
                         {
@@ -184,7 +184,7 @@ namespace RalveLin
                                         intResultValue = 0;
                                 }
 
-                                mathValues[j] = !string.IsNullOrEmpty(errValue);
+                                mathErrors[j] = !string.IsNullOrEmpty(errValue);
                                 aTblSamples[j].SetValueOfCh(i, "0x" + CTool.DecToHex(CTool.ToString(intResultValue), strDataType));
 
                                 if (!string.IsNullOrEmpty(errValue))
@@ -213,7 +213,7 @@ namespace RalveLin
                                     if (!string.IsNullOrEmpty(errValue))
                                         floatResultValue = 0;
                                 }
-                                mathValues[j] = !string.IsNullOrEmpty(errValue);
+                                mathErrors[j] = !string.IsNullOrEmpty(errValue);
                                 aTblSamples[j].SetValueOfCh(i, CTool.ToString(floatResultValue));
 
                                 if (!string.IsNullOrEmpty(errValue))
@@ -223,7 +223,7 @@ namespace RalveLin
                             }
 
                         }
-                        _physicalChannelErrors[chid] = mathValues;
+                        _physicalChannelErrors[chid] = mathErrors;
 
                     }
 

@@ -189,9 +189,9 @@ namespace RalveLin
         /// </summary>
         public object Clone()
         {
-            TraceChannelItem obj = new TraceChannelItem();
-            this.Update(obj);
-            return obj;
+            TraceChannelItem copy = new TraceChannelItem();
+            this.Update(copy);
+            return copy;
         }
 
         /// <summary>

@@ -18,15 +18,15 @@ namespace RalveLin
         /// </summary>
         public object Clone()
         {
-            TraceChannels obj = new TraceChannels();
+            TraceChannels copy = new TraceChannels();
             for (int i = 0; i < this.ChannelCount; i++)
-                obj.ChannelAdd((TraceChannelItem)this[i].Clone());
+                copy.ChannelAdd((TraceChannelItem)this[i].Clone());
 
-            return obj;
+            return copy;
         }
-        public void ChannelAdd(TraceChannelItem i)
+        public void ChannelAdd(TraceChannelItem aItem)
         {
-            this.Add(i);
+            this.Add(aItem);
         }
         public void ChannelRemove(int i)
         {
@@ -112,33 +112,33 @@ namespace RalveLin
             this.ChannelClear();
             for (int i = 0; i < tbl.Rows.Count; i++)
             {
-                TraceChannelItem obj = new TraceChannelItem();
-                obj.ControlID = tbl.Rows[i]["ControlID"].ToString();
-                obj.ItemID = tbl.Rows[i]["ItemID"].ToString();
-                obj.ChID = tbl.Rows[i]["ChID"].ToString();
-                obj.Sel = tbl.Rows[i]["Sel"].ToString();
-                obj.ChannelType = tbl.Rows[i]["ChannelType"].ToString();
-                obj.Index = tbl.Rows[i]["Index"].ToString();
-                obj.SubIndex = tbl.Rows[i]["SubIndex"].ToString();
-                obj.Address = tbl.Rows[i]["Address"].ToString();
-                obj.Expression = tbl.Rows[i]["Expression"].ToString();
-                obj.Name = tbl.Rows[i]["Name"].ToString();
-                obj.DataType = tbl.Rows[i]["DataType"].ToString();
-                obj.Unit = tbl.Rows[i]["Unit"].ToString();
-                obj.Representation = tbl.Rows[i]["Representation"].ToString();
-                obj.Min = tbl.Rows[i]["Min"].ToString();
-                obj.Max = tbl.Rows[i]["Max"].ToString();
-                obj.Gain = tbl.Rows[i]["Gain"].ToString();
-                obj.Offset = tbl.Rows[i]["Offset"].ToString();
-                obj.ZeroLinePercent = tbl.Rows[i]["ZeroLinePercent"].ToString();
-                obj.UnitGroup = tbl.Rows[i]["UnitGroup"].ToString();
-                obj.CustomUnit = tbl.Rows[i]["CustomUnit"].ToString();
-                obj.Color = tbl.Rows[i]["Color"].ToString();
+                TraceChannelItem item = new TraceChannelItem();
+                item.ControlID = tbl.Rows[i]["ControlID"].ToString();
+                item.ItemID = tbl.Rows[i]["ItemID"].ToString();
+                item.ChID = tbl.Rows[i]["ChID"].ToString();
+                item.Sel = tbl.Rows[i]["Sel"].ToString();
+                item.ChannelType = tbl.Rows[i]["ChannelType"].ToString();
+                item.Index = tbl.Rows[i]["Index"].ToString();
+                item.SubIndex = tbl.Rows[i]["SubIndex"].ToString();
+                item.Address = tbl.Rows[i]["Address"].ToString();
+                item.Expression = tbl.Rows[i]["Expression"].ToString();
+                item.Name = tbl.Rows[i]["Name"].ToString();
+                item.DataType = tbl.Rows[i]["DataType"].ToString();
+                item.Unit = tbl.Rows[i]["Unit"].ToString();
+                item.Representation = tbl.Rows[i]["Representation"].ToString();
+                item.Min = tbl.Rows[i]["Min"].ToString();
+                item.Max = tbl.Rows[i]["Max"].ToString();
+                item.Gain = tbl.Rows[i]["Gain"].ToString();
+                item.Offset = tbl.Rows[i]["Offset"].ToString();
+                item.ZeroLinePercent = tbl.Rows[i]["ZeroLinePercent"].ToString();
+                item.UnitGroup = tbl.Rows[i]["UnitGroup"].ToString();
+                item.CustomUnit = tbl.Rows[i]["CustomUnit"].ToString();
+                item.Color = tbl.Rows[i]["Color"].ToString();
 
-                obj.GainFitOrFullValue = tbl.Rows[i]["GainFitOrFullValue"].ToString();
-                obj.ZeroLinePercentFitOrFullValue = tbl.Rows[i]["ZeroLinePercentFitOrFullValue"].ToString();
+                item.GainFitOrFullValue = tbl.Rows[i]["GainFitOrFullValue"].ToString();
+                item.ZeroLinePercentFitOrFullValue = tbl.Rows[i]["ZeroLinePercentFitOrFullValue"].ToString();
 
-                this.ChannelAdd(obj);
+                this.ChannelAdd(item);
             }
         }
 

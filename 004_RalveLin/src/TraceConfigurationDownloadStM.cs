@@ -66,10 +66,10 @@ namespace RalveLin.D
         /// The object dictionary rows of the named trace entry, with its index and subindex. Throws
         /// when the device has no entry of that name.
         /// </summary>
-        public static DataTable RTCO(DDevice aDevice, string aEntryName, out string aIndexName, out string aSubIndex)
+        public static DataTable RTCO(DDevice aDevice, string aEntryName, out string aIndex, out string aSubIndex)
         {
             DataTable entry = aDevice.ObjectDictionary.GetObjectByName(aEntryName);
-            aIndexName = CTool.ToString(entry.Rows[0]["index"]);
+            aIndex = CTool.ToString(entry.Rows[0]["index"]);
             aSubIndex = CTool.ToString(entry.Rows[0]["subIndex"]);
             return entry;
         }

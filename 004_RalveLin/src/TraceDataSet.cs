@@ -77,7 +77,7 @@ namespace RalveLin
             // Splits the running total into minutes, seconds and remaining ms; for example, 61500
             // gives m=1, s=1, ms=500.
             int m = Convert.ToInt32(Math.Floor(Ms / 60000));
-            int s = Convert.ToInt32(Math.Floor((Ms - (decimal)(m * 60000)) / 1000));
+            int s = Convert.ToInt32(Math.Floor((Ms - m * 60000) / 1000));
             decimal ms = Ms - m * 60000 - s * 1000;
             timeInMs = Ms;
 
@@ -129,13 +129,13 @@ namespace RalveLin
         void Set(DataTable tbl, string Name, string Value)
         {
             // Each call appends a new row and never replaces an existing row with the same Name.
-            DataRow R = tbl.NewRow();
-            R.BeginEdit();
-            R["ControlID"] = DTrace.ID;
-            R["Name"] = Name;
-            R["Value"] = Value;
-            R.EndEdit();
-            tbl.Rows.Add(R);
+            DataRow row = tbl.NewRow();
+            row.BeginEdit();
+            row["ControlID"] = DTrace.ID;
+            row["Name"] = Name;
+            row["Value"] = Value;
+            row.EndEdit();
+            tbl.Rows.Add(row);
             // Marks the added row as unchanged, so it no longer counts as a pending change of the
             // table.
             tbl.AcceptChanges();
@@ -143,10 +143,10 @@ namespace RalveLin
 
         public void OpenFromXml(DataTable tbl)
         {
-            string v = Get(tbl, "LastTraceMode");
+            string value = Get(tbl, "LastTraceMode");
             // A missing or empty value keeps the current LastTraceMode; a name that is not a
             // TraceModes member makes Enum.Parse throw.
-            if (v != "") { LastTraceMode = (TraceModes)Enum.Parse(typeof(TraceModes), v); }
+            if (value != "") { LastTraceMode = (TraceModes)Enum.Parse(typeof(TraceModes), value); }
         }
         public void SaveToXml(DataTable tbl)
         {

@@ -431,8 +431,8 @@ namespace RalveLin
                     switch (rep)
                     {
                         case Representation.Dec:
-                            UInt32SingleUnion par = new UInt32SingleUnion(CTool.ToSingle(value));
-                            th = par.AsUInt32;
+                            UInt32SingleUnion unionObject = new UInt32SingleUnion(CTool.ToSingle(value));
+                            th = unionObject.AsUInt32;
                             break;
                         case Representation.Hex:
                             // A hex value is taken as the raw float bits, with no conversion.

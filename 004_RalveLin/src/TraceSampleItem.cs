@@ -37,12 +37,12 @@ namespace RalveLin
         }
         public void SetValueOfCh(string aChId, string aValue)
         {
-            int num;
+            int channelIndex;
             try
             {
                 // The prefix is skipped by length, so only the number after it matters. With a
                 // two-character prefix such as "ch", "ch3" gives slot 3.
-                num = int.Parse(aChId.Substring(DTrace.STRCHID.Length));
+                channelIndex = int.Parse(aChId.Substring(DTrace.STRCHID.Length));
             }
             catch
             {
@@ -50,7 +50,7 @@ namespace RalveLin
                 // ArgumentOutOfRangeException.
                 throw new FormatException("Bad format of channel ID!");
             }
-            TraceSampleValues[num].Value = aValue;
+            TraceSampleValues[channelIndex].Value = aValue;
         }
         internal void SetValueOfCh(int aChannelIndex, string aValue)
         {
@@ -61,8 +61,8 @@ namespace RalveLin
         /// </summary>
         public string GetValueOfCh(string aChId)
         {
-            int num = int.Parse(aChId.Substring(DTrace.STRCHID.Length));
-            return TraceSampleValues[num].Value;
+            int channelIndex = int.Parse(aChId.Substring(DTrace.STRCHID.Length));
+            return TraceSampleValues[channelIndex].Value;
         }
         internal string GetValueOfCh(int channelIndex)
         {
@@ -73,10 +73,10 @@ namespace RalveLin
         /// </summary>
         public object Clone()
         {
-            TraceSampleItem obj = new TraceSampleItem(ControlID, Time, ErrorMessage, MathError, SampleID, TraceSampleValues.Count);
+            TraceSampleItem copy = new TraceSampleItem(ControlID, Time, ErrorMessage, MathError, SampleID, TraceSampleValues.Count);
             for (int i = 0; i < TraceSampleValues.Count; i++)
-                obj.TraceSampleValues[i].Value = TraceSampleValues[i].Value;
-            return obj;
+                copy.TraceSampleValues[i].Value = TraceSampleValues[i].Value;
+            return copy;
         }
         /// <summary>
         /// Fixed accessors CH0 to CH49 map directly to slots 0 to 49. Each throws

@@ -85,15 +85,15 @@ namespace RalveLin
         /// </summary>
         private void SetNumberOfChannelsTo(TraceSamples aTraceSamples)
         {
-            int i = this.ChannelsCount - aTraceSamples.ChannelsCount;
-            if (i > 0)
+            int channelDifference = this.ChannelsCount - aTraceSamples.ChannelsCount;
+            if (channelDifference > 0)
             {
-                for (int j = 0; j < i; j++)
+                for (int j = 0; j < channelDifference; j++)
                     this.ChannelRemove(0);
             }
             else
             {
-                for (int j = 0; j > i; j--)
+                for (int j = 0; j > channelDifference; j--)
                     this.ChannelAdd();
             }
         }
@@ -141,8 +141,8 @@ namespace RalveLin
                 row["Time"] = this[i].Time;
                 for (int channel = 0; channel < _numberOfChannels; channel++)
                 {
-                    string colnam = string.Format("{0}{1}", DTrace.STRCHID, channel);
-                    row[colnam] = this[i].GetValueOfCh(colnam);
+                    string columnName = string.Format("{0}{1}", DTrace.STRCHID, channel);
+                    row[columnName] = this[i].GetValueOfCh(columnName);
                 }
                 tbl.Rows.Add(row);
             }
@@ -190,15 +190,15 @@ namespace RalveLin
 
         public object Clone()
         {
-            TraceSamples obj = new TraceSamples(this._controlId);
+            TraceSamples copy = new TraceSamples(this._controlId);
             // The count is set before samples are copied, so each copied sample gets the same
             // number of slots.
-            obj._numberOfChannels = this._numberOfChannels;
+            copy._numberOfChannels = this._numberOfChannels;
             for (int i = 0; i < this.SamplesCount; i++)
             {
-                obj.SampleAddASampleMethod(this, i);
+                copy.SampleAddASampleMethod(this, i);
             }
-            return obj;
+            return copy;
         }
     }
 }
